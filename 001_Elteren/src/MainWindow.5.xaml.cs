@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Elteren;
+
+public sealed partial class MainWindow : Window
+{
+}
