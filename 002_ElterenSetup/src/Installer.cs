@@ -325,8 +325,8 @@ internal static class Installer
         k.SetValue("InstallLocation", target);
         k.SetValue("DisplayIcon", Path.Combine(target, appExe));
         // Quoted because the setup exe's path may contain spaces.
-        k.SetValue("UninstallString", $"\"{Environment.ProcessPath}\" --uninstall");
-        k.SetValue("QuietUninstallString", $"\"{Environment.ProcessPath}\" --uninstall --quiet");
+        k.SetValue("UninstallString", $"\"{Application.ExecutablePath}\" --uninstall");
+        k.SetValue("QuietUninstallString", $"\"{Application.ExecutablePath}\" --uninstall --quiet");
         k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
         k.SetValue("EstimatedSize", 0, RegistryValueKind.DWord);
 #pragma warning restore CA1416

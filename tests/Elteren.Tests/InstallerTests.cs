@@ -1,0 +1,61 @@
+namespace Elteren.Tests;
+
+/// <summary>
+/// The installer as a user runs it: the built ElterenSetup.exe (with the payload that tools/release.mjs
+/// embedded) under Mono. HOME points at a fresh folder, so Mono's emulated registry is the test's own.
+/// </summary>
+public class InstallerTests
+{
+    private static readonly string Exe = Path.Combine(Repo.Root, "002_ElterenSetup", "bin", "Release", "net48", "ElterenSetup.exe");
+
+    private readonly string _home = Repo.TempDir();
+
+    private (int code, string output) Setup(params string[] args) =>
+        Repo.Run("mono", new[] { Exe }.Concat(args), new Dictionary<string, string> { ["HOME"] = _home });
+
+    [Fact]
+    public void QuietInstallExtractsPayloadAndWritesRecord()
+    {
+        var target = Path.Combine(_home, "app");
+        var (code, output) = Setup("--quiet", "--target", target, "--no-shortcut");
+        Assert.True(code == 0, output);
+        Assert.True(File.Exists(Path.Combine(target, "Elteren.dll")));
+        Assert.Contains("\"target\"", File.ReadAllText(Path.Combine(target, "install.json")));
+        var record = Directory.GetFiles(Path.Combine(_home, ".mono", "registry"), "values.xml", SearchOption.AllDirectories);
+        Assert.Contains(record, f => File.ReadAllText(f).Contains(target));
+    }
+
+    [Fact]
+    public void ForeignNonEmptyTargetIsRefused()
+    {
+        var target = Path.Combine(_home, "foreign");
+        Directory.CreateDirectory(target);
+        File.WriteAllText(Path.Combine(target, "mine.txt"), "x");
+        Assert.Equal(3, Setup("--quiet", "--target", target, "--no-shortcut").code);
+        Assert.False(File.Exists(Path.Combine(target, "install.json")));
+    }
+
+    [Fact]
+    public void QuietUninstallRemovesFolderFromRecordOrTarget()
+    {
+        var first = Path.Combine(_home, "one");
+        Assert.Equal(0, Setup("--quiet", "--target", first, "--no-shortcut").code);
+        var (code, output) = Setup("--uninstall", "--quiet");
+        Assert.True(code == 0, output);
+        Assert.False(Directory.Exists(first));
+
+        var second = Path.Combine(_home, "two");
+        Assert.Equal(0, Setup("--quiet", "--target", second, "--no-shortcut").code);
+        Assert.Equal(0, Setup("--uninstall", "--quiet", "--target", second).code);
+        Assert.False(Directory.Exists(second));
+    }
+
+    [Fact]
+    public void UninstallWithoutMarkerOrRecordFails()
+    {
+        var plain = Path.Combine(_home, "plain");
+        Directory.CreateDirectory(plain);
+        Assert.Equal(5, Setup("--uninstall", "--quiet", "--target", plain).code);
+        Assert.Equal(4, Setup("--uninstall", "--quiet").code);
+    }
+}
