@@ -33,3 +33,7 @@ internal static class Repo
         return (p.ExitCode, stdout.Result + stderr.Result);
     }
 }
+
+/// <summary>Tests that point the process at a temporary library (ELTEREN_LIBRARY and other process-wide state) run one at a time.</summary>
+[CollectionDefinition("Library")]
+public class LibraryCollection { }
