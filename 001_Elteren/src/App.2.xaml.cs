@@ -139,7 +139,7 @@ public partial class App : System.Windows.Application
 
                 // This seeds the shared state at 74 s without notifying listeners, so /sync/state
                 // has a known track to return.
-                SyncHub.Publish(new SyncHub.SyncState(0, first.Fingerprint, first.Title, first.Artist, first.Album, 74000, first.DurationMs, true, "顺序", 0), notify: false);
+                SyncHub.Publish(new SyncHub.SyncState(0, first.Fingerprint, first.Title, first.Artist, first.Album, 74000, first.DurationMs, true, "顺序", 0), force: false);
                 var hello = new StringContent("{\"id\":\"kitchen-speaker\",\"name\":\"厨房音箱\",\"kind\":\"speaker\",\"platform\":\"esp32\"}", Encoding.UTF8, "application/json");
                 var helloResp = await http.PostAsync(root + "/sync/hello?t=" + token, hello);
                 var helloBody = await helloResp.Content.ReadAsStringAsync();
@@ -215,14 +215,14 @@ public partial class App : System.Windows.Application
                 {
                     var pushResp = await http.PostAsync(root + "/sync?t=" + token, push);
                     var pushBody = await pushResp.Content.ReadAsStringAsync();
-                    SyncHub.Publish(new SyncHub.SyncState(0, "fp-own", "本机歌", "本机", null, 0, 0, true, "顺序", 0), notify: true);
+                    SyncHub.Publish(new SyncHub.SyncState(0, "fp-own", "本机歌", "本机", null, 0, 0, true, "顺序", 0), force: true);
                     var pushLine = $"[peer-push] {(int)pushResp.StatusCode} body={pushBody} fp={followed} " +
                                    $"following={SyncHub.IsFollowing} ownPublishSuppressed={ReferenceEquals(SyncHub.Current, ownBefore)} ";
                     var denied = await http.PostAsync(root + "/sync", new StringContent("{}"));
                     Console.WriteLine(pushLine + $"noToken={denied.StatusCode}");
                 }
 
-                SyncHub.Report("mute-01", "静音音箱", "speaker", "esp32", "player", "127.0.0.1");
+                SyncHub.Report("mute-01", "静音音箱", "speaker", "esp32", "player", "127.0.0.1", null, true);
                 // The synced flag is per device. watch-01 was never changed, so it is expected to
                 // report true.
                 SyncHub.SetSynced("mute-01", false);

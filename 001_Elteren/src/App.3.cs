@@ -57,18 +57,18 @@ public partial class App : System.Windows.Application
             // Of four files only 01.mp3 and 02.flac are audio, so a count of exactly 2 means the
             // jpg and txt were filtered out.
             Console.WriteLine($"[list]  n={items.Count} rel=[{string.Join(" | ", items.Select(e => e.Rel))}] audioOnly={items.Count == 2}");
-            var n = rp.Mirror(items, wipe: true);
+            var n = rp.Mirror(items, all: true);
             var p01 = Path.Combine(rp.MirrorDir, "专辑A", "01.mp3");
             Console.WriteLine($"[mirror] pulled={n} exists={File.Exists(p01)} same={File.Exists(p01) && File.ReadAllText(p01) == "fake-audio-1"} " +
                               $"noNonAudio={!File.Exists(Path.Combine(rp.MirrorDir, "notes.txt"))}");
             // Run without wipe on an unchanged listing, so the count shows how many files an
             // incremental pass pulls again.
-            Console.WriteLine($"[mirror-inc] second={rp.Mirror(items, wipe: false)}");
+            Console.WriteLine($"[mirror-inc] second={rp.Mirror(items, all: false)}");
 
             // ③ 路径穿越：列出来的一条路有 "../" 时，拉取必须拦住、不写出镜床
             var evil = new List<RemoteStore.Entry> { new("..\\evil.mp3", 3, 0) };
             string why3;
-            try { why3 = rp.Mirror(evil, wipe: true) >= 0 ? "没拦住" : "没拦住"; }
+            try { why3 = rp.Mirror(evil, all: true) >= 0 ? "没拦住" : "没拦住"; }
             catch (Exception ex) { why3 = "拦住：" + ex.Message; }
             // The escape target is the parent of MirrorDir, because "..\\evil.mp3" resolved
             // against the mirror root would land there.
@@ -205,13 +205,13 @@ public partial class App : System.Windows.Application
             {
                 ["/music"] = new()
                 {
-                    new RemoteStore.SftpItem("专辑A", "/music/专辑A", IsDirectory: true, 0, default),
+                    new RemoteStore.SftpItem("专辑A", "/music/专辑A", IsDir: true, 0, default),
                     new RemoteStore.SftpItem("cover.jpg", "/music/cover.jpg", false, 5, new DateTime(2021, 1, 1, 0, 0, 0, DateTimeKind.Utc)),
                     new RemoteStore.SftpItem("01.mp3", "/music/01.mp3", false, 11, new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc)),
                 },
                 ["/music/专辑A"] = new()
                 {
-                    new RemoteStore.SftpItem("回音壁", "/music", IsDirectory: true, 0, default),   // 回指 music：没有防环这里就死
+                    new RemoteStore.SftpItem("回音壁", "/music", IsDir: true, 0, default),   // 回指 music：没有防环这里就死
                     new RemoteStore.SftpItem("02.flac", "/music/专辑A/02.flac", false, 22, new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc)),
                     new RemoteStore.SftpItem("名字 带 空格.mp3", "/music/专辑A/名字 带 空格.mp3", false, 33, new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc)),
                 },
@@ -267,7 +267,7 @@ public partial class App : System.Windows.Application
         var appDir = Environment.GetEnvironmentVariable("ELTEREN_APP_DIR");    // 假安装目录
         var dataDir = Environment.GetEnvironmentVariable("ELTEREN_DATA_DIR");  // 更新工作目录
         if (string.IsNullOrWhiteSpace(realLib) || string.IsNullOrWhiteSpace(appDir) || string.IsNullOrWhiteSpace(dataDir))
-        { Console.WriteLine("[update] 拒绝运行：要同时给 ELTEREN_LIBRARY（库副本）、ELTEREN_APP_DIR（假安装目录）、ELTEREN_DATA_DIR（更新工作目录）"); return; }
+        { Console.WriteLine("[update] 拒绝运行：要同时给 ELTEREN_LIBRARY（库副本）、ELTEREN_APP_DIR（假安装目录）、ELTEREN_DATA_DIR（更新工作目录）"); Current.Shutdown(); return; }
 
         // Slashes are normalized and trailing separators trimmed so the prefix test compares like
         // with like.
@@ -275,7 +275,7 @@ public partial class App : System.Windows.Application
         // GetTempPath ends with a separator, so this prefix match only passes for folders inside
         // the temp directory, never for the temp root itself.
         if (!appDirNorm.StartsWith(Path.GetTempPath().Replace('/', '\\'), StringComparison.OrdinalIgnoreCase))
-        { Console.WriteLine("[update] 拒绝运行：ELTEREN_APP_DIR 不在临时目录里（" + appDirNorm + "），不能拿真安装目录演练换文件"); return; }
+        { Console.WriteLine("[update] 拒绝运行：ELTEREN_APP_DIR 不在临时目录里（" + appDirNorm + "），不能拿真安装目录演练换文件"); Current.Shutdown(); return; }
 
         // Placed at -20000 and kept out of the taskbar and focus so the rehearsal runs without a
         // visible window.

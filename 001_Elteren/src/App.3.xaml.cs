@@ -247,11 +247,11 @@ public partial class App : Application
                     var first = r[0];
                     var ok = Library.ApplyCandidateDetail(tr, first);
                     Console.WriteLine($"[apply] 候选数={r.Count} 来源={string.Join(",", r.Select(c => c.Source).Distinct())}");
-                    Console.WriteLine($"[pick ] {first.Source} {first.Artist} - {first.Title}  匹配={first.Match:0.00} 封面={(first.CoverUrl != null ? "有" : "无")} 歌词行={(first.LyricLines ?? "").Split('\n').Where(s => !string.IsNullOrWhiteSpace(s)).Count()}");
+                    Console.WriteLine($"[pick ] {first.Source} {first.Artist} - {first.Title}  匹配={first.Score:0.00} 封面={(first.CoverUrl != null ? "有" : "无")} 歌词行={(Library.LoadLyric(tr.Fingerprint) ?? "").Split('\n').Where(s => !string.IsNullOrWhiteSpace(s)).Count()}");
                     Console.WriteLine($"[apply] 库里真的动了={ok}（因为分够高、且本歌是人工改过的所以当输入也接受）");
                     // 再验一次：最后一颗的匹配分确实明显更低
                     var last = r.Last();
-                    Console.WriteLine($"[pick ] {last.Source} {last.Artist} - {last.Title}  匹配={last.Match:0.00}（应明显更低）");
+                    Console.WriteLine($"[pick ] {last.Source} {last.Artist} - {last.Title}  匹配={last.Score:0.00}（应明显更低）");
                     // 自证干净：别把这条集成测试写进真实曲库
                     Scanner.RemoveSource(Scanner.SourceIdFor(tr.Path));
                 }

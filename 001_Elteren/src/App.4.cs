@@ -23,7 +23,7 @@ namespace Elteren
         private sealed partial class MiniFtp : IDisposable
         {
             // 被动模式数据连接：接入后等控制通道挂上待发请求（最多约 1 秒），发一次就收摊。
-            private async System.Threading.Tasks.Task AcceptLoop(TcpListener data, TcpClient control)
+            private async System.Threading.Tasks.Task AcceptLoop(TcpListener data, Stream control)
             {
                 try
                 {

@@ -16,7 +16,9 @@ namespace Elteren;
 /// </summary>
 public static class Cloud
 {
-    public const string BaseUrl = "https://id.account-center.example";
+    public const string DefaultBaseUrl = "https://id.account-center.example";
+    // ELTEREN_CLOUD_URL 指到别的账号中心（本机的替身服务）；不给就是正式地址
+    public static string BaseUrl => Environment.GetEnvironmentVariable("ELTEREN_CLOUD_URL") is { Length: > 0 } url ? url.TrimEnd('/') : DefaultBaseUrl;
     public const string AppId = "elteren";
 
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
@@ -24,7 +26,7 @@ public static class Cloud
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Elteren", "account.bin");
 
     /// <summary>有就返回 (token, 昵称)，没有或者解不出来就是 null。</summary>
-    public static (string Token, string? Nick)? LoadAuth()
+    public static (string Token, string? user)? LoadAuth()
     {
         try
         {
@@ -41,6 +43,8 @@ public static class Cloud
         }
         catch { return null; }
     }
+
+    public static bool HasToken => LoadAuth() is not null;
 
     static void SaveAuth(string token, string? nick)
     {
@@ -266,9 +270,12 @@ public static class Cloud
         }
     }
 
-    /// <summary>并入云端有而本地没有的歌单、曲目、来源；音量按时间戳取较新的一份。</summary>
-    public static string Apply(string snapshotJson)
+    public static string Apply(string snapshotJson) => Apply(snapshotJson, out _);
+
+    /// <summary>并入云端有而本地没有的歌单、曲目、来源；音量按时间戳取较新的一份。applied 是并进来的条数（音量算一条）。</summary>
+    public static string Apply(string snapshotJson, out int applied)
     {
+        applied = 0;
         var root = JsonNode.Parse(snapshotJson);
         if (root is null) return "这份快照看不懂";
         var addedLists = 0;
@@ -338,6 +345,7 @@ public static class Cloud
             restoredVol = true;
         }
 
+        applied = addedLists + addedTracks + addedSources + (restoredVol ? 1 : 0);
         return $"歌单 +{addedLists}，曲目 +{addedTracks}，来源 +{addedSources}"
                + (restoredVol ? "，音量已按云端恢复" : "");
     }

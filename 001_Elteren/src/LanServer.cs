@@ -32,7 +32,7 @@ public sealed class LanServer : IDisposable
     public string Token { get; }
     public bool OpenToLan { get; }
 
-    public LanServer(int port, string token, bool openToLan)
+    public LanServer(int port, string token, bool openToLan = false)
     {
         _port = port;
         Token = token;
@@ -169,7 +169,7 @@ public sealed class LanServer : IDisposable
                 JsonSerializer.Serialize(SyncHub.DevicesNow().Select(d => new
                 {
                     id = d.Id, name = d.Name, kind = d.Kind, platform = d.Platform, role = d.Role,
-                    address = d.Address, seenAt = d.SeenAt, alive = SyncHub.IsLive(d, now),
+                    address = d.Address, seenAt = d.SeenAt, online = SyncHub.IsLive(d, now),
                     registered = d.Registered, synced = d.Synced, callback = d.Callback,
                 })));
             return;
@@ -177,7 +177,7 @@ public sealed class LanServer : IDisposable
 
         // ------------------------------------------------------------------
 
-        if (path == "/")
+        if (path == "/" || path == "/index.html")
         {
             await WriteText(stream, "text/html; charset=utf-8", BuildPage(clientId));
             return;
@@ -584,7 +584,7 @@ public sealed class LanServer : IDisposable
             title = t.Title,
             artist = t.Artist,
             album = t.Album,
-            durationMs = t.DurationMs,
+            duration = t.DurationMs / 1000.0,
             url = $"/media/{t.Fingerprint}?t={Token}",
         });
         return JsonSerializer.Serialize(new

@@ -40,6 +40,12 @@ namespace Elteren;
 /// </summary>
 public sealed partial class MainWindow
 {
+    // 局域网投送开着时的服务；null = 没开
+    LanServer? _lan;
+
+    /// <summary>来源页的副标题。</summary>
+    string SourcesSubtitle => $"{RealSources().Count} 个来源 · 加歌和管理来源";
+
     /// <summary>来源页：加来源 / 重扫 / 远程源 / 移除。</summary>
     UIElement BuildSources()
     {

@@ -29,6 +29,26 @@ namespace Elteren;
 
 public sealed partial class MainWindow : Window
 {
+    // 正在显示的那首（底栏、正在播放页）
+    private Track? _current;
+    // 代码正在写滑块（不是用户拖的）
+    private bool _loading;
+    // 进度条拖动
+    private bool _seeking, _seekPressedSeen, _seekMoveLogged;
+    private double _seekTarget;
+    private int _seekWatchTicks;
+    // 进度落盘：记到哪首、记到哪一毫秒
+    private string? _savedFp;
+    private double _savedAt;
+    // 歌词
+    private int _lyricOffsetMs;
+    private bool _lyricStyled;
+    private DesktopLyric? _deskLyric;
+    // 定时关闭：剩几秒、选的几分钟
+    private int _sleepLeft, _sleepMinutes;
+    private System.Windows.Threading.DispatcherTimer? _sleepTimer;
+    private System.Windows.Threading.DispatcherTimer? _volumeSave;
+
     public void Next()
     {
         if (_queue.Count > 0)
@@ -62,9 +82,9 @@ public sealed partial class MainWindow : Window
             // 当前页没歌（比如在播放队列/最近播放清空了）——「下一首」别沉默，就近去曲库挑一首
             if (cur != null)
             {
-                // This steps backward from the current track in the library. With nothing playing,
+                // This steps forward from the current track in the library. With nothing playing,
                 // "next" does nothing.
-                Track? fallback = Library.NeighborTrack(cur.Fingerprint, forward: false);
+                Track? fallback = Library.NeighborTrack(cur.Fingerprint, forward: true);
                 if (fallback != null) PlayTrack(fallback);
             }
             return;
@@ -249,6 +269,13 @@ public sealed partial class MainWindow : Window
         Row("时长", t.DurationMs > 0 ? $"{t.Duration:mm\\:ss}" : "");
         Row("文件", Path.GetFileName(t.Path));
         Row("位置", string.IsNullOrEmpty(t.SourceRoot) ? "" : t.SourceRoot);
+    }
+
+    // 设置里拨了「显示曲目信息」：信息卡当场跟着显隐，按正在显示的那首重填
+    private void RebuildNowInfo()
+    {
+        NowInfoCard.Visibility = _nowInfoOn ? Visibility.Visible : Visibility.Collapsed;
+        if (_current != null) FillNowInfo(_current);
     }
 
     // 这台电脑现在正在听什么 —— 发给 SyncHub 给别的电脑校准
@@ -590,6 +617,84 @@ public sealed partial class MainWindow : Window
     {
         if (_loading) return;
         _player.Volume = (float)e.NewValue;
+    }
+
+    // 上回存下的音量（没存过就 0.85）放到滑块和播放器上；这一下是代码写的，不算用户拖
+    private void ApplySavedVolume()
+    {
+        float v = float.TryParse(Library.GetSetting("volume"), System.Globalization.NumberStyles.Float,
+                      System.Globalization.CultureInfo.InvariantCulture, out var f) && f >= 0 && f <= 1 ? f : 0.85f;
+        _loading = true;
+        VolumeSlider.Value = v;
+        _loading = false;
+        _player.Volume = v;
+    }
+
+    /// <summary>
+    /// Debounce like RememberQueue: each change restarts the 600 ms timer, so a drag ends in one
+    /// save 600 ms after the last change.
+    /// </summary>
+    private void RememberVolume(float v)
+    {
+        _pendingVol = v;
+        if (_volumeSave == null)
+        {
+            _volumeSave = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+            _volumeSave.Tick += (_, _) => { _volumeSave.Stop(); FlushVolume(); };
+        }
+        _volumeSave.Stop();
+        _volumeSave.Start();
+    }
+
+    // 连同时间戳一起存：云端恢复时按它判断哪台后设置的音量
+    private void FlushVolume()
+    {
+        if (_pendingVol < 0) return;
+        Library.SetSetting("volume", _pendingVol.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+        Library.SetSetting("volumeAt", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
+        _pendingVol = -1f;
+    }
+
+    /// <summary>
+    /// The wheel band is the volume slider plus 6 px on each side and 10 px above and below, the
+    /// same margins as the seek band's sides and top.
+    /// </summary>
+    private bool InVolumeBand(Point p)
+        => p.X >= -6 && p.X <= VolumeSlider.ActualWidth + 6 && p.Y >= -10 && p.Y <= VolumeSlider.ActualHeight + 10;
+
+    // 窗口快捷键：空格 播放/暂停，← → 退/进 5 秒，Ctrl+← → 上一首/下一首
+    private void OnKeyDown(object sender, KeyEventArgs e)
+    {
+        var src = e.OriginalSource;
+        string action = KeyAction(e.Key, (Keyboard.Modifiers & ModifierKeys.Control) != 0,
+            src is TextBoxBase or PasswordBox, src is ButtonBase, _player.HasTrack);
+        switch (action)
+        {
+            case "播放/暂停": OnPlayPause(this, e); break;
+            case "上一首": OnPrev(); break;
+            case "下一首": Next(); break;
+            case "后退5秒":
+            case "前进5秒":
+                double step = action == "后退5秒" ? -5 : 5;
+                SeekToPublic(TimeSpan.FromSeconds(Math.Clamp(_player.Position.TotalSeconds + step, 0, _player.Length.TotalSeconds)));
+                break;
+            default: return;
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Maps a key to the action name, or "" to leave the key alone. In a text box every key is
+    /// left to typing; on a button Space belongs to the button; the seek and skip keys need a
+    /// track.
+    /// </summary>
+    private static string KeyAction(Key key, bool ctrl, bool inTextBox, bool onButton, bool hasTrack)
+    {
+        if (inTextBox) return "";
+        if (key == Key.Space) return onButton ? "" : "播放/暂停";
+        if (!hasTrack || key is not (Key.Left or Key.Right)) return "";
+        if (ctrl) return key == Key.Left ? "上一首" : "下一首";
+        return key == Key.Left ? "后退5秒" : "前进5秒";
     }
 
     private void OnSeekDown(object sender, MouseButtonEventArgs e)

@@ -10,6 +10,16 @@ namespace Elteren;
 
 public sealed partial class MainWindow : Window
 {
+    // 正打开着的歌单（只在 "pl:" 页上有值）
+    Library.PlaylistInfo? _viewPlaylist;
+    // 队列：读回中不记盘；存盘防抖；当前屏上的队列面板；拖动排序中的那行
+    bool _queueLoading;
+    DispatcherTimer? _queueSave;
+    StackPanel? _queuePanel;
+    Border? _queueDragRow;
+    bool _queueDragMoved;
+    double _queueDragStartY;
+
     void CreatePlaylist()
     {
         // The suggested name numbers from the current count, e.g. with 3 playlists it offers 新歌单

@@ -496,7 +496,7 @@ public partial class MainWindow
             var tok = LanServer.EnsureToken();
             // A fixed port 7788 is used. The finally disposes the server and clears the URL list
             // whether or not Start succeeded.
-            _lan = new LanServer(7788, tok, ephemeral: false); _lan.Start();
+            _lan = new LanServer(7788, tok, openToLan: false); _lan.Start();
             _lanUrls.Clear(); _lanUrls.Add("http://127.0.0.1:" + _lan.Port + "/?t=" + tok);
             ShowCastPage(); DoLayout();
             Capture(this, Path.Combine(dir, "cast-lan.png"));
@@ -685,5 +685,89 @@ public partial class MainWindow
         Library.SetSetting("lyricColor", "");
         Library.SetSetting("lyricSize", "");
         Program.Log($"[desklyric] 取消置顶后 Topmost={wasTop}");
+    }
+
+    /// <summary>--modes：播放模式按钮点一圈，每一档记下模式和按钮上的字形，看能不能转回起点。</summary>
+    public string ModeCheck()
+    {
+        var start = Mode;
+        var steps = new List<string>();
+        for (int i = 0; i < 4; i++)
+        {
+            OnMode(ModeButton, new RoutedEventArgs());
+            steps.Add($"{Mode}{ModeGlyph.Text}");
+        }
+        return $"[modes] 起点={start} 点一圈={string.Join(" → ", steps)} 转回起点={Mode == start} "
+            + $"四档不重样={steps.Distinct().Count() == 4} 提示={ModeButton.ToolTip}";
+    }
+
+    /// <summary>
+    /// --queuecheck：队列存盘再读回（顺序和重复的都在），读回时库里没有的那首被丢掉并写回，
+    /// 从队列摘一首会连它的重复一起摘。跑完把原来的队列放回去。
+    /// </summary>
+    public void RunQueueCheck()
+    {
+        var picks = _all.Take(3).ToList();
+        if (picks.Count < 2)
+        {
+            Console.WriteLine("[queuecheck] 曲库不到两首，没法查");
+            return;
+        }
+        var kept = _queue.ToList();
+        var want = picks.Select(t => t.Fingerprint).Append(picks[0].Fingerprint).ToList();
+        _queue.Clear();
+        foreach (var fp in want) _queue.Add(picks.First(t => t.Fingerprint == fp));
+        FlushQueue();
+        _queue.Clear();
+        RestoreQueue();
+        bool roundTrip = _queue.Select(t => t.Fingerprint).SequenceEqual(want);
+
+        // A fingerprint the library doesn't hold is dropped on restore, and the shorter queue is
+        // written back.
+        Library.SetSetting("queue", JsonSerializer.Serialize(want.Append("queuecheck-missing")));
+        _queue.Clear();
+        RestoreQueue();
+        bool dropped = _queue.Count == want.Count
+            && !(Library.GetSetting("queue") ?? "").Contains("queuecheck-missing", StringComparison.Ordinal);
+
+        DropFromQueue(picks[0].Fingerprint);
+        bool removedAll = _queue.Count == want.Count - 2 && _queue.All(t => t.Fingerprint != picks[0].Fingerprint);
+
+        _queue.Clear();
+        foreach (var t in kept) _queue.Add(t);
+        FlushQueue();
+        Console.WriteLine($"[queuecheck] 存了再读回={roundTrip} 库里没有的丢掉并写回={dropped} "
+            + $"摘一首连重复一起摘={removedAll} 原队列放回={_queue.Count == kept.Count}（{kept.Count} 首）");
+    }
+
+    /// <summary>
+    /// --brandcheck：拿列表第一首搜在线候选、套用最像的一条，再把整个窗口和抽屉上看得见的字收一遍，
+    /// 查有没有露出资料来源的牌子名。歌曲自己资料里本来就带的词不算。会真写库，只在库副本上跑。
+    /// </summary>
+    public async Task<string> BrandCheckAsync()
+    {
+        var t = _paged.FirstOrDefault() ?? _all.FirstOrDefault();
+        if (t is null) return "[brand] 库里没有歌，没法查";
+        OpenDetail(t);
+        List<Candidate> hits;
+        try { hits = await Online.SearchAsync(t); }
+        catch (Exception ex) { return "[brand] 搜候选失败：" + ex.Message; }
+        if (hits.Count == 0) return $"[brand] 「{t.Title}」没搜到候选，没法查";
+        _detailCandidates = hits;
+        var c = hits[0];
+        await ApplyCandidateAsync(t, c);
+        DoLayout();
+        var snap = new TextSnapshot
+        {
+            Planted = string.Join(" ", t.Title, t.Artist, t.Album, t.Genre, t.Path, c.Title, c.Artist, c.Album, c.Genre),
+        };
+        snap.Capture("窗口", this);
+        snap.Capture("抽屉", Drawer);
+        var leaks = BrandWords
+            .Where(w => !snap.IsPlanted(w))
+            .SelectMany(w => snap.Areas.Where(a => snap.Shows(a.Where, w)).Select(a => $"{a.Where}:{w}"))
+            .ToList();
+        return $"[brand] 套用「{c.Title}」 候选 {hits.Count} 条 · 来源码 {string.Join("/", hits.Select(h => h.Badge).Distinct())} "
+            + $"露出牌子名={(leaks.Count == 0 ? "无" : string.Join("，", leaks))}";
     }
 }

@@ -12,6 +12,8 @@ namespace Elteren;
 
 public sealed partial class MainWindow
 {
+    bool _nowInfoOn;
+
     UIElement BuildSettings()
     {
         var panel = new StackPanel();
@@ -24,9 +26,9 @@ public sealed partial class MainWindow
             });
 
         panel.Children.Add(Toggle("启动时恢复上次进度", "关掉后每次打开都从曲库第一首等你点。",
-            _restoreLast, v => _restoreLast = v));
+            _restoreLast, v => { _restoreLast = v; Library.SetSetting("restoreLast", v ? "1" : "0"); }));
         panel.Children.Add(Toggle("小窗置顶", "卡片与胶囊浮在其它窗口上面（下次打开生效）。",
-            _pinned, v => _pinned = v));
+            _pinned, v => { _pinned = v; Library.SetSetting("pinned", v ? "1" : "0"); }));
         // Only the string "0" turns this off. A missing or empty setting reads as on, so auto-fill
         // is the default.
         panel.Children.Add(Toggle("开机自动补封面和歌词", "每次打开只补一天一次、最多 24 首，缺什么补什么；关掉就完全不出站。",
@@ -60,13 +62,12 @@ public sealed partial class MainWindow
                 BorderThickness = new Thickness(current ? 2 : 1),
                 Cursor = Cursors.Hand, ToolTip = title,
             };
-            // The colour feeds the desktop lyric, the theme colours, the hero and the lyric view,
-            // so each one is refreshed. The settings page is then rebuilt so the highlighted
-            // swatch follows the new choice.
-            sw.MouseLeftButtonUp += (_, _) => { DesktopLyric.SaveHex(captured); RefreshLyricStyle(); ApplyThemeColors(); RefreshHero(); RefreshLyrics(); RebuildSettingsQuiet(); };
+            // The colour is saved and an open desktop lyric is restyled in place. The settings page
+            // is then rebuilt so the highlighted swatch follows the new choice.
+            sw.MouseLeftButtonUp += (_, _) => PickDesktopLyricColor(captured);
             swatches.Add(sw);
         }
-        panel.Children.Add(Row("字色", swatches.ToArray()));
+        panel.Children.Add(SettingsLine("字色", swatches.ToArray()));
 
         var steps = new List<UIElement>();
         foreach (var (label, size) in DesktopLyric.Steps)
@@ -82,12 +83,11 @@ public sealed partial class MainWindow
                 Background = current ? (Brush)FindResource("HoverBrush") : Brushes.Transparent,
                 ToolTip = $"{size:0} 号",
             };
-            // A size change skips ApplyThemeColors and RefreshHero, because only the lyric's size
-            // changes, not its colour.
-            b.Click += (_, _) => { DesktopLyric.SaveSize(captured); RefreshLyricStyle(); RefreshLyrics(); RebuildSettingsQuiet(); };
+            // A size change keeps the saved colour; only the size is written.
+            b.Click += (_, _) => PickDesktopLyricSize(captured);
             steps.Add(b);
         }
-        panel.Children.Add(Row("字号", steps.ToArray()));
+        panel.Children.Add(SettingsLine("字号", steps.ToArray()));
 
         panel.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("LineBrush"), Margin = new Thickness(0, 8, 0, 20) });
         panel.Children.Add(Row("版本", $"{Update.Version} · {Environment.OSVersion.VersionString}"));
@@ -104,7 +104,7 @@ public sealed partial class MainWindow
             Content = "换缓存目录…", Style = (Style)FindResource("GhostButton"),
             Padding = new Thickness(10, 4, 10, 4), FontSize = 12,
         };
-        refresh.Click += (_, _) => PickCache();
+        refresh.Click += (_, _) => ChooseCacheDir();
         var clear = new Button
         {
             Content = "清空缓存", Style = (Style)FindResource("GhostButton"),
@@ -120,7 +120,7 @@ public sealed partial class MainWindow
         {
             Content = "批量补资料与歌词", Style = (Style)FindResource("GhostButton"), Margin = new Thickness(0, 0, 10, 0),
         };
-        fillBtn.Click += (_, _) => FillMissingInfo();
+        fillBtn.Click += (_, _) => EnrichMissing();
         heavy.Children.Add(fillBtn);
         var exportBtn = new Button { Content = "导出资料库 JSON", Style = (Style)FindResource("GhostButton") };
         exportBtn.Click += (_, _) => ExportJson();
@@ -149,7 +149,7 @@ public sealed partial class MainWindow
             Content = "选目录…", Style = (Style)FindResource("GhostButton"),
             Margin = new Thickness(12, 0, 0, 0),
         };
-        pickDir.Click += (_, _) => PickOrganizeRoot();
+        pickDir.Click += (_, _) => PickOrganizeRoot(dirText);
         dirRow.Children.Add(dirText);
         dirRow.Children.Add(pickDir);
         org.Children.Add(dirRow);
@@ -167,9 +167,9 @@ public sealed partial class MainWindow
         // Any value other than "artist" or "album", including null, shows the first item ("none").
         // The item order here must match these indexes.
         layoutBox.SelectedIndex = _organizeLayout switch { "artist" => 1, "album" => 2, _ => 0 };
-        // The stored key comes back from the displayed label through LayoutKey, so LayoutLabel and
-        // LayoutKey have to round-trip.
-        layoutBox.SelectionChanged += (_, _) => _organizeLayout = Organizer.LayoutKey((string)layoutBox.SelectedItem);
+        // SetOrganizeLayout maps the index back to the key and saves it, so its index order must
+        // match the items above.
+        layoutBox.SelectionChanged += (_, _) => SetOrganizeLayout(layoutBox);
         patternRow.Children.Add(layoutBox);
 
         patternRow.Children.Add(new TextBlock
@@ -183,7 +183,7 @@ public sealed partial class MainWindow
         nameBox.Items.Add(Organizer.NamingLabel("track-title"));
         // Same index mapping as the layout box. An unknown naming value falls back to "title".
         nameBox.SelectedIndex = _organizeNaming switch { "artist-title" => 1, "track-title" => 2, _ => 0 };
-        nameBox.SelectionChanged += (_, _) => _organizeNaming = Organizer.NamingKey((string)nameBox.SelectedItem);
+        nameBox.SelectionChanged += (_, _) => SetOrganizeNaming(nameBox);
         patternRow.Children.Add(nameBox);
         org.Children.Add(patternRow);
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -10,6 +11,19 @@ public sealed partial class MainWindow : Window
 {
     private enum ListMode { All, Search, Fixed }
 
+    // 曲目清单：哪种清单、总共几首、已载几首、是否处在 Ctrl+A 全选
+    private ListMode _mode;
+    private int _listTotal, _shown;
+    private bool _selectAll;
+    // 专辑墙已载到第几张
+    private int _albumShown;
+    // 远程文件夹：正在拉、拉取的停止开关、进度行和停止键、上次刷进度的时刻
+    private bool _pulling;
+    private CancellationTokenSource? _storePull;
+    private TextBlock? _storeProgress;
+    private Button? _storeStop;
+    private long _lastProgressTick;
+
     /// <summary>
     /// remote-add 自检：把 AddRemoteStoreCoreAsync 的返回值、本机记录和「文件夹」页的分组统计逐行记下来，
     /// 返回整段文字。
@@ -20,7 +34,7 @@ public sealed partial class MainWindow : Window
 
         var before = Library.FolderSummaries().Select(g => g.RootPath).Distinct().Count();
         var result = await AddRemoteStoreCoreAsync(addr, user, secret);
-        void aub(string t) { lines.AppendLine(t); try { File.WriteAllText(Library.DatabasePath + ".selfcheck.txt", lines.ToString()); } catch { } }
+        void aub(string t) { lines.AppendLine(t); try { File.WriteAllText(Library.DbPath + ".selfcheck.txt", lines.ToString()); } catch { } }
         aub("[remote-add] " + result);
         var stores = RemoteStore.Load();
         RemoteStore? mine = stores.FirstOrDefault(s => s.Id == RemoteStore.IdFor(s.Kind, s.Url));
@@ -155,7 +169,7 @@ public sealed partial class MainWindow : Window
         if (store == null) { MessageBox.Show(why, "这个地址认不出来", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
         string? user = Prompt("添加远程文件夹",
-            store.Kind == StoreKind.SharedFolder
+            store.Kind == StoreKind.Direct
                 ? "这台是共享文件夹。要账号密码吗？留空就用 Windows 当前登录身份：\n账号："
                 : $"这台是{RemoteStore.KindLabel(store.Kind)}。账号（SFTP 没填就用 ssh 配置里的用户名）：", "");
         if (user == null) return;
@@ -195,7 +209,7 @@ public sealed partial class MainWindow : Window
 
         _flash = n == 0
             ? "连上了，但这个目录里一个能播的音频文件都没有。先存下来，路径改对了再拉。"
-            : $"连上了，{n} 个文件。点「{(store.Kind == StoreKind.SharedFolder ? "扫描入库" : "拉取并入库")}」才会真正用起来。";
+            : $"连上了，{n} 个文件。点「{(store.Kind == StoreKind.Direct ? "扫描入库" : "拉取并入库")}」才会真正用起来。";
         // Saving replaces any entry with the same Id, so adding the same address twice keeps one
         // row holding the latest user and secret. The store is saved even when zero files were
         // found.

@@ -19,6 +19,15 @@ using System.Threading.Tasks;
 
 namespace Elteren {
     public sealed partial class MainWindow : Window {
+        // 从「全部」点进来的那首之后，下一首从整个曲库随机挑一次
+        private bool _randomNext;
+        // 登录区下面那行结果
+        private TextBlock _loginStatus = NewResultLine();
+        // 小窗（卡片）和胶囊，开着时才有
+        private MiniWindow? _mini;
+        private CapsuleWindow? _capsule;
+        private bool _closed;
+
         private UIElement BuildAccountBlock() {
             TextBox Field(string tip, double width, Thickness margin) => new() {
                 Width = width, Height = 34, FontSize = 12.5, Padding = new Thickness(8, 4, 8, 4),
@@ -37,8 +46,8 @@ namespace Elteren {
                 var codeBody = new StackPanel { Visibility = Visibility.Visible };
                 var passBody = new StackPanel { Visibility = Visibility.Collapsed };
 
-                var codeTab = UnderlineTab("验证码登录");
-                var passTab = UnderlineTab("密码登录");
+                var codeTab = AccountButton("验证码登录");
+                var passTab = AccountButton("密码登录");
                 // Only the code tab gets this background at build time because the code body is
                 // the one visible at start. After that, SetTabActive owns the tab looks.
                 codeTab.Background = (Brush)FindResource("SurfaceBrush");
@@ -117,7 +126,7 @@ namespace Elteren {
                     {
                         BarMeta.Text = "登录成功。";
                         SetLoginStatus("登录成功。", isError: false);
-                        RerenderDrawerPage();
+                        ReopenSettings();
                         _ = SyncNowAsync();
                     }
                     else
@@ -156,7 +165,7 @@ namespace Elteren {
                     {
                         BarMeta.Text = "登录成功。";
                         SetLoginStatus("登录成功。", isError: false);
-                        RerenderDrawerPage();
+                        ReopenSettings();
                         _ = SyncNowAsync();
                     }
                     else
@@ -180,6 +189,7 @@ namespace Elteren {
                 panel.Children.Add(tabBar);
                 panel.Children.Add(codeBody);
                 panel.Children.Add(passBody);
+                panel.Children.Add(_loginStatus = NewResultLine());
                 panel.Children.Add(new TextBlock {
                     Text = "不登录也能一直用，只是歌单、来源和昵称不会跟别的设备同步。",
                     FontSize = 11.5, Foreground = (Brush)FindResource("Ink45Brush"), Margin = new Thickness(0, 10, 0, 0),
@@ -282,13 +292,42 @@ namespace Elteren {
                 }
             };
             var logout = new Button { Content = "退出登录", Style = (Style)FindResource("GhostButton"), Margin = new Thickness(10, 0, 0, 0) };
-            logout.Click += (_, _) => { OnlineAccount.Logout(); RerenderDrawerPage(); };
+            logout.Click += (_, _) => { OnlineAccount.Logout(); ReopenSettings(); };
             syncRow.Children.Add(push);
             syncRow.Children.Add(pull);
             syncRow.Children.Add(logout);
             panel.Children.Add(syncRow);
 
             return panel;
+        }
+
+        // 登录区下面那行结果：出错用朱砂色，成功用淡墨
+        private void SetLoginStatus(string message, bool isError) {
+            _loginStatus.Text = message;
+            _loginStatus.Foreground = (Brush)FindResource(isError ? "AccentBrush" : "Ink45Brush");
+        }
+
+        private void SetTabActive(Button tab, bool active) {
+            tab.Background = active ? (Brush)FindResource("SurfaceBrush") : Brushes.Transparent;
+        }
+
+        // 只记日志，不弹窗：界面上已经有那行结果了
+        private void ReportErrorSoft(Exception ex) {
+            Program.Log("[account] " + ex.Message);
+        }
+
+        /// <summary>把本机的歌单、来源和设置推到云端，结果从底栏报。</summary>
+        private async Task SyncNowAsync() {
+            Cloud.Result r = await Cloud.PushAsync();
+            Toast(r.Ok ? "已同步到云端" : r.Error ?? "同步失败");
+        }
+
+        /// <summary>云端恢复并进来之后：曲库、音量、歌单栏都按新的重读一遍。</summary>
+        private void RestoreStateIntoApp() {
+            ReloadKeepingView();
+            ApplySavedVolume();
+            _playlists = Library.Playlists();
+            RebuildRail(_page);
         }
 
         /// <summary>
@@ -562,7 +601,8 @@ namespace Elteren {
             // Lyrics are flagged as timed when the text contains a '['.
             Library.SaveLyricText(t.Fingerprint, hit.Text, hit.Source, hit.Text.Contains('['));
             var lines = Lrc.Parse(hit.Text).Count;
-            LoadLyric(t);
+            // The menu can fetch for any track; only the playing one is reloaded into the lyric panel.
+            RefreshPlayingIf(t.Fingerprint);
             BarMeta.Text = $"歌词已存（{lines} 行 · {hit.Source}）";
         }
 
@@ -667,6 +707,76 @@ namespace Elteren {
             UpdatePosition(_player.Position);
         }
 
+        /// <summary>卡片小窗：置顶跟设置走，开着时主窗先收起来。</summary>
+        private void ShowMini() {
+            if (_mini is null) {
+                _mini = new MiniWindow(this) { Topmost = _pinned };
+                _mini.PinMenu.IsChecked = _pinned;
+                _mini.Closed += (_, _) => { _mini = null; ShowIfNoSmallWindow(); };
+            }
+            _mini.Show();
+            _mini.Refresh();
+            _capsule?.Close();
+            Hide();
+        }
+
+        /// <summary>胶囊：比卡片更小；从卡片点过来时卡片关掉，主窗也收起来。</summary>
+        private void ShowCapsule() {
+            if (_capsule is null) {
+                _capsule = new CapsuleWindow(this) { Topmost = _pinned };
+                _capsule.Closed += (_, _) => { _capsule = null; ShowIfNoSmallWindow(); };
+            }
+            _capsule.Show();
+            _capsule.Refresh();
+            _mini?.Close();
+            Hide();
+        }
+
+        // 小窗都关了、主窗又收着：把主窗放出来，免得整个程序看不见
+        private void ShowIfNoSmallWindow() {
+            if (_mini is null && _capsule is null && !IsVisible && !_closed) Show();
+        }
+
+        /// <summary>小窗跟着刷；每个进度 tick 都调，只刷开着的那个。</summary>
+        private void UpdateMini() {
+            if (_mini is { IsVisible: true }) _mini.Refresh();
+            if (_capsule is { IsVisible: true }) _capsule.Refresh();
+        }
+
+        /// <summary>回主窗：小窗、胶囊收掉，主窗放出来、还原、拿到前台。</summary>
+        public void BackToMain() {
+            _mini?.Close();
+            _capsule?.Close();
+            Show();
+            if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+            Activate();
+        }
+
+        /// <summary>真退出（歌词窗菜单「关闭」、换新版）：关主窗，收尾在 OnClosed，再让程序退。</summary>
+        internal void CloseApp() {
+            Close();
+            Application.Current?.Shutdown();
+        }
+
+        /// <summary>
+        /// Closing the main window ends the program: progress is saved, the desktop lyric, card and
+        /// capsule windows close with it, and the tray icon and the LAN server go away.
+        /// </summary>
+        protected override void OnClosed(EventArgs e) {
+            _closed = true;
+            // Only the track the saved progress belongs to is written; the self-checks and peer
+            // following open other tracks straight in the player.
+            if (_player.Current?.Fingerprint == _savedFp) SaveProgressNow(finished: false);
+            _deskLyric?.Close();
+            _mini?.Close();
+            _capsule?.Close();
+            _tray?.Dispose();
+            try { _lan?.Dispose(); } catch { }
+            _lan = null;
+            _player.Dispose();
+            base.OnClosed(e);
+        }
+
         public void ShowCapsulePublic() => ShowCapsule();
         public void PlayRandomPublic() => PlayRandom();
         public void ToggleMutePublic() => OnVolumeMute(VolumeSlider, new RoutedEventArgs());
@@ -729,7 +839,7 @@ namespace Elteren {
             // when nothing is playing.
             if (_view.Count == 0) {
                 if (track is not null) {
-                    var previous = Library.NeighborTrack(track.Fingerprint, true);
+                    var previous = Library.NeighborTrack(track.Fingerprint, false);
                     if (previous is not null) {
                         PlayTrack(previous);
                     }

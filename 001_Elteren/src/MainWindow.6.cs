@@ -151,6 +151,12 @@ public sealed partial class MainWindow : Window
         var detail = new MenuItem { Header = "查看详情" };
         detail.Click += (_, _) => OpenDetail(t);
         menu.Items.Add(detail);
+        var enrich = new MenuItem { Header = "在线补资料…" };
+        enrich.Click += (_, _) => EnrichTrack(t);
+        menu.Items.Add(enrich);
+        var lyric = new MenuItem { Header = "在线下歌词" };
+        lyric.Click += (_, _) => DownloadLyric(t);
+        menu.Items.Add(lyric);
         var next = new MenuItem { Header = "下一首播放" + suffix };
         // The batch is walked from last to first, so each insert lands ahead of the ones already
         // placed. The batch then plays in selection order.

@@ -10,6 +10,10 @@ namespace Elteren;
 
 public sealed partial class MainWindow
 {
+    private bool _apiDocOpen;
+    private bool _scanning;
+    private StackPanel? _scanBox;
+
     /// <summary>
     /// Builds the page top to bottom: device list, scan, what is broadcast, interface description.
     /// Each block reads state once when built, so any change shows only after SelectPage rebuilds

@@ -18,6 +18,11 @@ public sealed partial class MainWindow
         "QQ", "网易", "NetEase", "163.com", "Spotify", "iTunes", "Apple", "LRCLIB", "腾讯", "阿里", "酷狗", "gtimg",
     };
 
+    private StackPanel? _updateBlock;
+    private Update.Info? _updateInfo;
+    // 检查、下载、热更同一时间只跑一个
+    private bool _updating;
+
     private static readonly string[] ImageExts = { ".jpg", ".jpeg", ".png", ".bmp", ".gif" };
 
     private static readonly (char, string)[] HanAnchors =

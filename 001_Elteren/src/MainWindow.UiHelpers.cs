@@ -47,6 +47,70 @@ public sealed partial class MainWindow : Window
         };
     }
 
+    /// <summary>
+    /// 换皮肤：五个底色写进同一组画刷（还是那几支画刷，用着它们的地方当场跟着变），
+    /// 淡墨几档是墨色加透明，线和悬停由纸色往墨色调出来；托盘菜单一起换。
+    /// </summary>
+    private void ApplySkin(string key)
+    {
+        var (paper, rail, surface, ink, rust) = SkinSets.Of(key);
+        static Color Hex(string hex) => (Color)ColorConverter.ConvertFromString(hex);
+        static Color Mix(Color a, Color b, double t)
+            => Color.FromRgb((byte)(a.R + (b.R - a.R) * t), (byte)(a.G + (b.G - a.G) * t), (byte)(a.B + (b.B - a.B) * t));
+        static System.Drawing.Color Gdi(Color c) => System.Drawing.Color.FromArgb(c.R, c.G, c.B);
+        Color p = Hex(paper), r = Hex(rail), s = Hex(surface), i = Hex(ink);
+        Color line = Mix(p, i, 0.16), hairline = Mix(p, i, 0.05), hover = Mix(p, i, 0.07);
+        Paint("PaperBrush", p);
+        Paint("PaperDeepBrush", r);
+        Paint("SurfaceBrush", s);
+        Paint("InkBrush", i);
+        Paint("Ink70Brush", Color.FromArgb(0xB3, i.R, i.G, i.B));
+        Paint("Ink45Brush", Color.FromArgb(0x73, i.R, i.G, i.B));
+        Paint("Ink25Brush", Color.FromArgb(0x40, i.R, i.G, i.B));
+        Paint("AccentBrush", Hex(rust));
+        Paint("LineBrush", line);
+        Paint("HairlineBrush", hairline);
+        Paint("HoverBrush", hover);
+        _skin = SkinSets.Keys.FirstOrDefault(k => k.Key == key).Label ?? _skin;
+        Library.SetSetting("skin", key);
+        _trayColors.Apply(Gdi(s), Gdi(hover), Gdi(r), Gdi(line), Gdi(hairline));
+    }
+
+    // 画刷没冻住就原地改色；冻住了（比如热更主题包里来的）就在同一个键上换一支新的
+    private static void Paint(string key, Color c)
+    {
+        var res = Application.Current.Resources;
+        if (res[key] is SolidColorBrush { IsFrozen: false } brush) brush.Color = c;
+        else res[key] = new SolidColorBrush(c);
+    }
+
+    private System.Windows.Forms.NotifyIcon? _tray;
+
+    /// <summary>托盘图标：双击回主窗，右键菜单能回主窗、开卡片小窗、开关桌面歌词、播停、下一首、退出。</summary>
+    private void BuildTray()
+    {
+        var menu = new System.Windows.Forms.ContextMenuStrip
+        {
+            Renderer = new System.Windows.Forms.ToolStripProfessionalRenderer(_trayColors),
+        };
+        menu.Items.Add("打开游山·音乐", null, (_, _) => BackToMain());
+        menu.Items.Add("卡片小窗", null, (_, _) => ShowMini());
+        menu.Items.Add("桌面歌词", null, (_, _) => ToggleDesktopLyric());
+        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+        menu.Items.Add("播放 / 暂停", null, (_, _) => OnPlayPause(this, new RoutedEventArgs()));
+        menu.Items.Add("下一首", null, (_, _) => Next());
+        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+        menu.Items.Add("退出", null, (_, _) => CloseApp());
+        _tray = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = Ui.AppIconForTray(),
+            Text = "游山·音乐",
+            ContextMenuStrip = menu,
+            Visible = true,
+        };
+        _tray.DoubleClick += (_, _) => BackToMain();
+    }
+
     // 托盘菜单色彩表：用现代的浅色，和窗口的纸墨配色对齐。
     private sealed class TrayColors : System.Windows.Forms.ProfessionalColorTable
     {

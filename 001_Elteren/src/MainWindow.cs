@@ -14,6 +14,20 @@ namespace Elteren;
 
 public sealed partial class MainWindow
 {
+    // 搜索框里有词时为 true
+    bool _searching;
+    // 普通页的滚动续载：下一批由谁载、还有没有
+    Action? _plainPager;
+    bool _plainMore;
+    // 歌手页
+    int _artistShown;
+    WrapPanel? _artistWrap;
+    Task? _artistPhotos;
+    // 文件夹页
+    StackPanel? _folderPanel;
+    int _folderRoots, _folderShown;
+    string? _folderSrcLast;
+
     void SelectRail(string tag)
     {
         // _railSync is set while the selection is changed here, so rail selection handlers can
@@ -422,6 +436,22 @@ public sealed partial class MainWindow
         ShowListPage(ListMode.Fixed, unknown ? "未知艺人" : artist, tracks.Count, "", tracks, "artist");
     }
 
+    /// <summary>
+    /// Waits up to ms for the artist photo fetch while pumping the dispatcher, because the photos
+    /// are put in place through Dispatcher.InvokeAsync; a plain Wait would block them.
+    /// </summary>
+    void WaitArtistPhotos(int ms)
+    {
+        var task = _artistPhotos;
+        if (task is null) return;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!task.IsCompleted && sw.ElapsedMilliseconds < ms)
+        {
+            Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
+            Thread.Sleep(20);
+        }
+    }
+
     async Task LoadArtistPhotosAsync(List<(string Artist, Border Frame)> items)
     {
         // At most three photo fetches run at once. Failures are logged per artist and do not
@@ -576,6 +606,20 @@ public sealed partial class MainWindow
         string name = Path.GetFileName(rel);
         string parent = Path.GetDirectoryName(rel);
         return string.IsNullOrEmpty(parent) ? name : parent + "\\" + name;
+    }
+
+    void ShowFolder(string sourceId, string root, string rel)
+    {
+        SelectPage("all");
+        var tracks = Library.TracksOfFolder(sourceId, rel);
+        ShowListPage(ListMode.Fixed, FolderTitle(root, rel), tracks.Count, "", tracks, "folder");
+    }
+
+    void EnqueueFolder(string sourceId, string rel, string shown)
+    {
+        var tracks = Library.TracksOfFolder(sourceId, rel);
+        foreach (var t in tracks) _queue.Add(t);
+        Toast(tracks.Count == 0 ? $"「{shown}」里没有能放的歌" : $"已加入队列 {tracks.Count} 首：{shown}");
     }
 
     UIElement FolderRow(string sourceId, string root, string rel, int count)

@@ -25,6 +25,8 @@ public partial class MainWindow
     public TimeSpan Position => _player.Position;
     public TimeSpan Length => _player.Length;
     public bool IsPlaying => _player.IsPlaying;
+    public IReadOnlyList<LyricLine> Lyric => _lyric;
+    public int LyricIndex => _lyricIndex;
 
     private readonly Player _player = new();
     private LibraryData _data = new()
@@ -64,6 +66,14 @@ public partial class MainWindow
     private readonly ObservableCollection<AlbumGroup> _albumsPaged = new();
     private List<AlbumGroup> _albumsAll = new();
     private TextBlock _updateResult = NewResultLine();
+    private int _total;
+    private bool _fullLoaded;
+    private Track? _pendingRestore;
+    private bool _railSync;
+    // 抽屉里开着的那首；套用候选前照的那份（撤回用）；歌词预览亮着的那行
+    private Track? _detail;
+    private Snapshot? _detailUndo;
+    private int _detailLyricIndex = -1;
 
     public MainWindow()
     {
@@ -587,5 +597,165 @@ public partial class MainWindow
         DfNote.Foreground = (System.Windows.Media.Brush)this.FindResource("Ink45Brush");
         DfNote.Visibility = System.Windows.Visibility.Visible;
         Toast("资料已清除");
+    }
+
+    /// <summary>右键「查看详情」：抽屉打开这一首，表单和歌词都按库里现存的填。</summary>
+    private void OpenDetail(Track t)
+    {
+        _detail = Library.TrackByFingerprint(t.Fingerprint) ?? t;
+        // A freshly opened track has nothing to undo and no candidates yet.
+        _detailUndo = null;
+        _detailCandidates = new();
+        DfCandidates.Items.Clear();
+        DfUndo.Visibility = System.Windows.Visibility.Collapsed;
+        DfNote.Visibility = System.Windows.Visibility.Collapsed;
+        DfLyricEdit.Visibility = System.Windows.Visibility.Collapsed;
+        FillDetailFields(_detail);
+        LoadDetailLyric(_detail);
+        ShowDetailTab(false);
+        Drawer.Visibility = System.Windows.Visibility.Visible;
+    }
+
+    /// <summary>详情跟随：抽屉开着时换了歌，就换成这首；抽屉没开就不动。</summary>
+    private void FollowDetail(Track t)
+    {
+        if (Drawer.Visibility != System.Windows.Visibility.Visible || _detail?.Fingerprint == t.Fingerprint) return;
+        OpenDetail(t);
+    }
+
+    private void CloseDetail()
+    {
+        Drawer.Visibility = System.Windows.Visibility.Collapsed;
+        _detail = null;
+        _detailUndo = null;
+        DfUndo.Visibility = System.Windows.Visibility.Collapsed;
+        DfLyricEdit.Visibility = System.Windows.Visibility.Collapsed;
+    }
+
+    private void FillDetailFields(Track t)
+    {
+        DfTitle.Text = t.Title;
+        DfArtist.Text = t.Artist ?? "";
+        DfAlbum.Text = t.Album ?? "";
+        DfYear.Text = t.Year?.ToString() ?? "";
+        DfTrackNo.Text = t.TrackNo?.ToString() ?? "";
+        DfGenre.Text = t.Genre ?? "";
+        // 封面铺在封面框的底上；没有封面就退回框本来的纸色。
+        var cover = Covers.For(t);
+        if (cover is null) DfCoverBox.SetResourceReference(Border.BackgroundProperty, "PaperDeepBrush");
+        else DfCoverBox.Background = new System.Windows.Media.ImageBrush(cover) { Stretch = System.Windows.Media.Stretch.UniformToFill };
+    }
+
+    /// <summary>库里这首的歌词：逐行进预览，原文进编辑框（编辑框要点「编辑歌词」才露出来）。</summary>
+    private void LoadDetailLyric(Track t)
+    {
+        var text = Library.LoadLyric(t.Fingerprint);
+        _detailLyricViews = Lrc.Parse(text);
+        _detailLyricIndex = -1;
+        DfLyricList.ItemsSource = _detailLyricViews;
+        DfLyricEdit.Text = text ?? "";
+    }
+
+    /// <summary>
+    /// Runs on every position tick, so it returns at once unless the drawer is open on the
+    /// playing track, and restyles only when the line changes. The offset is the same as the
+    /// now-playing lyric's.
+    /// </summary>
+    private void HighlightDetailLyric()
+    {
+        if (_detail is null || _detailLyricViews.Count == 0 || Drawer.Visibility != System.Windows.Visibility.Visible
+            || _player.Current?.Fingerprint != _detail.Fingerprint) return;
+        var at = _player.Position - TimeSpan.FromMilliseconds(_lyricOffsetMs);
+        int idx = Lrc.IndexAt(_detailLyricViews, at < TimeSpan.Zero ? TimeSpan.Zero : at);
+        if (idx == _detailLyricIndex) return;
+        _detailLyricIndex = idx;
+        for (int i = 0; i < _detailLyricViews.Count; i++)
+        {
+            // Same container shape as the now-playing list: a ContentPresenter around a TextBlock.
+            if (DfLyricList.ItemContainerGenerator.ContainerFromIndex(i) is not ContentPresenter cp
+                || System.Windows.Media.VisualTreeHelper.GetChildrenCount(cp) == 0
+                || System.Windows.Media.VisualTreeHelper.GetChild(cp, 0) is not TextBlock tb) continue;
+            tb.Foreground = (System.Windows.Media.Brush)FindResource(i == idx ? "AccentBrush" : "Ink45Brush");
+        }
+    }
+
+    /// <summary>库里这首改过了：抽屉开着就按库里重读一遍，资料和歌词都重填。</summary>
+    private void RefreshDetailIfOpen()
+    {
+        if (_detail is null || Drawer.Visibility != System.Windows.Visibility.Visible) return;
+        _detail = Library.TrackByFingerprint(_detail.Fingerprint) ?? _detail;
+        FillDetailFields(_detail);
+        LoadDetailLyric(_detail);
+    }
+
+    private void RedrawCandidates()
+    {
+        DfCandidates.Items.Clear();
+        if (_detail is null) return;
+        foreach (var c in _detailCandidates) DfCandidates.Items.Add(CandidateCard(_detail, c));
+    }
+
+    /// <summary>歌词页收起资料块，资料页两块都露着。</summary>
+    private void ShowDetailTab(bool lyric)
+        => DrawerMeta.Visibility = lyric ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+
+    /// <summary>
+    /// 把手：开着就收起；收着就打开。没指定哪首时先拿正在放的，再拿列表里第一首，最后拿曲库第一首
+    /// （只看 _view 会在没全选时误以为库里没歌）。
+    /// </summary>
+    private void OnDrawerTabClick(object sender, RoutedEventArgs e)
+    {
+        if (Drawer.Visibility == System.Windows.Visibility.Visible) { CloseDetail(); return; }
+        var t = _detail ?? _player.Current ?? _paged.FirstOrDefault() ?? _all.FirstOrDefault();
+        if (t is null) { Toast("库里还没有歌，先加一个目录"); return; }
+        OpenDetail(t);
+    }
+
+    /// <summary>在线抓抽屉里这首的歌词，存进库；结果一律从底栏报。</summary>
+    private async void OnDfFetchLyric(object sender, RoutedEventArgs e)
+    {
+        var t = _detail;
+        if (t is null) return;
+        Online.Lyric? hit;
+        try { hit = await Online.FetchLyricAsync(t); }
+        catch (Exception ex) { Toast("抓歌词失败：" + ex.Message); return; }
+        if (hit is null) { Toast("「" + t.Title + "」没找到歌词"); return; }
+        Library.SaveLyricText(t.Fingerprint, hit.Text, hit.Source, hit.Text.Contains('['));
+        if (_detail?.Fingerprint == t.Fingerprint) LoadDetailLyric(t);
+        RefreshPlayingIf(t.Fingerprint);
+        Toast($"歌词已存（{Lrc.Parse(hit.Text).Count} 行 · {hit.Source}）");
+    }
+
+    /// <summary>「编辑歌词」：编辑框装上库里现存的词露出来；开着时「保存」会把它存成手改的一版。</summary>
+    private void OnDfEdit(object? sender, RoutedEventArgs e)
+    {
+        var t = _detail;
+        if (t is null) return;
+        DfLyricEdit.Text = Library.LoadLyric(t.Fingerprint) ?? "";
+        DfLyricEdit.Visibility = System.Windows.Visibility.Visible;
+        DfLyricEdit.Focus();
+    }
+
+    /// <summary>
+    /// 「搜在线资料」：按抽屉里这首搜一遍，最像的一条先预填进表单（点「保存」才存），
+    /// 全部候选排成卡片，点哪张就套用哪张（连封面）。
+    /// </summary>
+    private async void OnDfSearch(object sender, RoutedEventArgs e)
+    {
+        var t = _detail;
+        if (t is null) return;
+        DfNote.Text = "正在搜在线资料…";
+        DfNote.Foreground = (System.Windows.Media.Brush)FindResource("Ink45Brush");
+        DfNote.Visibility = System.Windows.Visibility.Visible;
+        List<Candidate> hits;
+        try { hits = await Online.SearchAsync(t); }
+        catch (Exception ex) { DfNote.Text = "联网查资料失败：" + ex.Message; return; }
+        // The drawer may have moved to another track while the search ran.
+        if (_detail?.Fingerprint != t.Fingerprint) return;
+        _detailCandidates = hits;
+        RedrawCandidates();
+        if (hits.Count == 0) { DfNote.Text = "没搜到像样的资料。"; return; }
+        PrefillDetailFields(hits[0]);
+        DfNote.Text = $"找到 {hits.Count} 条候选，最像的一条已填进上面，点「保存」才存；也可以点下面的候选直接套用（连封面）。";
     }
 }

@@ -170,7 +170,7 @@ public static class MessageBox
     public static MessageBoxResult Show(System.Windows.Window? owner, string message, string caption, MessageBoxButton button, MessageBoxImage image)
     {
         // The dialog's own Result is returned, whatever button closed it.
-        var dlg = new Ui.Dialog(owner, caption, message, Ui.ButtonsOf(button));
+        var dlg = new Ui.Dialog(owner, caption, message, Ui.ButtonsOf(button), null);
         dlg.ShowDialog();          // 一律模态。
         return dlg.Result;
     }

@@ -146,7 +146,7 @@ CREATE INDEX IF NOT EXISTS ix_playlist_item ON playlist_item(playlist_id, ord);
 
     /// <summary>
     /// 把库改到 <see cref="Version"/>。跑完返回一行说明（接进日志与引导页）。
-    /// 同一进程里成功跑过一次之后只做一次字段比较。
+    /// 同一进程里只跑一次；老库缺的表和列在这一次里按字段比较补上。
     /// </summary>
     public static string Ensure()
     {
@@ -190,10 +190,11 @@ CREATE INDEX IF NOT EXISTS ix_playlist_item ON playlist_item(playlist_id, ord);
         // With no meta table, no stamp row or an unparsable value, this reads 0, so an unstamped
         // old library always goes through the full migration.
         var from = ReadStamp(conn);
-        if (from >= Version) return $"已是 v{Version}，无需改动";
+        if (from >= Version) { AddMissing(conn); return $"已是 v{Version}，无需改动"; }
 
         // 改表之前先整库拷一份 —— 这是不可撤销操作，备份必须先落盘。
         var backup = EnsureBackup(conn, from);
+        AddMissing(conn);
         var dedupe = RebuildLocation(conn);
         var retag = TagMirrorSources(conn);
         // The stamp is written only after both steps succeed. If either throws, the old version
@@ -277,6 +278,45 @@ SELECT path, fingerprint, source_id, missing FROM (
             try { tx.Rollback(); } catch { /* 再炸也只能原样抛出去 */ }
             throw;
         }
+    }
+
+    /// <summary>
+    /// 字段比较：老库缺的列按 <see cref="Ddl"/> 补上（只加不删；NOT NULL 没默认值的按可空加），
+    /// 缺的表和索引再跑一遍 Ddl 建出来。
+    /// </summary>
+    private static void AddMissing(SqliteConnection conn)
+    {
+        using var want = Open("Data Source=:memory:");
+        Exec(want, Ddl);
+        var added = new List<string>();
+        using (var cmd = want.CreateCommand())
+        {
+            cmd.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'";
+            using var tables = cmd.ExecuteReader();
+            while (tables.Read())
+            {
+                var table = tables.GetString(0);
+                if (!TableExists(conn, table)) continue;
+                var have = Columns(conn, table).Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                foreach (var c in Columns(want, table).Where(c => !have.Contains(c.Name)))
+                {
+                    Exec(conn, $"ALTER TABLE \"{table}\" ADD COLUMN \"{c.Name}\" {c.Type}" + (c.Default is null ? "" : (c.NotNull ? " NOT NULL" : "") + " DEFAULT " + c.Default));
+                    added.Add(table + "." + c.Name);
+                }
+            }
+        }
+        Exec(conn, Ddl);
+        if (added.Count > 0) Program.Log("[schema] 补了字段：" + string.Join(", ", added));
+    }
+
+    private static List<(string Name, string Type, bool NotNull, string? Default)> Columns(SqliteConnection conn, string table)
+    {
+        var cols = new List<(string, string, bool, string?)>();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "PRAGMA table_info(\"" + table.Replace("\"", "\"\"") + "\")";
+        using var rd = cmd.ExecuteReader();
+        while (rd.Read()) cols.Add((rd.GetString(1), rd.GetString(2), rd.GetInt32(3) == 1, rd.IsDBNull(4) ? null : rd.GetString(4)));
+        return cols;
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public sealed class RemoteStore
     public string MirrorDir => Path.Combine(Library.CacheDir, "mirrors", Id);
 
     [DllImport("mpr.dll", EntryPoint = "WNetAddConnection2", CharSet = CharSet.Unicode)]
-    static extern int WNetAddConnection2(NETRESOURCE nr, string password, string username, int flags);
+    static extern int WNetAddConnection2(in NETRESOURCE nr, string password, string username, int flags);
 
     public static RemoteStore? Parse(string input, string user, string secret, out string error)
     {
@@ -54,12 +54,12 @@ public sealed class RemoteStore
             s.Kind = StoreKind.Direct; s.Url = u.Replace('/', '\\'); if (!s.Url.EndsWith("\\")) s.Url += "\\";
         }
         else { error = @"这个地址认不出来。可写的形式：\\nas\音乐、D:\音乐、sftp://192.168.1.5/music、webdav://主机/路径、https://主机/dav/音乐、ftp://主机/music。"; return null; }
-        s.Id = MakeId(s.Kind, s.Url);
+        s.Id = IdFor(s.Kind, s.Url);
         s.Label = s.Url.TrimEnd('\\', '/');
         return s;
     }
 
-    static string MakeId(StoreKind kind, string url)
+    public static string IdFor(StoreKind kind, string url)
     {
         var slug = new System.Text.StringBuilder(url.ToLowerInvariant());
         for (int i = 0; i < slug.Length; i++) if (!char.IsAsciiLetterOrDigit(slug[i])) slug[i] = '-';
@@ -266,7 +266,7 @@ public sealed class RemoteStore
         client.Connect();
         try
         {
-            Collect(path, dir => client.ListDirectory(dir).Select(f => new SftpItem(f.Name, f.FullName, f.IsDirectory, f.Length, f.LastWriteTime)), list, MaxFiles, cancel);
+            Collect(path, dir => client.ListDirectory(dir).Select(f => new SftpItem(f.Name, f.FullName, f.IsDirectory, f.Length, f.LastWriteTimeUtc)), list, MaxFiles, cancel);
         }
         finally
         {
@@ -287,7 +287,9 @@ public sealed class RemoteStore
     {
         var list = new List<Entry>();
         using var http = NewDavClient();
-        string root = Normalize(Url);
+        // Escaped the same way as the children (ResolveHref gives AbsoluteUri), or a root with
+        // non-ASCII characters would come back from PROPFIND as a new folder and be listed twice.
+        string root = new Uri(Normalize(Url)).AbsoluteUri;
         var seen = new HashSet<string>(StringComparer.Ordinal) { root };
         var queue = new Queue<string>();
         queue.Enqueue(root);
@@ -563,7 +565,7 @@ public sealed class RemoteStore
     }
 
     /// <summary>把清单里的文件拉进 MirrorDir；all 为假时，已在且大小一致的跳过。返回实际拉了几个。</summary>
-    public int Mirror(List<Entry> entries, bool all, Action<int, int, string>? progress, CancellationToken cancel = default)
+    public int Mirror(List<Entry> entries, bool all, Action<int, int, string>? progress = null, CancellationToken cancel = default)
     {
         Directory.CreateDirectory(MirrorDir);
         int fetched = 0;
@@ -600,6 +602,23 @@ public sealed class RemoteStore
             progress?.Invoke(done, entries.Count, e.Rel);
         }
         return fetched;
+    }
+
+    /// <summary>
+    /// 列远端、拉进镜像目录（直连的只列不拷，原地扫）。返回（拉了几个, 能播几个），直连的拉取数是 -1。
+    /// 入库要扫的目录记进 ScannedRoot 并存下来：直连是地址本身，其余是 src.Root（镜像目录）。
+    /// </summary>
+    public (int, int) Pull(bool all, SourceDescriptor src, CancellationToken cancel, Action<int, int, string>? progress = null)
+    {
+        List<Entry> entries = List(cancel);
+        string root = Kind == StoreKind.Direct ? Url : src.Root;
+        if (ScannedRoot != root) { ScannedRoot = root; SaveOne(this); }
+        // An empty listing returns (0, 0) before the store kind is looked at.
+        if (entries.Count == 0) return (0, 0);
+        // A store with the default kind is only listed, and the -1 marks that nothing was
+        // copied.
+        if (Kind == default) return (-1, entries.Count);
+        return (Mirror(entries, all, progress, cancel), entries.Count);
     }
 
     void EnsureUnderMirror(string target)

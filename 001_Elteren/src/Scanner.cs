@@ -27,6 +27,9 @@ public static class Scanner
     /// </summary>
     public static string SourceId(string root) => "local:" + root.TrimEnd('\\', '/') + "\\";
 
+    /// <summary>单个文件归在它所在目录这个来源下，例如 C:\m\a.mp3 → local:C:\m\。</summary>
+    public static string SourceIdFor(string path) => SourceId(Path.GetDirectoryName(path) ?? path);
+
     /// <summary>
     /// SHA-1 of "size:mtimeMs:relPath" as 40 lowercase hex chars, e.g.
     /// "1024:1700000000000:a\b.mp3". The path must be normalised the same way each time or the same
@@ -190,6 +193,25 @@ DELETE FROM source   WHERE id = $id;";
         tx.Commit();
     }
 
+    /// <summary>远程文件夹入库时扫的目录：镜像目录（直连的则是共享目录本身）。</summary>
+    public static SourceDescriptor SourceFor(string root) => new(root, StoreLabel(root) ?? root);
+
+    /// <summary>
+    /// 把远程文件夹拉下来的目录扫进库：先数一遍音频文件好报总数，再走 Scan。镜像目录记成 mirror，
+    /// 不混进本地来源；来源名用那条远程文件夹自己的 Label，「文件夹」页才认得出是哪一条。
+    /// </summary>
+    public static ScanProgress AddSource(string root, IProgress<ScanProgress> progress)
+    {
+        int total = Enumerate(root).Count(f => Exts.Contains(Path.GetExtension(f).ToLowerInvariant()));
+        int done = 0;
+        var r = Scan(root, line => progress.Report(new(++done, total, line[2..])), Library.IsMirrorRoot(root) ? "mirror" : "local", StoreLabel(root));
+        return new(r.Added, total, "");
+    }
+
+    /// <summary>Pull 记下的 ScannedRoot 就是这个目录的那条远程文件夹的名字；找不到是 null。</summary>
+    static string? StoreLabel(string root)
+        => RemoteStore.Load().FirstOrDefault(s => s.ScannedRoot.Length > 0 && SourceId(s.ScannedRoot) == SourceId(root))?.Label;
+
     // ---- helpers ----
 
     static IEnumerable<string> Enumerate(string root)
@@ -311,3 +333,9 @@ public sealed class ScanResult
     public int Missing { get; set; }
     public override string ToString() => $"{Root}: 收录 {Added} 首，失联 {Missing} 条";
 }
+
+/// <summary>要扫进库的一个目录和它的来源名。</summary>
+public sealed record SourceDescriptor(string Root, string Label);
+
+/// <summary>扫描进度：扫进了几首、一共几个音频文件、正在扫哪个。</summary>
+public sealed record ScanProgress(int AddedTracks, int TotalFiles, string CurrentFile);

@@ -35,6 +35,10 @@ public sealed record Track : INotifyPropertyChanged
     public bool Finished { get; init; }
     public bool Favorite { get; set; }
     public long AddedAt { get; init; }
+    public long Id { get; init; }
+    /// <summary>内嵌封面的原始字节和 MIME（TagLib 读出）；库里不存，播放时才可能有。</summary>
+    public byte[]? Cover { get; init; }
+    public string? RawMime { get; init; }
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public string IndexText { get; set; } = "";

@@ -49,4 +49,30 @@ public sealed partial class MainWindow
     }
 
     private static bool IsOtherTrack(Track x, Track lit) => x.Fingerprint != lit.Fingerprint;
+
+    // 看得见的字：文本块、输入框，和直接拿字符串当内容的控件；收起来的整枝跳过
+    private static IEnumerable<string> TextsIn(DependencyObject root)
+    {
+        if (root is UIElement { IsVisible: false }) yield break;
+        string? text = root switch
+        {
+            System.Windows.Controls.TextBlock tb => tb.Text,
+            System.Windows.Controls.TextBox box => box.Text,
+            System.Windows.Controls.ContentControl { Content: string s } => s,
+            _ => null,
+        };
+        if (!string.IsNullOrEmpty(text)) yield return text;
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            foreach (string t in TextsIn(VisualTreeHelper.GetChild(root, i)))
+                yield return t;
+    }
+
+    // 可视树里的第一个滑块（滚动条的那个拇指）
+    private static System.Windows.Controls.Primitives.Thumb? FindThumbIn(DependencyObject root)
+    {
+        if (root is System.Windows.Controls.Primitives.Thumb thumb) return thumb;
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            if (FindThumbIn(VisualTreeHelper.GetChild(root, i)) is { } found) return found;
+        return null;
+    }
 }

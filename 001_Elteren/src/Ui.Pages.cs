@@ -121,10 +121,7 @@ public sealed partial class MainWindow
     private async void SaveNickname(TextBox nickBox)
     {
         string nick = nickBox.Text.Trim();
-        // The nickname is written locally before the push, so it is kept even when the cloud push
-        // fails.
-        Library.SetSetting("nickname", nick);
-        Cloud.Result r = await Cloud.PushAsync();
+        Cloud.Result r = await OnlineAccount.SetProfileAsync(nick);
         Toast(r.Ok ? "昵称已保存并同步到云端" : "昵称已存本机，" + (r.Error ?? "云端暂时没同步上"));
         // The settings page is rebuilt in both cases so it shows the saved nickname.
         ReopenSettings();
@@ -250,7 +247,7 @@ public sealed partial class MainWindow
     private async void LoginByCode(LoginForm form)
     {
         form.CodeLogin.IsEnabled = false;
-        Cloud.Result r = await Cloud.LoginByCodeAsync(form.Phone.Text, form.Code.Text);
+        Cloud.Result r = await OnlineAccount.LoginWithCodeAsync(form.Phone.Text, form.Code.Text);
         form.CodeLogin.IsEnabled = true;
         AfterLogin(r);
     }
@@ -258,7 +255,7 @@ public sealed partial class MainWindow
     private async void LoginByPassword(LoginForm form)
     {
         form.PassLogin.IsEnabled = false;
-        Cloud.Result r = await Cloud.LoginAsync(form.Account.Text, form.Password.Password);
+        Cloud.Result r = await OnlineAccount.LoginWithPasswordAsync(form.Account.Text, form.Password.Password);
         form.PassLogin.IsEnabled = true;
         AfterLogin(r);
     }
@@ -268,10 +265,6 @@ public sealed partial class MainWindow
     {
         Toast(r.Ok ? "登录成功" : r.Error ?? "登录失败");
         if (!r.Ok) return;
-        // A nickname already set on this machine always wins; the account nickname is only copied
-        // in when the local one is blank.
-        if (string.IsNullOrWhiteSpace(Library.GetSetting("nickname")) && !string.IsNullOrWhiteSpace(r.Nick))
-            Library.SetSetting("nickname", r.Nick.Trim());
         ReopenSettings();
     }
 }

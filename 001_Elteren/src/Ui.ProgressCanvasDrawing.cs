@@ -21,13 +21,7 @@ public sealed partial class MainWindow
         fail = null;
         try
         {
-            List<RemoteStore.Entry> entries = s.List(token);
-            // An empty listing returns (0, 0) before the store kind is looked at.
-            if (entries.Count == 0) return (0, 0);
-            // A store with the default kind is only listed, and the -1 marks that nothing was
-            // copied.
-            if (s.Kind == default) return (-1, entries.Count);
-            return (s.Mirror(entries, all, ThrottledProgress, token), entries.Count);
+            return s.Pull(all, Scanner.SourceFor(s.MirrorDir), token, ThrottledProgress);
         }
         catch (OperationCanceledException)
         {

@@ -195,7 +195,7 @@ public static class Update
         => v.Split('.', '-', '+').Select(p => int.TryParse(p, out var n) ? n : 0).ToArray();
 
     /// <summary>下载整包并校验，解压到 payload；不换文件。</summary>
-    public static async Task<string> DownloadPackageAsync(Info info, Action<string>? onProgress, CancellationToken cancel)
+    public static async Task<string> DownloadPackageAsync(Info info, Action<string>? onProgress = null, CancellationToken cancel = default)
     {
         if (string.IsNullOrWhiteSpace(info.PackageUrl)) return "清单里没给整包包。";
         try

@@ -42,7 +42,7 @@ static class AutoFill
                     if (best != null && Online.CanAutoApply(t, best))
                     {
                         var url = await Online.ResolveCoverAsync(best) ?? best.CoverUrl;
-                        Library.SaveMetadata(t.Fingerprint, best.Title, best.Artist, best.Album, best.Year, url, meta_edited: false, touch_playback: false);
+                        Library.SaveMetadata(t.Fingerprint, best.Title, best.Artist, best.Album, best.Year, url, human: false, forceCover: false);
                         if (url != null && url.Length > 0) await Online.CacheCoverAsync(url);
 
                         var now = Library.TrackByFingerprint(t.Fingerprint);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace Elteren.Tests;
 
@@ -7,9 +8,10 @@ internal static class Repo
 {
     public static string Root { get; } = FindRoot();
 
-    private static string FindRoot()
+    // From this source file's path, so test binaries built outside the checkout (--artifacts-path) find it too.
+    private static string FindRoot([CallerFilePath] string here = "")
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        var dir = new DirectoryInfo(Path.GetDirectoryName(here)!);
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "tools", "release.mjs"))) dir = dir.Parent;
         return dir?.FullName ?? throw new InvalidOperationException("checkout root not found");
     }
