@@ -33,13 +33,6 @@ public static class Organizer
         _ => "曲名",
     };
 
-    // 下拉框显示的文字 → 存进设置的值（LayoutLabel / NamingLabel 的反查）。
-    public static string LayoutKey(string label) =>
-        label == LayoutLabel(LayoutArtist) ? LayoutArtist : label == LayoutLabel(LayoutAlbum) ? LayoutAlbum : LayoutNone;
-
-    public static string NamingKey(string label) =>
-        label == NamingLabel(NameArtistTitle) ? NameArtistTitle : label == NamingLabel(NameTrackTitle) ? NameTrackTitle : NameTitle;
-
     // ------------------------------------------------------------------ 计划
 
     public enum Kind { Keep, Move, Conflict }

@@ -130,9 +130,8 @@ public sealed partial class MainWindow
     private async void PushToCloud(Button push)
     {
         push.IsEnabled = false;
-        Cloud.Result r = await Cloud.PushAsync();
+        await SyncNowAsync();
         push.IsEnabled = true;
-        Toast(r.Ok ? "已同步到云端" : r.Error ?? "同步失败");
     }
 
     private async void PullFromCloud(Button pull)

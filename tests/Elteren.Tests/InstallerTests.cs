@@ -19,7 +19,7 @@ public class InstallerTests
         var target = Path.Combine(_home, "app");
         var (code, output) = Setup("--quiet", "--target", target, "--no-shortcut");
         Assert.True(code == 0, output);
-        Assert.True(File.Exists(Path.Combine(target, "Elteren.dll")));
+        Assert.True(File.Exists(Path.Combine(target, "Elteren.exe")));
         Assert.Contains("\"target\"", File.ReadAllText(Path.Combine(target, "install.json")));
         var record = Directory.GetFiles(Path.Combine(_home, ".mono", "registry"), "values.xml", SearchOption.AllDirectories);
         Assert.Contains(record, f => File.ReadAllText(f).Contains(target));

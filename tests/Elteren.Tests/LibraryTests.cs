@@ -241,11 +241,9 @@ public class LibraryTests
         var root = Scanned(Fresh());
         var old = Library.Load().Tracks.Single(t => t.Title == "三");
         Library.SaveProgress(old.Fingerprint, 1234, 0, false);
-        // As --organize ROOT --apply: the tracks under root, the stored layout/naming keys, Plan, Apply.
-        var layout = Organizer.LayoutKey(Organizer.LayoutLabel("artist"));
-        var naming = Organizer.NamingKey(Organizer.NamingLabel("artist-title"));
+        // As --organize ROOT --apply: the tracks under root, the layout/naming keys, Plan, Apply.
         var tracks = Library.Load().Tracks.Where(t => t.Path.StartsWith(root, StringComparison.OrdinalIgnoreCase)).ToList();
-        var r = Organizer.Apply(Organizer.Plan(tracks, root, layout, naming), root);
+        var r = Organizer.Apply(Organizer.Plan(tracks, root, "artist", "artist-title"), root);
         Assert.True((r.Moved, r.Skipped, r.Failed) == (3, 0, 0), string.Join("\n", r.Errors));
 
         var moved = Library.Load().Tracks.Single(t => t.Title == "三");
