@@ -389,19 +389,10 @@ public partial class App
                             // Passive port as two bytes, high then low. For port 50123 that is
                             // 50123/256 = 195 and 50123%256 = 203, giving "(127,0,0,1,195,203)".
                             await Write(control, $"227 Entering Passive Mode (127,0,0,1,{dep.Port / 256},{dep.Port % 256})");
-                            _ = Task.Run(async () =>
-                            {
-                                using var tc = await data.AcceptTcpClientAsync();
-                                var ds = tc.GetStream();
-                                // _pending is read when the data connection is accepted, not when
-                                // PASV runs. Whichever LIST or RETR last set it is what gets sent.
-                                // It is one field shared by every session on this server.
-                                if (_pending is { } job)
-                                {
-                                    await SendOver(ds, job.Arg, job.Retr);
-                                    await Write(control, "226 done");
-                                }
-                            });
+                            // _pending is read when the data connection is accepted, not when
+                            // PASV runs. Whichever LIST or RETR last set it is what gets sent.
+                            // It is one field shared by every session on this server.
+                            _ = AcceptLoop(data, control);
                             break;
                         case "LIST":
                             if (!authed) { await Write(control, "530 login first"); break; }

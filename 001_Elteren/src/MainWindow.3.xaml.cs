@@ -467,7 +467,7 @@ public partial class MainWindow
                 // If copying fails, the entry points at the original file instead, so the import
                 // still has real audio.
                 try { File.Copy(t.Path, p, true); } catch { p = t.Path; }
-                return new { title = t.Title, artist = t.Artist, album = t.Album, durationSec = Math.Round(t.DurationMs / 1000.0, 1), url = new Uri(p).AbsoluteUri };
+                return new { title = t.Title, artist = t.Artist, album = t.Album, duration = Math.Round(t.DurationMs / 1000.0, 1), url = new Uri(p).AbsoluteUri };
             }).ToArray();
             File.WriteAllText(demo, JsonSerializer.Serialize(new { name = "elteren", displayName = "示例远程源", tracks = items }));
             // The async import runs on the thread pool and is waited on from here, so its
