@@ -51,7 +51,7 @@ namespace Elteren
             {
                 // 只用来核实设置是真落进库了，值本身已经经过 ENC: 解密
                 var k = Arg(e.Args, "--getsetting");
-                Console.WriteLine("[setting] " + k + "=" + (Library.GetSetting(k ?? "") ?? "(空)"));
+                Console.WriteLine("[setting] " + k + "=" + ((Library.GetSetting(k ?? "") is { } v ? Vault.UnprotectText(v) : null) ?? "(空)"));
                 Shutdown(); return;
             }
             if (e.Args.Contains("--dbcheck"))
