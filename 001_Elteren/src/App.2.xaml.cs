@@ -149,7 +149,7 @@ public partial class App : System.Windows.Application
                 var evil = new StringContent("{\"id\":\"evil\",\"name\":\"坏人\",\"callback\":\"http://8.8.8.8/push\"}", Encoding.UTF8, "application/json");
                 var evilResp = await http.PostAsync(root + "/sync/hello?t=" + token, evil);
                 var evilBody = await evilResp.Content.ReadAsStringAsync();
-                Console.WriteLine($"[callback-guard] {(int)evilResp.StatusCode} accepted={evilBody.Contains("\"callbackAccepted\":true")}");
+                Console.WriteLine($"[callback-guard] {(int)evilResp.StatusCode} accepted={evilBody.Contains("\"followable\":true")}");
 
                 var chunkedHello = "{\"id\":\"esp32-01\",\"name\":\"客厅小音箱\",\"kind\":\"speaker\",\"platform\":\"esp-idf\"}";
                 // The chunk size must count UTF-8 bytes, not chars. Each Chinese character here

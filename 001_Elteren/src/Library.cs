@@ -736,8 +736,21 @@ VALUES($fp, 'audio', $title, $norm, $artist, $album, $dur, 0, 0, $codec, $now, $
     /// </summary>
     public static bool ApplyCandidateDetail(Track t, Candidate c)
     {
+        if (!Online.CanAutoApply(t, c)) return false;
+        // 库里还没有的（--enrichcheck 拿来试的那首）先按路径登记进来：来源是它所在的目录，探针事后按 Scanner.SourceIdFor 撤掉。
+        if (TrackByFingerprint(t.Fingerprint) is null)
+        {
+            var dir = (Path.GetDirectoryName(t.Path) ?? "").TrimEnd('\\', '/');
+            Exec("""
+INSERT OR IGNORE INTO source(id, kind, root, label, added_at) VALUES($sid, 'local', $root, $label, $now);
+INSERT OR IGNORE INTO asset(fingerprint, kind, title, norm_title, artist, album, duration_ms, size, mtime_ms, added_at, updated_at)
+VALUES($fp, 'audio', $title, $norm, $artist, $album, $dur, 0, 0, $now, $now);
+INSERT OR IGNORE INTO location(path, fingerprint, source_id, missing) VALUES($path, $fp, $sid, 0);
+""", ("$sid", Scanner.SourceIdFor(t.Path)), ("$root", dir + "\\"), ("$label", Path.GetFileName(dir)), ("$fp", t.Fingerprint), ("$title", t.Title),
+                 ("$norm", t.Title.ToLowerInvariant()), ("$artist", t.Artist), ("$album", t.Album), ("$dur", t.DurationMs), ("$path", Path.GetFileName(t.Path)), ("$now", Now()));
+        }
         var before = TrackByFingerprint(t.Fingerprint);
-        if (before is null || !Online.CanAutoApply(t, c)) return false;
+        if (before is null) return false;
         SaveDetail(t.Fingerprint, c.Title, c.Artist, c.Album, c.Year ?? before.Year, before.TrackNo, c.Genre ?? before.Genre,
                    string.IsNullOrEmpty(c.CoverUrl) ? null : c.CoverUrl, human: false);
         var now = TrackByFingerprint(t.Fingerprint);

@@ -97,9 +97,6 @@ public sealed partial class MainWindow : Window
         menu.Items.Add("卡片小窗", null, (_, _) => ShowMini());
         menu.Items.Add("桌面歌词", null, (_, _) => ToggleDesktopLyric());
         menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-        menu.Items.Add("播放 / 暂停", null, (_, _) => OnPlayPause(this, new RoutedEventArgs()));
-        menu.Items.Add("下一首", null, (_, _) => Next());
-        menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
         menu.Items.Add("退出", null, (_, _) => CloseApp());
         _tray = new System.Windows.Forms.NotifyIcon
         {

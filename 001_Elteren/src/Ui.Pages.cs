@@ -259,7 +259,6 @@ public sealed partial class MainWindow
         AfterLogin(r);
     }
 
-    // 本机还没起昵称就沿用账号上的
     private void AfterLogin(Cloud.Result r)
     {
         Toast(r.Ok ? "登录成功" : r.Error ?? "登录失败");

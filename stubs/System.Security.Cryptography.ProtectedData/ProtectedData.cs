@@ -1,5 +1,5 @@
 // Stand-in for Windows DPAPI (System.Security.Cryptography.ProtectedData), which does not exist on Linux.
-// Referenced by the test project only; the app uses the real package. Real encryption: AES-GCM under a
+// Referenced by the test project only; the app gets the real one from the Windows desktop runtime. Real encryption: AES-GCM under a
 // random 256-bit key kept in a per-user key file (~/.elteren-dpapi-standin.key), so only this user's
 // files decrypt; the optional entropy is bound in as associated data, like DPAPI's.
 namespace System.Security.Cryptography;
@@ -7,7 +7,6 @@ namespace System.Security.Cryptography;
 public enum DataProtectionScope
 {
     CurrentUser = 0,
-    LocalMachine = 1,
 }
 
 public static class ProtectedData
