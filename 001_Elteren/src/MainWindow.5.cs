@@ -764,9 +764,7 @@ namespace Elteren {
         /// </summary>
         protected override void OnClosed(EventArgs e) {
             _closed = true;
-            // Only the track the saved progress belongs to is written; the self-checks and peer
-            // following open other tracks straight in the player.
-            if (_player.Current?.Fingerprint == _savedFp) SaveProgressNow(finished: false);
+            SaveProgressNow(finished: false);
             _deskLyric?.Close();
             _mini?.Close();
             _capsule?.Close();
