@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
 
     private System.Windows.Forms.NotifyIcon? _tray;
 
-    /// <summary>托盘图标：双击回主窗，右键菜单能回主窗、开卡片小窗、开关桌面歌词、播停、下一首、退出。</summary>
+    /// <summary>托盘图标：双击回主窗，右键菜单能回主窗、开卡片小窗、开关桌面歌词、退出。</summary>
     private void BuildTray()
     {
         var menu = new System.Windows.Forms.ContextMenuStrip
