@@ -37,7 +37,8 @@ public sealed partial class MainWindow : Window
         void aub(string t) { lines.AppendLine(t); try { File.WriteAllText(Library.DbPath + ".selfcheck.txt", lines.ToString()); } catch { } }
         aub("[remote-add] " + result);
         var stores = RemoteStore.Load();
-        RemoteStore? mine = stores.FirstOrDefault(s => s.Id == RemoteStore.IdFor(s.Kind, s.Url));
+        var id = RemoteStore.Parse(addr, user, secret, out _)?.Id;
+        RemoteStore? mine = stores.FirstOrDefault(s => s.Id == id);
         aub($"[remote-save] 存进本机列表={mine != null} 一共 {stores.Count} 条 kind={(mine?.Kind)} id={(mine?.Id)}");
         if (mine == null) { aub("[remote-结论] 没存下来，后面验不了"); return lines.ToString(); }
 

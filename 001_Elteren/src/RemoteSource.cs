@@ -40,6 +40,8 @@ public static class RemoteSource
             if (address.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                 || address.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
+                // 对方「局域网投送」页显示的是网页地址 http://IP:PORT/?t=…，清单在同一处的 manifest.json（t= 留着）
+                if (new Uri(address).AbsolutePath == "/") address = new UriBuilder(address) { Path = "manifest.json" }.Uri.AbsoluteUri;
                 var url = address;
                 // 用户贴的就是带 t= 的绝对网址时别再追加第二个 t=
                 if (!string.IsNullOrWhiteSpace(token) && !HasToken(url))

@@ -66,7 +66,7 @@ public class LanTests
         using var past = await Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, media) { Headers = { Range = new RangeHeaderValue(size, null) } });
         Assert.Equal(HttpStatusCode.RequestedRangeNotSatisfiable, past.StatusCode);
 
-        var r = await RemoteSource.ImportAsync(root + "/manifest.json", token);
+        var r = await RemoteSource.ImportAsync($"{root}/?t={token}");   // the address the 投送 page shows, pasted as-is
         Assert.True(r.Ok, r.Error);
         var remote = Library.Load().Tracks.Single(x => x.Path.StartsWith("http://127.0.0.1"));
         Assert.Equal((t.Title, 2000), (remote.Title, remote.DurationMs));
