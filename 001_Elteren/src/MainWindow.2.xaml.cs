@@ -336,12 +336,15 @@ public sealed partial class MainWindow : Window
         // Reset the offset too, so a track without lyrics doesn't inherit the previous track's
         // offset.
         _lyricIndex = -1; _lyricStyled = false; _lyricOffsetMs = 0;
+        // _lyric is the same list for every song: the panel only refreshes when ItemsSource is
+        // dropped first, and the desktop line goes blank until the new song's lyric moves.
+        LyricList.ItemsSource = null;
+        _deskLyric?.SetLine("");
         string? lrc = Library.LoadLyric(t.Fingerprint);
         // 一曲一份：库里没记录就看文件夹里有没有同名 .lrc，有就收进库（只收一次）
         if (string.IsNullOrWhiteSpace(lrc)) lrc = LyricFromSidecar(t);
         if (string.IsNullOrWhiteSpace(lrc))
         {
-            LyricList.ItemsSource = null;
             LyricBox.Visibility = Visibility.Collapsed;
             LyricEmpty.Visibility = Visibility.Visible;
             UpdateOffsetLabel();

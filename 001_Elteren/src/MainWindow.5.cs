@@ -603,7 +603,7 @@ namespace Elteren {
             var lines = Lrc.Parse(hit.Text).Count;
             // The menu can fetch for any track; only the playing one is reloaded into the lyric panel.
             RefreshPlayingIf(t.Fingerprint);
-            BarMeta.Text = $"歌词已存（{lines} 行 · {hit.Source}）";
+            BarMeta.Text = $"歌词已存（{lines} 行 · {Online.Code(hit.Source)}）";
         }
 
         private async void EnrichMissing() {
@@ -790,17 +790,15 @@ namespace Elteren {
 
             try {
                 var hits = await Online.SearchAsync(track);
-                var meta = Online.Score(hits, track).hits;
-                if (meta is not null) {
-                    // The result may arrive after the track changed. Info is shown only if the
-                    // same path is still playing.
+                var best = Online.Score(hits, track).best;
+                // The best match is written only when the app trusts it, by the rule 批量补资料 uses.
+                if (best is not null && Library.ApplyCandidateDetail(track, best)) {
+                    if (best.CoverUrl is { Length: > 0 } cover) await Online.CacheCoverAsync(cover);
+                    // The result may arrive after the track changed. Info is refreshed only if the
+                    // same track is still playing.
                     Dispatcher.Invoke(() => {
-                        if (_player.Current?.Path == track.Path) {
-                            // Clearing _savedFp makes ShowTrackInfo treat the track as not yet
-                            // saved.
-                            _savedFp = null;
-                            ShowTrackInfo(track);
-                        }
+                        Covers.Forget();
+                        RefreshPlayingIf(track.Fingerprint);
                     });
                 }
             } catch { }

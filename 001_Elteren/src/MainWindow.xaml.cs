@@ -723,7 +723,7 @@ public partial class MainWindow
         Library.SaveLyricText(t.Fingerprint, hit.Text, hit.Source, hit.Text.Contains('['));
         if (_detail?.Fingerprint == t.Fingerprint) LoadDetailLyric(t);
         RefreshPlayingIf(t.Fingerprint);
-        Toast($"歌词已存（{Lrc.Parse(hit.Text).Count} 行 · {hit.Source}）");
+        Toast($"歌词已存（{Lrc.Parse(hit.Text).Count} 行 · {Online.Code(hit.Source)}）");
     }
 
     /// <summary>「编辑歌词」：编辑框装上库里现存的词露出来；开着时「保存」会把它存成手改的一版。</summary>
