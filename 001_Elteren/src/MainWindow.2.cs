@@ -463,6 +463,7 @@ public sealed partial class MainWindow
         LoadLibrary();
         SelectPage("settings");
         Toast("缓存目录已更新");
+        RecacheCovers();
     }
 
     void ClearCache()
@@ -477,6 +478,20 @@ public sealed partial class MainWindow
         LoadLibrary();
         SelectPage("settings");
         Toast($"已清掉 {num} 个缓存文件");
+        RecacheCovers();
+    }
+
+    // 网上来的封面（http 的 cover_url）重新下到现在的缓存目录；下到了就把列表和正在听的封面刷一遍
+    async void RecacheCovers()
+    {
+        EnsureFull();
+        var urls = _all.Select(t => t.CoverUrl).Where(u => u != null && u.StartsWith("http", StringComparison.OrdinalIgnoreCase)).Distinct().ToList();
+        int got = 0;
+        foreach (var url in urls) if (await Online.CacheCoverAsync(url!)) got++;
+        if (got == 0) return;
+        Covers.Forget();
+        ReloadKeepingView();
+        if (_player.Current is { } playing) RefreshPlayingIf(playing.Fingerprint);
     }
 
     void AddSource()

@@ -760,7 +760,8 @@ namespace Elteren {
 
         /// <summary>
         /// Closing the main window ends the program: progress is saved, the desktop lyric, card and
-        /// capsule windows close with it, and the tray icon and the LAN server go away.
+        /// capsule windows close with it, and the tray icon and the LAN server go away. A staged
+        /// update is swapped in after the exit (probe windows leave it alone).
         /// </summary>
         protected override void OnClosed(EventArgs e) {
             _closed = true;
@@ -772,6 +773,7 @@ namespace Elteren {
             try { _lan?.Dispose(); } catch { }
             _lan = null;
             _player.Dispose();
+            if (!ShotMode) Update.LaunchAndExit(25);
             base.OnClosed(e);
         }
 

@@ -186,7 +186,8 @@ public sealed partial class MainWindow
                 _updateResult.Text += "；新版已经下载好了，点「下载并换上」就能退出换上。";
         }
         catch (Exception ex) { _updateResult.Text = "检查失败：" + ex.Message; }
-        finally { _updating = false; SelectPage("settings"); }
+        // The rebuild replaces _updateResult with an empty line, so the message moves onto the new one.
+        finally { _updating = false; var shown = _updateResult.Text; SelectPage("settings"); _updateResult.Text = shown; }
     }
 
     private async void DownloadAndStage(Button self)
@@ -222,13 +223,8 @@ public sealed partial class MainWindow
                 "新版已经暂存好了。\n\n「是」= 现在就退出并换上（好了会自动重新打开，换不上会退回这一版）\n" +
                 "「否」= 先继续听，下次退出程序时自己换上。",
                 "换上新版", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-            if (choice == MessageBoxResult.Yes)
-            {
-                // The status text is set from LaunchAndExit before the window closes, so its
-                // return message shows up if the close is delayed.
-                _updateResult.Text = Update.LaunchAndExit(25);
-                CloseApp();
-            }
+            // Closing starts the swap (OnClosed), so 是 only closes the app.
+            if (choice == MessageBoxResult.Yes) CloseApp();
             else _updateResult.Text = "已暂存，下次退出程序时换上。";
         }
         catch (Exception ex) { _updateResult.Text = "没换成：" + ex.Message; }
@@ -254,6 +250,7 @@ public sealed partial class MainWindow
             _updateResult.Text = await Update.ApplyHotfixAsync(info);
         }
         catch (Exception ex) { _updateResult.Text = "热更没成：" + ex.Message; }
-        finally { _updating = false; SelectPage("settings"); }
+        // The rebuild replaces _updateResult with an empty line, so the message moves onto the new one.
+        finally { _updating = false; var shown = _updateResult.Text; SelectPage("settings"); _updateResult.Text = shown; }
     }
 }

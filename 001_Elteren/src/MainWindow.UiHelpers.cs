@@ -76,10 +76,11 @@ public sealed partial class MainWindow : Window
         _trayColors.Apply(Gdi(s), Gdi(hover), Gdi(r), Gdi(line), Gdi(hairline));
     }
 
-    // 画刷没冻住就原地改色；冻住了（比如热更主题包里来的）就在同一个键上换一支新的
+    // 皮肤写进本体那层（App.xaml 合并层的第一本），热更主题后加在它上面才盖得住；
+    // 画刷没冻住就原地改色，冻住了就在同一个键上换一支新的
     private static void Paint(string key, Color c)
     {
-        var res = Application.Current.Resources;
+        var res = Application.Current.Resources.MergedDictionaries[0];
         if (res[key] is SolidColorBrush { IsFrozen: false } brush) brush.Color = c;
         else res[key] = new SolidColorBrush(c);
     }
