@@ -423,7 +423,7 @@ SELECT count(*) FROM (SELECT fingerprint FROM location WHERE missing = 0
     private static string Connection(string file, SqliteOpenMode mode) =>
         new SqliteConnectionStringBuilder
         {
-            DataSource = file, Mode = mode, Cache = SqliteCacheMode.Shared,
+            DataSource = file, Mode = mode, Cache = SqliteCacheMode.Shared, Pooling = false,
         }.ToString();
 
     private static SqliteConnection Open(string cs)

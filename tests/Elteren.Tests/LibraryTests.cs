@@ -309,6 +309,18 @@ public class LibraryTests
     }
 
     [Fact]
+    public void ScanAfterDescribeWritesAsP0checkDoes()
+    {
+        // As --p0check on a fresh start: Describe's read-only connection must not leave the shared cache read-only.
+        var dir = Fresh();
+        Scanned(dir);
+        SqliteConnection.ClearAllPools();
+        Schema.Describe();
+        Wav(Path.Combine(dir, "more", "四.wav"), "四", "丙", "单曲", 0);
+        Assert.Equal(1, Scanner.Scan(Path.Combine(dir, "more")).Added);
+    }
+
+    [Fact]
     public void SchemaDumpAndDbcheckOutput()
     {
         Scanned(Fresh());
