@@ -198,6 +198,8 @@ public static class Update
     public static async Task<string> DownloadPackageAsync(Info info, Action<string>? onProgress = null, CancellationToken cancel = default)
     {
         if (string.IsNullOrWhiteSpace(info.PackageUrl)) return "清单里没给整包包。";
+        // 没有校验码就核不了包，不拿来换程序
+        if (string.IsNullOrWhiteSpace(info.PackageSha256)) return "清单里没给整包的校验码，没有下载，安装目录没动。";
         try
         {
             Directory.CreateDirectory(StagingDir);
@@ -226,7 +228,7 @@ public static class Update
             }
 
             var hash = Sha256(zip);
-            if (!string.IsNullOrWhiteSpace(info.PackageSha256) && !string.Equals(hash, info.PackageSha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(hash, info.PackageSha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(zip);
                 return $"包对不上校验码（下载到的是 {hash[..12]}，清单说 {info.PackageSha256[..12]}），没有动安装目录。";
@@ -370,6 +372,7 @@ exit 1";
     public static async Task<string> ApplyHotfixAsync(Info info, CancellationToken cancel = default)
     {
         if (string.IsNullOrWhiteSpace(info.HotfixUrl)) return "这份清单没有热更包（只有整包更新）。";
+        if (string.IsNullOrWhiteSpace(info.HotfixSha256)) return "清单里没给热更包的校验码，没有换。";
         try
         {
             var zip = Path.Combine(StagingDir, "hotfix.zip");
@@ -383,7 +386,7 @@ exit 1";
             else File.Copy(info.HotfixUrl, zip, true);
 
             var hash = Sha256(zip);
-            if (!string.IsNullOrWhiteSpace(info.HotfixSha256) && !string.Equals(hash, info.HotfixSha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(hash, info.HotfixSha256, StringComparison.OrdinalIgnoreCase))
                 return $"热更包校验码不对（{hash[..12]} ≠ {info.HotfixSha256[..12]}），没有换。";
 
             if (Directory.Exists(OverlayDir)) Directory.Delete(OverlayDir, true);

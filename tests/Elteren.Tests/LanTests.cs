@@ -135,7 +135,7 @@ public class LanTests
     }
 
     [Fact]
-    public async Task UpdateFromFileAndHttpChannelRefusesBadHashAndStagesGoodOne()
+    public async Task UpdateFromFileAndHttpChannelRefusesBadOrMissingHashAndStagesGoodOne()
     {
         Share();
         var dir = Repo.TempDir();
@@ -146,6 +146,7 @@ public class LanTests
         string Manifest(string sha) => $"{{\"version\":\"99.0.1\",\"package\":{{\"url\":\"pkg.zip\",\"sha256\":\"{sha}\",\"size\":{new FileInfo(zip).Length}}}}}";
         File.WriteAllText(Path.Combine(dir, "update.json"), Manifest(Update.Sha256(zip)));
         File.WriteAllText(Path.Combine(dir, "bad.json"), Manifest(new string('0', 64)));
+        File.WriteAllText(Path.Combine(dir, "nohash.json"), "{\"version\":\"99.0.1\",\"package\":{\"url\":\"pkg.zip\"}}");
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -173,6 +174,9 @@ public class LanTests
                 var (bad, _) = await Update.FetchAsync();
                 Assert.True(bad != null && Update.IsNewer(bad.Version), channel);
                 Assert.Contains("校验码", await Update.DownloadPackageAsync(bad!));
+                Assert.False(Update.HasPending());
+                Library.SetSetting("updateChannel", channel + "nohash.json");
+                Assert.Contains("校验码", await Update.DownloadPackageAsync((await Update.FetchAsync()).info!));
                 Assert.False(Update.HasPending());
 
                 Library.SetSetting("updateChannel", channel + "update.json");
