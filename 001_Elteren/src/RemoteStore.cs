@@ -92,7 +92,9 @@ public sealed class RemoteStore
         if (!Directory.Exists(root))
             throw new DirectoryNotFoundException("看不见 " + root + "（没连上、没权限，或路径写错）");
         var list = new List<Entry>();
-        foreach (var path in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+        // Folders that cannot be read (protected system folders on a drive root) are passed over
+        // instead of failing the whole listing; hidden and system files still count.
+        foreach (var path in Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
         {
             cancel.ThrowIfCancellationRequested();
             if (!IsAudio(path)) continue;
@@ -287,9 +289,9 @@ public sealed class RemoteStore
     {
         var list = new List<Entry>();
         using var http = NewDavClient();
-        // Escaped the same way as the children (ResolveHref gives AbsoluteUri), or a root with
-        // non-ASCII characters would come back from PROPFIND as a new folder and be listed twice.
-        string root = new Uri(Normalize(Url)).AbsoluteUri;
+        // Escaped the same way as the children (through ResolveHref), or a root with non-ASCII
+        // characters would come back from PROPFIND as a new folder and be listed twice.
+        string root = ResolveHref(Normalize(Url), Normalize(Url))!;
         var seen = new HashSet<string>(StringComparer.Ordinal) { root };
         var queue = new Queue<string>();
         queue.Enqueue(root);
@@ -346,7 +348,10 @@ public sealed class RemoteStore
                     if (seen.Add(full)) queue.Enqueue(full);
                 }
                 else if (IsAudio(full))
+                {
                     list.Add(new Entry(RelFrom(full, Normalize(Url)), size, mtime));
+                    if (list.Count >= MaxFiles) break;
+                }
             }
         }
         return list;
@@ -377,21 +382,21 @@ public sealed class RemoteStore
                 tail = tail.Remove(date.Index, date.Length);
             }
             // The last positive number after the link is taken as the size, with binary K/M/G
-            // multipliers. "1,234,567" gives 1234567 and "5M" gives 5242880. A T suffix falls
-            // through and keeps the bare value.
-            var numbers = Regex.Matches(tail, @"(\d[\d,]*)\s*([KMGT])?");
+            // multipliers. "1,234,567" gives 1234567, "5M" gives 5242880 and "1.5K" gives 1536. A
+            // T suffix falls through and keeps the bare value.
+            var numbers = Regex.Matches(tail, @"(\d[\d,]*(?:\.\d+)?)\s*([KMGT])?");
             for (int i = numbers.Count - 1; i >= 0; i--)
             {
                 var n = numbers[i];
-                if (long.TryParse(n.Groups[1].Value.Replace(",", ""), out long value) && value > 0)
+                if (double.TryParse(n.Groups[1].Value.Replace(",", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && value > 0)
                 {
-                    size = n.Groups[2].Value.ToUpperInvariant() switch
+                    size = (long)(n.Groups[2].Value.ToUpperInvariant() switch
                     {
                         "K" => value * 1024,
                         "M" => value * 1024 * 1024,
                         "G" => value * 1024 * 1024 * 1024,
                         _ => value,
-                    };
+                    });
                     break;
                 }
             }
@@ -405,10 +410,14 @@ public sealed class RemoteStore
         if (string.IsNullOrWhiteSpace(href)) return null;
         try
         {
-            // The href is unescaped and then resolved against the directory URL. Only http and
-            // https results are kept, so other link schemes are dropped.
-            return Uri.TryCreate(new Uri(baseUri), Uri.UnescapeDataString(href.Trim()), out var u)
-                   && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps) ? u.AbsoluteUri : null;
+            // The href is resolved against the directory URL as the server escaped it, so a '#' or
+            // '?' inside a name stays part of the path. The path is then escaped again segment by
+            // segment, so one folder always reads the same however the server escaped it. Only
+            // http and https results are kept, so other link schemes are dropped.
+            return Uri.TryCreate(new Uri(baseUri), href.Trim(), out var u)
+                   && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps)
+                ? u.GetLeftPart(UriPartial.Authority) + string.Join('/', u.AbsolutePath.Split('/').Select(s => Uri.EscapeDataString(Uri.UnescapeDataString(s))))
+                : null;
         }
         catch
         {
@@ -445,7 +454,7 @@ public sealed class RemoteStore
             {
                 string name = n.LocalName;
                 if (name == "href")
-                    href = Uri.UnescapeDataString((n.InnerText ?? "").Trim());
+                    href = (n.InnerText ?? "").Trim();
                 else if (name == "getcontentlength")
                     long.TryParse(n.InnerText?.Trim(), out size);
                 else if (name == "getlastmodified" && DateTimeOffset.TryParse(n.InnerText?.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var modified))
@@ -689,18 +698,21 @@ public sealed class RemoteStore
             case StoreKind.WebDav:
             {
                 using var http = NewDavClient();
-                string url = Normalize(Url) + string.Join('/', rel.Split('\\', StringSplitOptions.RemoveEmptyEntries));
-                using var resp = http.GetAsync(url, cancel).GetAwaiter().GetResult();
+                // Each name is escaped, so a '#', '?' or '%' in it cannot cut the URL short.
+                string url = Normalize(Url) + string.Join('/', rel.Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(Uri.EscapeDataString));
+                // Headers only: the body is streamed into the file below, so the client's 40 s
+                // timeout covers the answer and not the whole download.
+                using var resp = http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel).GetAwaiter().GetResult();
                 // A non-success status is reported before the cache file is created.
                 if (!resp.IsSuccessStatusCode)
                     throw new InvalidOperationException($"取 {rel} 回了 {(int)resp.StatusCode}");
                 using var fs = File.Create(target);
-                resp.Content.CopyToAsync(fs).GetAwaiter().GetResult();
+                resp.Content.CopyToAsync(fs, cancel).GetAwaiter().GetResult();
                 break;
             }
             default:
             {
-                var req = (FtpWebRequest)WebRequest.Create(BaseFtpUrl(Url) + string.Join('/', rel.Split('\\', StringSplitOptions.RemoveEmptyEntries)));
+                var req = (FtpWebRequest)WebRequest.Create(BaseFtpUrl(Url) + string.Join('/', rel.Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(Uri.EscapeDataString)));
                 req.Method = "RETR";
                 req.Credentials = new NetworkCredential(User, Secret);
                 req.EnableSsl = Url.StartsWith("ftps://", StringComparison.OrdinalIgnoreCase);

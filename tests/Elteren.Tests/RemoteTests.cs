@@ -18,9 +18,9 @@ public sealed class RemoteTests : IDisposable
         Environment.SetEnvironmentVariable("ELTEREN_LIBRARY", Path.Combine(_dir, "library.db"));
         typeof(Schema).GetField("_state", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, 0);   // Ensure runs once per process: again for this new library
         _music = Path.Combine(_dir, "音乐");   // served from _dir, so the remote root is /音乐
-        Directory.CreateDirectory(Path.Combine(_music, "专辑A"));
+        Directory.CreateDirectory(Path.Combine(_music, "专辑 #A"));   // '#' in names must survive URLs
         File.WriteAllBytes(Path.Combine(_music, "01.mp3"), new byte[1000]);
-        File.WriteAllBytes(Path.Combine(_music, "专辑A", "02.flac"), new byte[2000]);
+        File.WriteAllBytes(Path.Combine(_music, "专辑 #A", "02 #2.flac"), new byte[2000]);
         File.WriteAllText(Path.Combine(_music, "notes.txt"), "not audio");
     }
 
@@ -107,6 +107,10 @@ public sealed class RemoteTests : IDisposable
             + $"http {{ access_log off; {temp}server {{ listen 127.0.0.1:PORT; root {_dir}; autoindex on; }} }}");
         int port = Serve("/bin/sh", "-c", $"sed s/PORT/{{port}}/ {conf}.in > {conf} && exec nginx -e stderr -p {_dir} -c {conf}");
         AddPullScan($"http://127.0.0.1:{port}/音乐/", "", "");
+        // An Apache-style listing writes sizes with a decimal point.
+        Directory.CreateDirectory(Path.Combine(_dir, "apache"));
+        File.WriteAllText(Path.Combine(_dir, "apache", "index.html"), "<a href=\"03.mp3\">03.mp3</a> 05-Jan-2024 10:30  1.5K");
+        Assert.Equal(1536, RemoteStore.Parse($"http://127.0.0.1:{port}/apache/", "", "", out _)!.List().Single().Size);
     }
 
     [Fact]
