@@ -166,10 +166,25 @@ internal static class Installer
         // Read the shortcut list before deleting the folder, because install.json lives inside it
         // and is gone afterwards.
         var mine = RecordedShortcuts(marker);
-        // A failed delete is only logged. Shortcut removal and registry cleanup still run.
+        // A failed delete (a file still in use) is reported after the shortcuts are removed;
+        // install.json is written back and the registry entry stays, so the uninstall can be run
+        // again.
+        var markerText = File.ReadAllText(marker);
+        string? failed = null;
         try { Directory.Delete(target, recursive: true); }
-        catch (Exception e) { Console.Error.WriteLine("[setup] 目录没删干净：" + e.Message); }
+        catch (Exception e)
+        {
+            failed = e.Message;
+            Console.Error.WriteLine("[setup] 目录没删干净：" + e.Message);
+            try { File.WriteAllText(marker, markerText); } catch { }
+        }
         var swept = RemoveShortcuts(mine, target);
+        if (failed != null)
+        {
+            if (!quiet) MessageBox.Show($"{target} 没删干净：{failed}\n多半是程序还开着。关掉它再卸载一次。", "没卸干净",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return 1;
+        }
 
         if (quiet) { Console.WriteLine($"[setup] 已卸载：{target} | 快捷方式删掉 {swept.removed} 个" + (swept.skipped.Count > 0 ? $"，没敢动 {swept.skipped.Count} 个：" + string.Join(" / ", swept.skipped) : "")); }
         else
@@ -177,8 +192,8 @@ internal static class Installer
                 (swept.skipped.Count > 0 ? "\n这些不是本程序建的，没动：\n" + string.Join("\n", swept.skipped) : "") +
                 "\n曲库和设置还在 %APPDATA%\\Elteren，想留就留，想清就自己删。",
                 "卸载完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        // The registry entry is removed last, even if the folder was not fully deleted. A missing
-        // key, as after --no-registry, is not an error.
+        // The registry entry is removed last, once the folder is gone. A missing key, as after
+        // --no-registry, is not an error.
         try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegKey, throwOnMissingSubKey: false); } catch { }
         return 0;
     }
@@ -216,9 +231,9 @@ internal static class Installer
             if (!File.Exists(lnk)) continue;
             var to = ShortcutTarget(lnk);
             if (to == null) { skipped.Add(Path.GetFileName(lnk) + "：读不出指向，没删"); continue; }
-            // A shortcut is deleted only if its target path begins with the install folder,
-            // compared case-insensitively.
-            if (!to.StartsWith(root, StringComparison.OrdinalIgnoreCase)) { skipped.Add(Path.GetFileName(lnk) + " 指向 " + to + "，不是这次装的目录，没删"); continue; }
+            // A shortcut is deleted only if its target path lies inside the install folder,
+            // compared case-insensitively; the separator keeps a sibling such as C:\x\app2 out.
+            if (!to.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) { skipped.Add(Path.GetFileName(lnk) + " 指向 " + to + "，不是这次装的目录，没删"); continue; }
             try { File.Delete(lnk); removed++; }
             catch (Exception e) { skipped.Add(Path.GetFileName(lnk) + " 没删掉：" + e.Message); }
         }
@@ -324,9 +339,11 @@ internal static class Installer
         k.SetValue("Publisher", "garnevio");
         k.SetValue("InstallLocation", target);
         k.SetValue("DisplayIcon", Path.Combine(target, appExe));
-        // Quoted because the setup exe's path may contain spaces.
-        k.SetValue("UninstallString", $"\"{Application.ExecutablePath}\" --uninstall");
-        k.SetValue("QuietUninstallString", $"\"{Application.ExecutablePath}\" --uninstall --quiet");
+        // Quoted because the setup exe's path may contain spaces. A custom --reg-name is passed on,
+        // so the uninstall started from the app list looks under this same key.
+        var regName = RegKey == RegBase ? "" : $" --reg-name \"{RegKey.Substring(RegKey.LastIndexOf('\\') + 1)}\"";
+        k.SetValue("UninstallString", $"\"{Application.ExecutablePath}\" --uninstall{regName}");
+        k.SetValue("QuietUninstallString", $"\"{Application.ExecutablePath}\" --uninstall --quiet{regName}");
         k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
         k.SetValue("EstimatedSize", 0, RegistryValueKind.DWord);
 #pragma warning restore CA1416

@@ -48,6 +48,16 @@ public class InstallerTests
         Assert.Equal(0, Setup("--quiet", "--target", second, "--no-shortcut").code);
         Assert.Equal(0, Setup("--uninstall", "--quiet", "--target", second).code);
         Assert.False(Directory.Exists(second));
+
+        // Under a custom --reg-name, the command the system's app list runs is the recorded one.
+        var third = Path.Combine(_home, "three");
+        Assert.Equal(0, Setup("--quiet", "--target", third, "--no-shortcut", "--reg-name", "Custom App").code);
+        var record = Directory.GetFiles(Path.Combine(_home, ".mono", "registry"), "values.xml", SearchOption.AllDirectories).Single();
+        var command = System.Xml.Linq.XDocument.Load(record).Root!.Elements("value").Single(v => (string?)v.Attribute("name") == "QuietUninstallString").Value;
+        var words = System.Text.RegularExpressions.Regex.Matches(command, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
+        (code, output) = Setup(words.Skip(1).ToArray());
+        Assert.True(code == 0, output);
+        Assert.False(Directory.Exists(third));
     }
 
     [Fact]
@@ -57,5 +67,15 @@ public class InstallerTests
         Directory.CreateDirectory(plain);
         Assert.Equal(5, Setup("--uninstall", "--quiet", "--target", plain).code);
         Assert.Equal(4, Setup("--uninstall", "--quiet").code);
+
+        // A file that cannot be deleted: the uninstall fails and keeps its record for another try.
+        var locked = Path.Combine(_home, "locked");
+        Assert.Equal(0, Setup("--quiet", "--target", locked, "--no-shortcut").code);
+        var exe = Path.Combine(locked, "Elteren.exe");
+        Assert.Equal(0, Repo.Run("chattr", new[] { "+i", exe }).code);
+        try { Assert.Equal(1, Setup("--uninstall", "--quiet").code); }
+        finally { Repo.Run("chattr", new[] { "-i", exe }); }
+        Assert.Equal(0, Setup("--uninstall", "--quiet").code);
+        Assert.False(Directory.Exists(locked));
     }
 }
