@@ -17,7 +17,10 @@ public partial class App : System.Windows.Application
         var parent = Path.Combine(Path.GetTempPath(), "elteren-storecheck-src");
         // Stays null until parsing succeeds, so the finally block touches the mirror folder and
         // settings only when a probe actually exists.
-        RemoteStore? probe = null;
+        RemoteStore? probe = null, rp = null;
+        // The real store list is kept as stored, so the finally block can put it back after the
+        // check has saved its own entries over it.
+        var realStores = Library.GetSetting("remoteStores");
         try
         {
             // ① provider 的一锤子买卖：同一串目标，同一处判决
@@ -52,7 +55,7 @@ public partial class App : System.Windows.Application
             File.WriteAllText(Path.Combine(parent, "专辑A", "02.flac"), "fake-audio-2");
             File.WriteAllText(Path.Combine(parent, "专辑A", "cover.jpg"), "not-audio");   // 非音频扩展名要过滤
             File.WriteAllText(Path.Combine(parent, "notes.txt"), "not-audio");
-            var rp = RemoteStore.Parse(parent, "", "", out _)!;
+            rp = RemoteStore.Parse(parent, "", "", out _)!;
             var items = rp.List();
             // Of four files only 01.mp3 and 02.flac are audio, so a count of exactly 2 means the
             // jpg and txt were filtered out.
@@ -88,9 +91,8 @@ public partial class App : System.Windows.Application
             var legacy = RemoteStore.Load();
             var cipher = Library.GetSetting("remoteStores") ?? "";
             Console.WriteLine($"[vault-legacy] 明文读回={legacy.Count == 1 && legacy[0].Secret == "p"} 重读后已转密文={Vault.IsEncrypted(cipher)}");
-            // The legacy step replaced the whole setting, so the probe is saved again here;
-            // otherwise the cleanup below would find nothing of its own and leave the legacy entry
-            // behind.
+            // The legacy step replaced the whole setting, so the probe is saved again here; the
+            // cleanup below then puts the real list back in place of both.
             RemoteStore.Save(new[] { probe });
 
             // ⑥ SSH config 认 User
@@ -152,7 +154,8 @@ public partial class App : System.Windows.Application
 
             // ⑥d'' 从设备侧看同传（被控侧）。只验纯成形/解析这一半，不碰任何端口
             var pushed = new List<SyncHub.PeerState>();
-            SyncHub.FollowPush += s => pushed.Add(s);
+            Action<SyncHub.PeerState> onPush = s => pushed.Add(s);
+            SyncHub.FollowPush += onPush;
             // The reference is kept so that, while following, a local Publish can be shown to have
             // left Current as the same object.
             var prev = SyncHub.Current;
@@ -165,6 +168,7 @@ public partial class App : System.Windows.Application
             Console.WriteLine($"[follow] got={pushed.Count} high={pushed.FirstOrDefault()?.Fingerprint} " +
                               $"following={wasFollowing} oldIgnored={pushed.All(p => p.Fingerprint != "fp-old")} " +
                               $"publishSuppressed={ReferenceEquals(SyncHub.Current, prev)}");
+            SyncHub.FollowPush -= onPush;
 
             // ⑦ SFTP 私钥：ssh-keygen 生成 OpenSSH 私钥，看 SSH.NET 认不认；坏路径要给清楚的报错
             var keyDir = Path.Combine(Path.GetTempPath(), "elteren-storecheck-key");
@@ -174,9 +178,10 @@ public partial class App : System.Windows.Application
             // output redirected nobody could answer.
             try { File.Delete(keyPath); } catch { }
             var kg = new System.Diagnostics.ProcessStartInfo("ssh-keygen", $"-t ed25519 -f \"{keyPath}\" -N \"\" -q") { RedirectStandardOutput = true, RedirectStandardError = true };
-            // Waits at most 15000 ms; if no key file appears afterwards, the SSH.NET part is
-            // skipped rather than failed.
-            System.Diagnostics.Process.Start(kg)?.WaitForExit(15000);
+            // Waits at most 15000 ms; if ssh-keygen is missing or no key file appears afterwards, the
+            // SSH.NET part is skipped rather than failed.
+            try { System.Diagnostics.Process.Start(kg)?.WaitForExit(15000); }
+            catch (System.ComponentModel.Win32Exception) { }
             var legacyVerdict = File.Exists(keyPath) ? "生成了 OpenSSH 私钥" : "ssh-keygen 不可用，跳过";
             if (File.Exists(keyPath))
             {
@@ -237,12 +242,13 @@ public partial class App : System.Windows.Application
             // Cleanup errors are swallowed so that a locked folder cannot hide the result lines
             // already printed.
             try { if (Directory.Exists(parent)) Directory.Delete(parent, true); } catch { }
+            try { if (rp is not null && Directory.Exists(rp.MirrorDir)) Directory.Delete(rp.MirrorDir, true); } catch { }
             if (probe is not null)
             {
                 try { if (Directory.Exists(probe.MirrorDir)) Directory.Delete(probe.MirrorDir, true); } catch { }
-                // Only the entry the check itself saved is dropped; any real stores already in
-                // settings are loaded and saved back untouched.
-                var all = RemoteStore.Load(); all.RemoveAll(x => x.Id == probe.Id); RemoteStore.Save(all);
+                // The entries the check saved are dropped by putting back the real store list
+                // exactly as it was stored before the check.
+                Library.SetSetting("remoteStores", realStores ?? "");
             }
             // The test device is forgotten even if an earlier step threw.
             SyncHub.Forget("chk-1");

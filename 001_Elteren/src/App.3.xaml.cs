@@ -50,7 +50,7 @@ public partial class App : Application
                 // Tracks are matched by either the source id or the source's root, since the
                 // imported tracks may carry either one in SourceRoot. If src is null, only the id
                 // comparison can match.
-                var tracks = data.Tracks.Where(t => t.SourceRoot == c.SourceId || t.SourceRoot == src?.Root).ToList();
+                var tracks = data.Tracks.Where(t => t.SourceRoot == c.SourceId || (src != null && t.SourceRoot == src.Root)).ToList();
                 Console.WriteLine($"[tracks] count={tracks.Count}");
 
                 if (tracks.Count > 0)
@@ -59,15 +59,21 @@ public partial class App : Application
                     Console.WriteLine("[path] " + t0.Path);
                     Console.WriteLine("[combine] " + Library.Combine(t0.SourceRoot ?? "", t0.Path));
 
-                    using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-                    // ResponseHeadersRead returns once the headers arrive, so only status, type
-                    // and length are checked without pulling the whole media body.
-                    var rsp = await http.GetAsync(t0.Path, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
-                    Console.WriteLine($"[media] {(int)rsp.StatusCode} type={rsp.Content.Headers.ContentType} len={rsp.Content.Headers.ContentLength}");
+                    // A failed fetch or reader is reported here, so the cleanup below still
+                    // removes the test source.
+                    try
+                    {
+                        using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+                        // ResponseHeadersRead returns once the headers arrive, so only status, type
+                        // and length are checked without pulling the whole media body.
+                        var rsp = await http.GetAsync(t0.Path, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+                        Console.WriteLine($"[media] {(int)rsp.StatusCode} type={rsp.Content.Headers.ContentType} len={rsp.Content.Headers.ContentLength}");
 
-                    // 真把这地址交给播放内核，看到底认不认远程流。
-                    using (var mf = new NAudio.Wave.MediaFoundationReader(t0.Path))
-                        Console.WriteLine($"[mf] duration={mf.TotalTime.TotalSeconds:0.0}s rate={mf.WaveFormat.SampleRate}");
+                        // 真把这地址交给播放内核，看到底认不认远程流。
+                        using (var mf = new NAudio.Wave.MediaFoundationReader(t0.Path))
+                            Console.WriteLine($"[mf] duration={mf.TotalTime.TotalSeconds:0.0}s rate={mf.WaveFormat.SampleRate}");
+                    }
+                    catch (Exception ex) { Console.WriteLine("[media] 失败 " + ex.Message); }
 
                     // 再交给真实播放器：静音播放，拖到四成处，看位置跟不跟得上。
                     try
@@ -147,7 +153,8 @@ public partial class App : Application
         {
             try
             {
-                await QqExtraProbeAsync();
+                try { await QqExtraProbeAsync(); }
+                catch (Exception ex) { Console.WriteLine("[s1-album] 回查失败 " + ex.Message); }
                 Console.WriteLine("keyword = " + keyword);
                 var ep = new Online.Endpoint
                 {
@@ -309,13 +316,12 @@ public partial class App : Application
         try
         {
             if (string.IsNullOrWhiteSpace(root)) { Console.WriteLine("usage: --organize <root> [--apply]"); return; }
-            // Makes a relative argument absolute before it is used as a case-insensitive prefix
-            // against track paths.
+            // Makes a relative argument absolute before track paths are checked to lie under it.
             root = Path.GetFullPath(root);
 
             // 整理只管已登记在库下的条目，这里就用同一份数据，不另扫一遍
             var tracks = Library.Load().Tracks
-                .Where(t => t.Path.StartsWith(root, StringComparison.OrdinalIgnoreCase)).ToList();
+                .Where(t => Library.Within(t.Path, root)).ToList();
 
             Console.WriteLine("db      = " + Library.DbPath);
             Console.WriteLine("root    = " + root);
@@ -336,7 +342,7 @@ public partial class App : Application
             Console.WriteLine($"[apply] moved={r.Moved} skipped={r.Skipped} failed={r.Failed}");
 
             var after = Library.Load().Tracks
-                .Where(t => t.Path.StartsWith(root, StringComparison.OrdinalIgnoreCase)).ToList();
+                .Where(t => Library.Within(t.Path, root)).ToList();
             Console.WriteLine($"[after] tracks under root = {after.Count}");
             foreach (var e in r.Errors) Console.WriteLine("  ! " + e);
         }

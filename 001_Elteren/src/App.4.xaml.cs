@@ -340,9 +340,9 @@ public partial class App : Application
         var mirrorRoots = sources.Where(s => s.Kind != "remote" && s.Kind != "mirror").Select(s => s.Root).ToList();
         Console.WriteLine($"[mirror-kind] 身份={mirrorSource?.Kind} 是 mirror={mirrorSource?.Kind == "mirror"} 标签={mirrorSource?.Label}");
         Console.WriteLine($"[mirror-kind] 来源名单里按 local 混着={sources.Count(s => s.Kind == "local" && Library.IsMirrorRoot(s.Root))} 应为 0");
-        // Backslashes are doubled to match the path as it appears escaped inside the JSON
+        // Backslashes are doubled to match the paths as they appear escaped inside the JSON
         // snapshot.
-        Console.WriteLine($"[mirror-cloud] 云快照含镜像路径={cloudJson.Contains(mirrorTree.Replace("\\", "\\\\"))} 含缓存目录={cloudJson.Contains(Library.CacheDir)}");
+        Console.WriteLine($"[mirror-cloud] 云快照含镜像路径={cloudJson.Contains(mirrorTree.Replace("\\", "\\\\"))} 含缓存目录={cloudJson.Contains(Library.CacheDir.Replace("\\", "\\\\"))}");
         Console.WriteLine($"[mirror-rescan] 重扫名单含镜像={mirrorRoots.Any(r => Library.IsMirrorRoot(r))} 名单={mirrorRoots.Count} 个");
 
         // 即便自动重扫收不到镜像，已入库的 NAS 那首歌仍应能播（路径确实认镜像目录）。

@@ -329,10 +329,10 @@ namespace Elteren
                         var back = Metadata.NameOf(d);
                         // The match works in both directions and ignores case. For example, a
                         // result name of "Song (Live)" matches a hit named "Song". The empty-name
-                        // guard is needed because any string contains "", so an empty hit name
-                        // would otherwise match every result.
-                        var hit = back.Contains(first.Name, StringComparison.OrdinalIgnoreCase)
-                               || (!string.IsNullOrEmpty(first.Name) && first.Name.Contains(back, StringComparison.OrdinalIgnoreCase));
+                        // guards are needed because any string contains "", so an empty name on
+                        // either side would otherwise match every result.
+                        var hit = !string.IsNullOrEmpty(first.Name) && !string.IsNullOrEmpty(back)
+                               && (back.Contains(first.Name, StringComparison.OrdinalIgnoreCase) || first.Name.Contains(back, StringComparison.OrdinalIgnoreCase));
                         Console.WriteLine($"[detailfill] 详情归属={back}  命中={hit}");
 
                         var got2 = Metadata.DetailFrom("gci", d);

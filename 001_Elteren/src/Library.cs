@@ -720,7 +720,7 @@ VALUES($fp, 'audio', $title, $norm, $artist, $album, $dur, 0, 0, $codec, $now, $
     }
 
     /// <summary>path 是 root 本身或在它底下（分隔符两种写法都认，不分大小写）。</summary>
-    private static bool Within(string path, string root)
+    internal static bool Within(string path, string root)
     {
         var p = Combine("", path).TrimEnd(Path.DirectorySeparatorChar);
         var r = Combine("", root).TrimEnd(Path.DirectorySeparatorChar);

@@ -300,9 +300,10 @@ public partial class MainWindow
         var before = _queue.Select(x => x.Fingerprint).ToList();
         ShowQueue();
         var queueBox = _queuePanel;
-        if (queueBox == null)
+        // The drag below moves the first row to the third place, so it needs three tracks.
+        if (queueBox == null || before.Count < 3)
         {
-            Program.Log("[queue-drag] 没拿到队列面板，跳过");
+            Program.Log(queueBox == null ? "[queue-drag] 没拿到队列面板，跳过" : "[queue-drag] 曲库不到三首，跳过");
         }
         else
         {

@@ -238,11 +238,15 @@ public class LibraryTests
     [Fact]
     public void OrganizeApplyMovesFilesAndRekeysRows()
     {
-        var root = Scanned(Fresh());
+        var dir = Fresh();
+        var root = Scanned(dir);
+        // A sibling folder whose name starts with the root's name is not under the root.
+        Wav(Path.Combine(dir, "music-2", "四.wav"), "四", "丙", "单曲", 0);
+        Scanner.Scan(Path.Combine(dir, "music-2"), null, "local", null);
         var old = Library.Load().Tracks.Single(t => t.Title == "三");
         Library.SaveProgress(old.Fingerprint, 1234, 0, false);
         // As --organize ROOT --apply: the tracks under root, the layout/naming keys, Plan, Apply.
-        var tracks = Library.Load().Tracks.Where(t => t.Path.StartsWith(root, StringComparison.OrdinalIgnoreCase)).ToList();
+        var tracks = Library.Load().Tracks.Where(t => Library.Within(t.Path, root)).ToList();
         var r = Organizer.Apply(Organizer.Plan(tracks, root, "artist", "artist-title"), root);
         Assert.True((r.Moved, r.Skipped, r.Failed) == (3, 0, 0), string.Join("\n", r.Errors));
 
@@ -253,7 +257,7 @@ public class LibraryTests
         Assert.Null(Library.TrackByFingerprint(old.Fingerprint));
         // A rescan finds every moved file under the fingerprint Library gave it: no duplicates, nothing missing.
         Assert.Equal(0, Scanner.Scan(root, null, "local", null).Missing);
-        Assert.Equal(3, Library.TotalTracks());
+        Assert.Equal(4, Library.TotalTracks());
     }
 
     [Fact]
