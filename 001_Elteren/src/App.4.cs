@@ -31,12 +31,11 @@ namespace Elteren
                     // Polls up to 40 times at 25 ms, so the queued send request gets about one
                     // second to appear after the data connection is accepted; past that the
                     // connection is dropped with nothing sent.
-                    for (int i = 0; i < 40 && _pending is null; i++)
+                    for (int i = 0; i < 40 && !_pending.ContainsKey(control); i++)
                         await System.Threading.Tasks.Task.Delay(25);
-                    if (_pending is not { } cur) return;
-                    // Clearing the request before sending means each queued request is served by
+                    // Taking the request out before sending means each queued request is served by
                     // one data connection only.
-                    _pending = null;
+                    if (!_pending.TryRemove(control, out var cur)) return;
                     Stream s = c.GetStream();
                     if (_tls && _cert is not null)
                     {

@@ -208,10 +208,11 @@ public partial class App
             UseShellExecute = false,
         };
         using var proc = Process.Start(psi)!;
-        // Output is drained before waiting so the script cannot block on a full pipe.
-        proc.StandardOutput.ReadToEnd();
-        var err = proc.StandardError.ReadToEnd();
+        // Both pipes drain at once while waiting, so the script cannot block on a full pipe and a
+        // hung script still runs into the 60 s limit.
+        var drain = Task.WhenAll(proc.StandardOutput.ReadToEndAsync(), proc.StandardError.ReadToEndAsync());
         proc.WaitForExit(60000);
+        var err = drain.Wait(1000) ? drain.Result[1] : "";
         var log = Path.Combine(Update.WorkDir, "apply.log");
         var lines = File.Exists(log) ? File.ReadAllLines(log) : Array.Empty<string>();
         // The log is removed so the next run reports only its own lines.
@@ -256,7 +257,11 @@ public partial class App
         private readonly TcpListener _listener;
         private readonly bool _tls;
         private global::System.Security.Cryptography.X509Certificates.X509Certificate2? _cert;
-        private (bool Retr, string Arg)? _pending;
+        /// <summary>
+        /// The LIST or RETR each session has queued for its next data connection, keyed by that
+        /// session's control stream.
+        /// </summary>
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<Stream, (bool Retr, string Arg)> _pending = new();
 
         public MiniFtp(string root, int port, string flavor)
         {
@@ -378,10 +383,12 @@ public partial class App
                         case "PWD":
                             await Write(control, $"257 \"{cwd}\""); break;
                         case "CWD":
-                            // cwd takes the new path before the existence check, so after a 550
-                            // later commands still resolve against the missing directory.
-                            cwd = Resolve(cwd, arg);
-                            await Write(control, Directory.Exists(Disk(cwd)) ? "250 OK" : "550 no such dir"); break;
+                            // cwd takes the new path only when it exists, so after a 550 later
+                            // commands still resolve against the old directory.
+                            var dir = Resolve(cwd, arg);
+                            var there = Directory.Exists(Disk(dir));
+                            if (there) cwd = dir;
+                            await Write(control, there ? "250 OK" : "550 no such dir"); break;
                         case "PASV":
                             var data = new TcpListener(IPAddress.Loopback, 0);
                             data.Start();
@@ -389,18 +396,18 @@ public partial class App
                             // Passive port as two bytes, high then low. For port 50123 that is
                             // 50123/256 = 195 and 50123%256 = 203, giving "(127,0,0,1,195,203)".
                             await Write(control, $"227 Entering Passive Mode (127,0,0,1,{dep.Port / 256},{dep.Port % 256})");
-                            // _pending is read when the data connection is accepted, not when
-                            // PASV runs. Whichever LIST or RETR last set it is what gets sent.
-                            // It is one field shared by every session on this server.
+                            // The session's entry in _pending is read when the data connection is
+                            // accepted, not when PASV runs, so a LIST or RETR sent just after the
+                            // connection still gets there; other sessions have their own entries.
                             _ = AcceptLoop(data, control);
                             break;
                         case "LIST":
                             if (!authed) { await Write(control, "530 login first"); break; }
-                            var p = Resolve(cwd, arg); _pending = (false, p); Dirs.Add(p);
+                            var p = Resolve(cwd, arg); _pending[control] = (false, p); Dirs.Add(p);
                             await Write(control, "150 here comes the list"); break;
                         case "RETR":
                             if (!authed) { await Write(control, "530 login first"); break; }
-                            _pending = (true, Resolve(cwd, arg));
+                            _pending[control] = (true, Resolve(cwd, arg));
                             await Write(control, "150 here comes the file"); break;
                         case "QUIT":
                             await Write(control, "221 bye"); return;
@@ -461,7 +468,8 @@ public partial class App
             // Absolute arguments collapse leading slashes, so "//x" becomes "/x".
             if (a.StartsWith('/')) return "/" + a.TrimStart('/');
             // At the root, "/" trims to "", GetDirectoryName gives null, and the path stays "/".
-            if (a == "..") { var up = Path.GetDirectoryName(cwd.TrimEnd('/')); return up == null ? "/" : up + "/"; }
+            // GetDirectoryName answers with '\' on Windows, so its result is turned back into '/'.
+            if (a == "..") { var up = Path.GetDirectoryName(cwd.TrimEnd('/'))?.Replace('\\', '/'); return up == null ? "/" : up.TrimEnd('/') + "/"; }
             // Relative names join onto cwd, e.g. "/a/" plus "b" gives "/a/b".
             return cwd.TrimEnd('/') + "/" + a;
         }
