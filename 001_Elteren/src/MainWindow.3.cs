@@ -414,6 +414,8 @@ public sealed partial class MainWindow : Window
             return;
         }
         SelectPage("all");
+        // As in ShowPlaylist, the list page is built with this playlist as the open one.
+        _viewPlaylist = list;
         ShowListPage(ListMode.Fixed, list.Name, tracks.Count, "", tracks, "playlist");
         // Playback starts from the first track the library returns for the playlist.
         PlayTrack(tracks[0]);
@@ -444,11 +446,11 @@ public sealed partial class MainWindow : Window
         {
             var name = Prompt("新建歌单", "给这张歌单起个名字", $"新歌单 {_playlists.Count + 1}");
             if (string.IsNullOrWhiteSpace(name)) return;
-            Library.CreatePlaylist(name.Trim());
+            var id = Library.CreatePlaylist(name.Trim());
             _playlists = Library.Playlists();
-            // The new playlist is found by its trimmed name; with several lists of that name, the
-            // first one is used.
-            var created = _playlists.FirstOrDefault(p => p.Name == name.Trim());
+            // The new playlist is found by the id CreatePlaylist returned, so an older list of the
+            // same name is never picked.
+            var created = _playlists.FirstOrDefault(p => p.Id == id);
             if (created == null)
                 return;
             Library.AddToPlaylist(created.Id, track.Fingerprint);
@@ -464,9 +466,9 @@ public sealed partial class MainWindow : Window
     {
         BarMeta.Text = text;
         // Each call gets its own timer. After 4 s it puts the normal now-playing text back with
-        // UpdateNow, so the message holds only briefly.
+        // UpdateNow, unless a later toast or song has replaced this message by then.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-        timer.Tick += (_, _) => { timer.Stop(); UpdateNow(); };
+        timer.Tick += (_, _) => { timer.Stop(); if (BarMeta.Text == text) UpdateNow(); };
         timer.Start();
     }
 

@@ -188,11 +188,14 @@ public sealed partial class MainWindow : Window
         if (store == null) { _flash = "这个地址认不出来：" + why; SelectPage("sources"); return _flash!; }
 
         // 试连一下就回来，别让用户以为卡死了
+        // A pull already running keeps the busy flag and its cancel source, so Stop still reaches
+        // it and no second pull starts while this probe runs.
+        bool mine = !_pulling;
         _pulling = true;
         // The 25-second timeout cancels the token passed to List, so a silent host surfaces as
         // OperationCanceledException and the "no reply" message instead of hanging the add flow.
         var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
-        _storePull = cts;
+        if (mine) _storePull = cts;
         _flash = "正在试连一下…";
         SelectPage("sources");
         string? fail = null;
@@ -204,8 +207,7 @@ public sealed partial class MainWindow : Window
             catch (OperationCanceledException) { fail = "二十多秒没回话，先停了。地址或网络确认后再试。"; return -1; }
             catch (Exception ex) { fail = ex.Message; return -1; }
         });
-        _pulling = false;
-        _storePull = null;
+        if (mine) { _pulling = false; _storePull = null; }
         if (fail != null) { _flash = "连不上：" + fail; SelectPage("sources"); return _flash; }
 
         _flash = n == 0

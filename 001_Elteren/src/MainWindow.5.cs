@@ -553,7 +553,7 @@ namespace Elteren {
             }
 
             try {
-                var (cover, plays) = await Online.FetchAlbumExtraAsync(c);
+                var (cover, year) = await Online.FetchAlbumExtraAsync(c);
                 if (coverOnly) {
                     // Cover-only mode requires a non-empty cover. With no cover bytes, nothing is
                     // written.
@@ -572,10 +572,10 @@ namespace Elteren {
                     return;
                 }
 
-                // For the year field, the plays value from the album lookup is used first, then
-                // the candidate's year, then the track's existing year. The track number is always
+                // For the year field, the year from the album lookup is used first, then the
+                // candidate's year, then the track's existing year. The track number is always
                 // kept from the local track.
-                Library.SaveDetail(t.Fingerprint, c.Title, c.Artist, c.Album, plays ?? c.Year ?? t.Year, t.TrackNo, c.Genre ?? t.Genre, cover, 1);
+                Library.SaveDetail(t.Fingerprint, c.Title, c.Artist, c.Album, year ?? c.Year ?? t.Year, t.TrackNo, c.Genre ?? t.Genre, cover, 1);
                 if (cover is { Length: > 0 }) {
                     await Online.CacheCoverAsync(cover);
                 }

@@ -388,8 +388,7 @@ public sealed partial class MainWindow
 
         _artistShown = end;
         _plainMore = _artistShown < _artistAll.Count;
-        if (_plainMore)
-            PlainSub.Text = $"已显示 {_artistShown} / {_artistAll.Count} 位 · 往下滚继续";
+        PlainSub.Text = _plainMore ? $"已显示 {_artistShown} / {_artistAll.Count} 位 · 往下滚继续" : $"{_artistAll.Count} 位";
 
         if (needCover.Count > 0)
         {
@@ -483,7 +482,7 @@ public sealed partial class MainWindow
     }
 
     string FolderCaption =>
-        _folderAll.Count > 120
+        _folderShown < _folderAll.Count
             ? $"已显示 {_folderShown} / {_folderAll.Count} 个目录 · 往下滚继续加载"
             : $"{_folderRoots} 个来源 · {_folderAll.Count} 个目录";
 
@@ -594,8 +593,7 @@ public sealed partial class MainWindow
 
         _folderShown = end;
         _plainMore = _folderShown < _folderAll.Count;
-        if (_plainMore)
-            PlainSub.Text = FolderCaption;
+        PlainSub.Text = FolderCaption;
     }
 
     static string FolderTitle(string root, string rel)

@@ -89,6 +89,8 @@ public partial class MiniWindow : Window
         BarHit.CaptureMouse();
         BarHit.Opacity = 1.0;
         Knob.Visibility = Visibility.Visible;
+        // Starts from where the song is, so a bar that cannot be measured seeks nowhere else.
+        _barTarget = _owner.Position.TotalSeconds;
         DragBarTo(e.GetPosition(BarHit).X);
         e.Handled = true;
     }

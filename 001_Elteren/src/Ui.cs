@@ -679,6 +679,8 @@ public static class Ui
                 HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new Thickness(0, 0, 0, 2),
                 Padding = new Thickness(8, 6, 8, 6),
+                // Click fires on the press, while the left button still reads as pressed.
+                ClickMode = System.Windows.Controls.ClickMode.Press,
             };
             row.Click += (_, _) =>
             {
@@ -700,8 +702,11 @@ public static class Ui
             if (System.Windows.Input.Mouse.LeftButton != System.Windows.Input.MouseButtonState.Pressed) return false;
             // Ticks are 100 ns each, so 3,800,000 ticks is 380 ms. A click counts as a double
             // click only while the left button still reads as pressed and it falls inside that
-            // window measured from _lastClickTicks.
-            return DateTime.UtcNow.Ticks - _lastClickTicks < 3800000L;
+            // window measured from _lastClickTicks, the time of the click before it.
+            var now = DateTime.UtcNow.Ticks;
+            var dbl = now - _lastClickTicks < 3800000L;
+            _lastClickTicks = now;
+            return dbl;
         }
 
         void AddHint(string text)
