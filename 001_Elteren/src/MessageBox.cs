@@ -51,9 +51,9 @@ public static class Text
         // 整段解出来还是不对（可能夹着智能引号），把智能引号换成 ASCII 引号再试。
         string desmarted = s.Replace('‘', '\'').Replace('’', '\'').Replace('“', '"').Replace('”', '"');
         // Replace hands back the same instance when there is nothing to replace. So this branch
-        // only runs when at least one smart quote was swapped and the swap alone already shows
-        // Chinese.
-        if (!ReferenceEquals(desmarted, s) && HasCjk(desmarted))
+        // only runs when at least one smart quote was swapped and the swap alone already reads
+        // right (Chinese and no U+FFFD).
+        if (!ReferenceEquals(desmarted, s) && LooksRight(desmarted))
             return desmarted;
         string @fixed = Decode(Latin1Bytes(desmarted));
         if (LooksRight(@fixed)) return @fixed;

@@ -232,9 +232,16 @@ namespace Elteren
             _output = new WaveOutEvent { DeviceNumber = DeviceNumber, DesiredLatency = 140, NumberOfBuffers = 3 };
             _output.PlaybackStopped += (_, e) =>
             {
-                // Playback that stopped with an error raises neither TrackEnded nor StateChanged.
+                // Playback that stopped with an error (a device pulled out) is logged and drops the
+                // wish to play, so the interface shows it stopped; it raises no TrackEnded.
                 if (e.Exception is not null)
+                {
+                    Program.Log("[play] 播放出错停了：" + e.Exception.Message);
+                    _wantPlay = false;
+                    _timer.Stop();
+                    StateChanged?.Invoke();
                     return;
+                }
                 // Stop() 正常收尾也会走这里。只有真的到曲尾才算 TrackEnded
                 if (_stream != null && _stream.CurrentTime >= Length - TimeSpan.FromMilliseconds(400))
                     TrackEnded?.Invoke();

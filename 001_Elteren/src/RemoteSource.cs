@@ -154,7 +154,7 @@ public static class RemoteSource
             {
                 // Seconds become milliseconds: 215.4 becomes 215400.
                 if (d.ValueKind == JsonValueKind.Number && d.TryGetDouble(out var sec)) dur = (int)Math.Round(sec * 1000);
-                else if (d.ValueKind == JsonValueKind.String && double.TryParse(d.GetString(), out var s2)) dur = (int)Math.Round(s2 * 1000);
+                else if (d.ValueKind == JsonValueKind.String && double.TryParse(d.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s2)) dur = (int)Math.Round(s2 * 1000);
             }
             // Negative values or anything over 24 hours are treated as unknown.
             if (dur < 0 || dur > 86_400_000) dur = 0;
@@ -178,11 +178,14 @@ public static class RemoteSource
         // file:// 用 Uri 拼接后取本地路径
         if (baseUri.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
         {
-            // Raw values that make an invalid URI are returned unchanged.
-            try { return new Uri(new Uri(baseUri), raw).LocalPath; }
+            // Raw values that make an invalid URI are returned unchanged. '%' and '#' are escaped
+            // first, so a file name holding them is not read as an escape or a fragment.
+            try { return new Uri(new Uri(baseUri), raw.Replace("%", "%25").Replace("#", "%23")).LocalPath; }
             catch { return raw; }
         }
-        // Reached only for web bases, where exactly one slash joins base and path.
+        // Reached only for web bases. A path starting with '/' is taken from the server's root;
+        // any other path joins the base with exactly one slash.
+        if (raw.StartsWith('/')) return new Uri(new Uri(baseUri), raw).AbsoluteUri;
         return baseUri.TrimEnd('/') + "/" + raw.TrimStart('/');
     }
     private static string BaseName(string url)
@@ -207,7 +210,7 @@ public static class RemoteSource
     private static string labelOf(string address)
     {
         // 不把整串写进来：只取主机名或文件名
-        if (Uri.TryCreate(address, UriKind.Absolute, out var u)) return u.Host;
+        if (Uri.TryCreate(address, UriKind.Absolute, out var u) && !u.IsFile) return u.Host;
         return Path.GetFileNameWithoutExtension(address);
     }
 

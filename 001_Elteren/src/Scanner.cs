@@ -279,9 +279,10 @@ DELETE FROM source   WHERE id = $id;";
         var grand = parent == null ? null : Path.GetDirectoryName(parent);
         var grandName = grand == null ? "" : Path.GetFileName(grand);
         var rootTrimmed = Path.TrimEndingDirectorySeparator(root);
-        // atRoot is true when the file sits one level below the root, i.e. its grandparent is the
-        // root, so the root folder's name is never taken as artist.
-        bool atRoot = grand != null && string.Equals(Path.TrimEndingDirectorySeparator(grand), rootTrimmed, StringComparison.OrdinalIgnoreCase);
+        // atRoot is true when the file sits in the root or one level below it, i.e. its parent or
+        // grandparent is the root, so neither the root's name nor a folder above it is taken as artist.
+        bool atRoot = grand != null && (string.Equals(Path.TrimEndingDirectorySeparator(grand), rootTrimmed, StringComparison.OrdinalIgnoreCase)
+                                        || string.Equals(Path.TrimEndingDirectorySeparator(parent!), rootTrimmed, StringComparison.OrdinalIgnoreCase));
         // The parent folder is used as album only when it has more than one character and no
         // extension.
         if (string.IsNullOrWhiteSpace(m.Album) && parentName.Length > 1 && !Path.HasExtension(parentName)) m.Album = parentName;

@@ -179,10 +179,9 @@ public static class SyncHub
         if (s.Contains("ipad") || s.Contains("tablet")) return "tablet";
         if (s.Contains("android") || s.Contains("iphone") || s.Contains("ipod")
             || s.Contains("mobile")) return "phone";
-        if (s.Contains("windows") || s.Contains("macintosh") || s.Contains("linux")
+        if (s.Contains("windows") || s.Contains("macintosh") || (s.Contains("linux") && !s.Contains("linux armv"))
             || s.Contains("darwin")) return "desktop";
-        // This check runs after the desktop rule, so any string containing "linux" is already
-        // "desktop". That includes "linux armv", which never reaches this check.
+        // The desktop rule leaves "linux armv" (a board) to this check.
         if (s.Contains("esp32") || s.Contains("embedded") || s.Contains("linux armv")
             || s.Contains("elteren")) return "embedded";
         return "unknown";
@@ -245,7 +244,7 @@ public static class SyncHub
                     {
                         using var content = new StringContent(json, Encoding.UTF8, "application/json");
                         var url = WithToken(d.Callback!, LanServer.TokenOrNull());
-                        var resp = await Http.PostAsync(url, content, cancel).ConfigureAwait(false);
+                        using var resp = await Http.PostAsync(url, content, cancel).ConfigureAwait(false);
                         // A 2xx answer counts as a sign of life and refreshes the device's online
                         // time, keeping the kind it already has.
                         if (resp.IsSuccessStatusCode) Touch(d.Id, d.Address, null, d.Kind);
