@@ -65,6 +65,8 @@ public partial class CapsuleWindow : Window
         if (_owner.Current == null) return;
         _barDrag = true;
         BarHit.CaptureMouse();
+        // 从当前位置起拖：量不出进度条时松手也不会跳到上一回的旧位置。
+        _barTarget = _owner.Position.TotalSeconds;
         DragBarTo(e.GetPosition(BarHit).X);
         e.Handled = true;
     }
