@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace Elteren;
-
-public sealed partial class MainWindow : Window
-{
-}
