@@ -29,10 +29,10 @@ namespace Elteren.Setup;
 internal static class Installer
 {
     // 卸载记录在注册表里的默认位置（「设置 → 应用」里列出的那一项）
-    private const string RegBase = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ElterenMusic";
-    private const string AppId = "游山·音乐";
+    private const string DefaultRegKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ElterenMusic";
+    private const string AppName = "游山·音乐";
 
-    private static string RegKey { get; set; } = RegBase;
+    private static string RegKey { get; set; } = DefaultRegKey;
 
     [STAThread]
     private static int Main(string[] args)
@@ -108,7 +108,7 @@ internal static class Installer
         // This overwrites any earlier marker, so only the latest install's shortcuts are recorded.
         File.WriteAllText(marker, JsonSerializer.Serialize(new
         {
-            app = AppId,
+            app = AppName,
             version,
             installedAt = DateTime.Now.ToString("O"),
             appExe,
@@ -134,7 +134,7 @@ internal static class Installer
     private static int Uninstall(bool quiet, string[] args)
     {
         // --target takes precedence over the recorded InstallLocation.
-        var target = Value(args, "--target") ?? Microsoft.Win32.Registry.CurrentUser
+        var target = Value(args, "--target") ?? Registry.CurrentUser
             .OpenSubKey(RegKey)?.GetValue("InstallLocation") as string;
         if (string.IsNullOrWhiteSpace(target))
         {
@@ -194,7 +194,7 @@ internal static class Installer
                 "卸载完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
         // The registry entry is removed last, once the folder is gone. A missing key, as after
         // --no-registry, is not an error.
-        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegKey, throwOnMissingSubKey: false); } catch { }
+        try { Registry.CurrentUser.DeleteSubKeyTree(RegKey, throwOnMissingSubKey: false); } catch { }
         return 0;
     }
 
@@ -324,7 +324,7 @@ internal static class Installer
         link.WorkingDirectory = target;
         // ",0" selects the first icon embedded in the exe.
         link.IconLocation = Path.Combine(target, appExe) + ",0";
-        link.Description = AppId;
+        link.Description = AppName;
         link.Save();
         return path;  // 回填卸载记录：卸载删的只认记录，不凭空猜
     }
@@ -334,14 +334,14 @@ internal static class Installer
     {
 #pragma warning disable CA1416
         using var k = Registry.CurrentUser.CreateSubKey(RegKey);
-        k.SetValue("DisplayName", AppId);
+        k.SetValue("DisplayName", AppName);
         k.SetValue("DisplayVersion", version);
         k.SetValue("Publisher", "garnevio");
         k.SetValue("InstallLocation", target);
         k.SetValue("DisplayIcon", Path.Combine(target, appExe));
         // Quoted because the setup exe's path may contain spaces. A custom --reg-name is passed on,
         // so the uninstall started from the app list looks under this same key.
-        var regName = RegKey == RegBase ? "" : $" --reg-name \"{RegKey.Substring(RegKey.LastIndexOf('\\') + 1)}\"";
+        var regName = RegKey == DefaultRegKey ? "" : $" --reg-name \"{RegKey.Substring(RegKey.LastIndexOf('\\') + 1)}\"";
         k.SetValue("UninstallString", $"\"{Application.ExecutablePath}\" --uninstall{regName}");
         k.SetValue("QuietUninstallString", $"\"{Application.ExecutablePath}\" --uninstall --quiet{regName}");
         k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
