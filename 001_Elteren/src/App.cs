@@ -13,7 +13,7 @@ namespace Elteren;
 
 public partial class App : System.Windows.Application
 {
-    // 计划步骤 1 的自检探针：只建库、入库、写一条详情，打印曲名/年份/曲序/体裁
+    // 自检探针：只建库、入库、写一条详情，打印曲名/年份/曲序/体裁
     private void RunDetailProbe()
     {
         try
@@ -36,7 +36,7 @@ public partial class App : System.Windows.Application
             var back = Library.Load().Tracks.First(x => x.Fingerprint == t.Fingerprint);
             Console.WriteLine($"[detailcheck] save title={back.Title} artist={back.Artist} album={back.Album} " +
                               $"year={back.Year} track={back.TrackNo} genre={back.Genre}");
-            // 步骤 4 的自检：歌词存取、偏移存取、透传字段写进 snapshot
+            // 自检：歌词存取、偏移存取、透传字段写进 snapshot
             Library.SaveLyricText(t.Fingerprint, "[00:00.10]自检第一行\n[00:05.20]自检第二行", "manual", true);
             var lyric = Library.LoadLyric(t.Fingerprint)?.Replace("\n", "\\n");
             // LoadLyric is called again because the printed copy has its newlines escaped and
@@ -46,7 +46,7 @@ public partial class App : System.Windows.Application
                               $"来源认得出={Library.LyricSource(t.Fingerprint)}（搜资料时顺带补歌词会先看这个，manual 就不动）");
             Library.SaveLyricOffset(t.Fingerprint, 400);
             Console.WriteLine($"[detailcheck] offset={Library.LoadLyricOffset(t.Fingerprint)}");
-            // 音量（任务02）：经 Library.SetSetting 存，云快照里要带上
+            // 音量：经 Library.SetSetting 存，云快照里要带上
             Library.SetSetting("volume", "0.42");
             Library.SetSetting("volumeAt", "1700000000000");
             var snapWithVol = Cloud.BuildSnapshot();
@@ -64,7 +64,7 @@ public partial class App : System.Windows.Application
             var sideLyric = Library.ReadSidecarLyric(sideMp3);
             Console.WriteLine($"[detailcheck] sidecar lines={Lrc.Parse(sideLyric).Count} first={(sideLyric ?? "").Split('\n')[0]}");
             System.IO.Directory.Delete(sideDir, recursive: true);
-            // 文件夹分组（任务03）：DirOfRel + FolderSummaries + TracksOfFolder
+            // 文件夹分组：DirOfRel + FolderSummaries + TracksOfFolder
             Console.WriteLine($"[detailcheck] dir {Library.DirOfRel("盘A\\专辑0\\x.mp3")} | {Library.DirOfRel("x.mp3")} | {Library.DirOfRel("a/b/")}");
             var mismatch = 0;
             var folders  = Library.FolderSummaries();
@@ -89,13 +89,13 @@ public partial class App : System.Windows.Application
                 if (inFolder.Count < total || foreign > 0) mismatch++;
             }
             Console.WriteLine($"[detailcheck] folders={folders.Count} mismatch={mismatch}");
-            // 在线资料（任务03）：搜索用的曲名
+            // 在线资料：搜索用的曲名
             var queries = new[] { "阿刁 (Live)", "花香 [explicit]", "晴天 - 伴奏",
                 "Lift Off", "Drift Away", "Dancing With Myself", "Love+You",
                 "Hello My Love", "沧海一声笑 (feat. 张三)" };
             Console.WriteLine("[detailcheck] query " + string.Join(" | ",
                 queries.Select(x => $"{x} → 「{Online.QueryTitle(x)}」")));
-            // 本地封面（任务03）：生成一张小图设为封面再读回来
+            // 本地封面：生成一张小图设为封面再读回来
             var probeImg = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ys-cover.bmp");
             var pix = System.Windows.Media.Imaging.BitmapSource.Create(8, 8, 96, 96,
                 System.Windows.Media.PixelFormats.Bgr32, null, new byte[8 * 8 * 4], 8 * 4);
@@ -108,7 +108,7 @@ public partial class App : System.Windows.Application
             Console.WriteLine($"[detailcheck] local cover saved={savedPath != null} url=" +
                 $"{withCover?.CoverUrl?[..Math.Min(8, withCover?.CoverUrl?.Length ?? 0)]} " +
                 $"read={Covers.For(withCover!) != null} album={Covers.ForAlbum(withCover!) != null}");
-            // 任务 06 踩坑自检：本地图联网覆盖 / 撤销保留 / 还原入库 / 删图
+            // 踩坑自检：本地图联网覆盖 / 撤销保留 / 还原入库 / 删图
             Library.SaveMetadata(coverTrack.Fingerprint, "自检曲名", "自检歌手", "自检专辑", 2020,
                 "https://example.com/auto.jpg", human: false);                 // 联网刮削：不该覆盖本地图
             Library.SaveDetail(coverTrack.Fingerprint, "自检曲名", "自检歌手", "自检专辑", 2020, 1,
@@ -166,7 +166,7 @@ public partial class App : System.Windows.Application
                               $"py={cleared.Py ?? "null"} read={(Covers.For(cleared) == null ? "no-img" : "img")} " +
                               $"orphan-gone={!System.IO.File.Exists(savedPath2)}");
             System.IO.File.Delete(probeImg);
-            // 整理（任务04）：搬文件同时搬它自己的曲库记录
+            // 整理：搬文件同时搬它自己的曲库记录
             var moveDest = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elteren-move-dest");
             System.IO.Directory.CreateDirectory(moveDest);
             // Uses the fifth and sixth tracks, so the library needs at least six or First throws
@@ -187,7 +187,7 @@ public partial class App : System.Windows.Application
             Console.WriteLine($"[detailcheck] move a={moved!.Title}/{moved.Year} old-gone={Library.TrackByFingerprint(mt.Fingerprint) == null} " +
                               $"b-ok={newFp2 != newFp && Library.TrackByFingerprint(newFp2) != null} " +
                               $"locked-kept={Library.IsMetaEdited(newFp)}");
-            // 删除（任务04）：只动曲库记录不删文件
+            // 删除：只动曲库记录不删文件
             var before = Library.Load().Tracks.Count;
             // Removal drops only the library row; the song file stays on disk.
             var removed = Library.RemoveTrack(t.Fingerprint);
@@ -198,7 +198,7 @@ public partial class App : System.Windows.Application
         Current.Shutdown();
     }
 
-    // 步骤 5 的连云自检：未登录时推送、拉取，以及用错误密码登录
+    // 连云自检：未登录时推送、拉取，以及用错误密码登录
     private void RunCloudProbe(string[] args)
     {
         // The cloud calls run off the UI thread, so shutdown has to go back through the
@@ -228,7 +228,7 @@ public partial class App : System.Windows.Application
         });
     }
 
-    // 任务 02 的拖动自检：每种后缀挑一首，静音开播后拖动，
+    // 拖动自检：每种后缀挑一首，静音开播后拖动，
     // 打印拖到的位置对不对。
     private void RunSeekProbe()
     {

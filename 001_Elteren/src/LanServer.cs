@@ -117,7 +117,7 @@ public sealed class LanServer : IDisposable
         if (path == "/" || path == "/index.html") SyncHub.Touch(clientId, remote, agent);
 
         // ------------------------------------------------------------------
-        // 3A-2 这个设备是谁：它自己说的名字、种类、平台、角色。
+        // 这个设备是谁：它自己说的名字、种类、平台、角色。
 
         // POST /sync/hello — 它主动报到
         if (method == "POST" && path == "/sync/hello")
@@ -223,10 +223,6 @@ public sealed class LanServer : IDisposable
 
         await WriteStatus(stream, 404, "not found");
     }
-
-    // =========================================================================
-    // 3A-2
-    // =========================================================================
 
     /// <summary>设备主动报到：它自己的名字、种类、平台、角色。</summary>
     string HandleHello(string body, string remote, string agent)

@@ -48,7 +48,7 @@ public static class Scanner
 
         using var c = Open();
 
-        // 本卷先全标失联，扫到的再洗白（《月亮》九五）
+        // 本卷先全标失联，扫到的再洗白
         using (var cmd = c.CreateCommand())
         {
             cmd.CommandText = "INSERT INTO source(id, kind, root, label, added_at) VALUES($id, $kind, $root, $label, $at) " +
@@ -286,7 +286,7 @@ DELETE FROM source   WHERE id = $id;";
         // The parent folder is used as album only when it has more than one character and no
         // extension.
         if (string.IsNullOrWhiteSpace(m.Album) && parentName.Length > 1 && !Path.HasExtension(parentName)) m.Album = parentName;
-        // 直接放在媒体夹（/歌曲库/xxx.mp3）不把媒体夹名当艺人（《月亮》一二七·三）
+        // 直接放在媒体夹（/歌曲库/xxx.mp3）不把媒体夹名当艺人
         if (!atRoot && string.IsNullOrWhiteSpace(m.Artist) && grandName.Length > 1 && !Path.HasExtension(grandName)) m.Artist = grandName;
         return m;
     }
