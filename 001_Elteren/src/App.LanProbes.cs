@@ -48,8 +48,8 @@ public partial class App : System.Windows.Application
                 var body = await ok.Content.ReadAsStringAsync();
                 // This gives the window time to act on the accepted push before it is probed.
                 await Task.Delay(1500);
-                // PeerProbe reads window state, so it has to run on the UI thread. Item1 is the
-                // fingerprint, Item2 the position in seconds and Item3 a detail string.
+                // PeerProbe reads window state, so it has to run on the UI thread. Its pos is
+                // in seconds.
                 var seen = win.Dispatcher.Invoke(() => win.PeerProbe());
 
                 // GET /sync/state 不带令牌应被拒绝。
@@ -61,8 +61,8 @@ public partial class App : System.Windows.Application
                                   $"跟随中={SyncHub.IsFollowing}");
                 // The position counts as matched from 14 to 20 s. That allows for the 1.5 s wait
                 // and any delay in applying the push.
-                Console.WriteLine($"[peer] 落到这首歌={seen.Item1 == pick.Fingerprint} 位置对上={seen.Item2 >= 14 && !(seen.Item2 > 20)} " +
-                                  $"细节=[{seen.Item3}] 期望={Trunc(pick.Title, 20)} @15s");
+                Console.WriteLine($"[peer] 落到这首歌={seen.fp == pick.Fingerprint} 位置对上={seen.pos >= 14 && !(seen.pos > 20)} " +
+                                  $"细节=[{seen.label}] 期望={Trunc(pick.Title, 20)} @15s");
 
                 // ---------- 重启续跟 / 陈旧报文不覆盖 ----------
                 var revived = await http.PostAsync(root + "/sync?t=" + Uri.EscapeDataString(token),
@@ -72,8 +72,8 @@ public partial class App : System.Windows.Application
                 // This push carries revision 3, far below the earlier 424242, and moves to 40 s.
                 // The check expects it to be followed anyway, as after a peer restart, landing
                 // between 39 and 46 s.
-                Console.WriteLine($"[peer] 重启续跟={(int)revived.StatusCode} 挪到新位置={revinSeen.Item2 >= 39 && !(revinSeen.Item2 > 46)} " +
-                                  $"细节=[{revinSeen.Item3}]");
+                Console.WriteLine($"[peer] 重启续跟={(int)revived.StatusCode} 挪到新位置={revinSeen.pos >= 39 && !(revinSeen.pos > 46)} " +
+                                  $"细节=[{revinSeen.label}]");
 
                 // Revision 2 is below the 3 just accepted, and it points back to 9 s. The check
                 // expects the position to stay at 39 s or later.
@@ -84,7 +84,7 @@ public partial class App : System.Windows.Application
                 // IsFollowing is read after the stale push to report whether this machine has
                 // stopped broadcasting its own state while it follows.
                 var stopped = SyncHub.IsFollowing;
-                Console.WriteLine($"[peer] 旧包={(int)stale.StatusCode} 没被拽回={notDragged.Item2 >= 39} " +
+                Console.WriteLine($"[peer] 旧包={(int)stale.StatusCode} 没被拽回={notDragged.pos >= 39} " +
                                   $"本机不再往外广播={stopped}");
                 return;
             }

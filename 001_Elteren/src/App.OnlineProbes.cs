@@ -47,7 +47,7 @@ namespace Elteren
                     }
                     // The stream is disposed before the 226 reply so the client sees the data
                     // connection close before it hears the transfer is complete.
-                    try { await SendOver(s, cur.Item2, cur.Item1); } finally { s.Dispose(); }
+                    try { await SendOver(s, cur.Arg, cur.Retr); } finally { s.Dispose(); }
                     await Write(control, "226 Transfer complete");
                 }
                 catch (Exception ex) { LastError = ex.Message; }

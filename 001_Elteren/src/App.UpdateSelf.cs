@@ -81,7 +81,7 @@ public partial class App
         Library.SetSetting("updateChannel", manifest);  // 后面正式流程还要用
 
         // 正常下载：只进暂存，安装目录不动
-        var good = Update.FetchAsync().GetAwaiter().GetResult().Item1!;
+        var good = Update.FetchAsync().GetAwaiter().GetResult().info!;
         var staged = Update.DownloadPackageAsync(good).GetAwaiter().GetResult();
         var stagedMark = Path.Combine(Update.PayloadDir, "mark.txt");
         Console.WriteLine($"[stage] {staged}");

@@ -102,7 +102,7 @@ public sealed partial class MainWindow
                 break;
             case "artists":
             {
-                int artists = Library.MetaCounts().Item3;
+                int artists = Library.MetaCounts().Artists;
                 var body = BuildArtists();
                 ShowPlain("歌手", $"{artists} 位", body);
                 // The pager is set after ShowPlain, because ShowPlain resets _plainPager and
@@ -527,8 +527,8 @@ public sealed partial class MainWindow
         _folderShown = 0;
         _folderSrcLast = null;
         _folderPanel = panel;
-        // Item1 is the source id. Distinct ids give the number of sources shown in the caption.
-        _folderRoots = _folderAll.Select(f => f.Item1).Distinct().Count();
+        // Distinct source ids give the number of sources shown in the caption.
+        _folderRoots = _folderAll.Select(f => f.SourceId).Distinct().Count();
 
         if (_folderAll.Count == 0)
         {
@@ -570,25 +570,25 @@ public sealed partial class MainWindow
             // A source header is written whenever the source id changes from the previous row.
             // That state carries across batches through _folderSrcLast, and it assumes
             // FolderSummaries groups rows by source.
-            if (_folderSrcLast != f.Item1)
+            if (_folderSrcLast != f.SourceId)
             {
-                // With no display name (Item3), the last segment of the root path is used.
+                // With no display name (RootLabel), the last segment of the root path is used.
                 // Trailing separators are trimmed first, because GetFileName returns an empty
                 // string for a path that ends in one.
-                string name = string.IsNullOrWhiteSpace(f.Item3)
-                    ? Path.GetFileName(Path.TrimEndingDirectorySeparator(f.Item2))
-                    : f.Item3;
+                string name = string.IsNullOrWhiteSpace(f.RootLabel)
+                    ? Path.GetFileName(Path.TrimEndingDirectorySeparator(f.RootPath))
+                    : f.RootLabel;
                 panel.Children.Add(new TextBlock
                 {
-                    Text = name + "  ·  " + f.Item2,
+                    Text = name + "  ·  " + f.RootPath,
                     FontSize = 12,
                     Foreground = (Brush)FindResource("Ink25Brush"),
                     Margin = new Thickness(0, 16, 0, 6),
                     TextTrimming = TextTrimming.CharacterEllipsis
                 });
-                _folderSrcLast = f.Item1;
+                _folderSrcLast = f.SourceId;
             }
-            panel.Children.Add(FolderRow(f.Item1, f.Item2, f.Item4, f.Item5));
+            panel.Children.Add(FolderRow(f.SourceId, f.RootPath, f.Dir, f.TrackCount));
         }
 
         _folderShown = end;

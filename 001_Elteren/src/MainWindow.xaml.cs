@@ -46,7 +46,7 @@ public partial class MainWindow
     private string _organizeLayout = "album";
     private string _organizeNaming = "title";
     private List<Library.GroupSummary> _artistAll = new();
-    private List<(string, string, string, string, int)> _folderAll = new();
+    private List<(string SourceId, string RootPath, string RootLabel, string Dir, int TrackCount)> _folderAll = new();
     private readonly List<string> _lanUrls = new();
     private string _flash = "";
     private List<Library.PlaylistInfo> _playlists = new();
@@ -123,7 +123,7 @@ public partial class MainWindow
         _organizeLayout = Library.GetSetting("organizeLayout") ?? "album";
         _organizeNaming = Library.GetSetting("organizeNaming") ?? "title";
         var savedSkin = Library.GetSetting("skin");
-        if (!string.IsNullOrWhiteSpace(savedSkin) && SkinSets.Keys.Any(k => k.Item2 == savedSkin))
+        if (!string.IsNullOrWhiteSpace(savedSkin) && SkinSets.Keys.Any(k => k.Key == savedSkin))
             ApplySkin(savedSkin);
 
         // Player events can fire off the UI thread, so they are marshalled through the Dispatcher.
@@ -205,7 +205,7 @@ public partial class MainWindow
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var exists = Library.DbExists();
-        var lyricCount = Library.MetaCounts().Item1;
+        var lyricCount = Library.MetaCounts().Lyrics;
         // _total comes from the database, not from _all. The count shown stays right even though
         // only a window of tracks is loaded.
         _total = exists ? Library.TotalTracks() : 0;

@@ -87,7 +87,7 @@ public static class RemoteSource
 
         if (tracks.Count == 0) return new(false, "这份清单里没有曲目");
         // Replaces everything stored before under this source id.
-        var count = Library.ReplaceRemoteSource(sourceId, scrubbed, label, tracks).Item1;
+        var count = Library.ReplaceRemoteSource(sourceId, scrubbed, label, tracks).Count;
         return new(true, null, label, count, sourceId);
     }
 
