@@ -6,7 +6,7 @@ namespace Elteren;
 /// <summary>详情补全自检：挑一首缺艺人/专辑（或标题含关键字）的曲目，搜最佳候选，按规则写入详情和封面，打印前后对比，然后退出。</summary>
 public partial class App : Application
 {
-    async Task PrecacheAsync(string keyword)
+    async Task RunDetailFillAsync(string keyword)
     {
         try
         {

@@ -297,8 +297,8 @@ public partial class App : Application
         var sameFp = Scanner.Fingerprint("专辑A\\same.mp3", 5, MsUtc(fixedTime));
         var shortFp = Scanner.Fingerprint("专辑A\\diff.mp3", 5, MsUtc(File.GetLastWriteTimeUtc(Path.Combine(sharesA, "专辑A\\diff.mp3"))));
         var longFp = Scanner.Fingerprint("专辑A\\diff.mp3", 7, MsUtc(File.GetLastWriteTimeUtc(Path.Combine(sharesB, "专辑A\\diff.mp3"))));
-        var locsOfSame = LocsOf(sameFp);
-        Console.WriteLine($"[both-sources] same.mp3 的来源数={locsOfSame.Count} 两个都在={locsOfSame.Count == 2} 来源=[{string.Join(" ", locsOfSame)}]");
+        var sourcesOfSame = SourceIdsOf(sameFp);
+        Console.WriteLine($"[both-sources] same.mp3 的来源数={sourcesOfSame.Count} 两个都在={sourcesOfSame.Count == 2} 来源=[{string.Join(" ", sourcesOfSame)}]");
 
         var loaded = Library.Load();
         Console.WriteLine($"[load] 读到={loaded.Tracks.Count} 首 出错={loaded.Error ?? "(没有)"}");
@@ -324,7 +324,7 @@ public partial class App : Application
         // ---- 只删掉一个源：两边共享的那条歌必须保留；只有 B 独有的那条 ----
         // （diff.mp3 的长版）是这边的独占、应该被清掉的那个。
         Scanner.RemoveSource(Scanner.SourceId(sharesB));
-        var afterB = LocsOf(sameFp);
+        var afterB = SourceIdsOf(sameFp);
         var otherTracks = Library.Load().Tracks;
         Console.WriteLine($"[remove-one] 移除 B 后 same.mp3 剩余来源=[{string.Join(" ", afterB)}] 还剩一条={afterB.Count == 1}");
         Console.WriteLine($"[remove-one] 列表里 same 还在={otherTracks.Any(t => t.Fingerprint == sameFp)} "
@@ -371,7 +371,7 @@ public partial class App : Application
     private static long MsUtc(DateTime utc) => (long)(utc - DateTime.UnixEpoch).TotalMilliseconds;
 
     /// <summary>列出某个指纹在 location 表里登记的所有 source_id（未缺失的那批）。</summary>
-    private static List<string> LocsOf(string fingerprint)
+    private static List<string> SourceIdsOf(string fingerprint)
     {
         var list = new List<string>();
         // Opens read-only with a private cache so this query cannot write to or share state with

@@ -351,7 +351,7 @@ namespace Elteren
                 }
                 catch (Exception ex) { Console.Error.WriteLine("[detailfill] " + ex.GetType().Name + ": " + ex.Message); }
                 finally { http.Dispose(); }
-                await PrecacheAsync(keyword);
+                await RunDetailFillAsync(keyword);
             });
         }
     }

@@ -632,7 +632,7 @@ namespace Elteren {
             // fields.
             var tag = ((Rail.SelectedItem as ListBoxItem)?.Tag as string) ?? "all";
             var title = _viewTitle;
-            var mode = _mode;
+            var mode = _listMode;
             var needle = _needle;
             var wasSearching = _searching;
             var before = _view.ToList();

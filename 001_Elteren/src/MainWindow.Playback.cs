@@ -474,7 +474,7 @@ public sealed partial class MainWindow : Window
         {
             _lyricIndex = -2;
             UpdateLyric(_player.Position);
-            DoLayout();
+            WaitForLayout();
             Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
         }
     }

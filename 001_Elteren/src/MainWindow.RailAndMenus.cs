@@ -14,7 +14,7 @@ public sealed partial class MainWindow : Window
     // —— 布局就绪后才截图 ——
     // 为什么：oncreated 里窗口宽高还没算出来，光 UpdateLayout 会按 0 宽排版、结果不准。
     // 在调度器上跑一遍更高优先级的事，等宽高稳定下来，再回到布局完成之后截。
-    private void DoLayout()
+    private void WaitForLayout()
     {
         UpdateLayout();
         // The empty delegate only runs once the dispatcher has worked through its pending work at

@@ -33,7 +33,7 @@ public partial class MainWindow
         ApplyPendingRestore();
         Program.Log($"[queue-restore] 开机读回={_queue.Count} 首");
         SelectPage("all");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "main.png"));
 
         // ── 进度条：位置换算 ──
@@ -203,11 +203,11 @@ public partial class MainWindow
 
         // ── 搜索：停在专辑页时输入 ──
         SelectPage("albums");
-        DoLayout();
+        WaitForLayout();
         // Typing while the albums page is shown checks which page the search result lands on. The
         // text is cleared right after.
         SearchBox.Text = "爱";
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "search-over-albums.png"));
         Program.Log("[shot] search page: tracksVisible=" + PageTracks.Visibility
             + " albumsVisible=" + PageAlbums.Visibility
@@ -227,11 +227,11 @@ public partial class MainWindow
             Program.Log("[menu] album: " + string.Join(" / ", amenu.Items.OfType<MenuItem>().Select(i => i.Header?.ToString())));
         }
         SelectPage("albums");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "albums.png"));
 
         // 专辑页右缘的竖滚动条
-        DoLayout();
+        WaitForLayout();
         var scrolls = new List<ScrollBar>();
         // A recursive walk gathers every ScrollBar inside AlbumScroll. Only the first vertical one
         // is measured.
@@ -250,7 +250,7 @@ public partial class MainWindow
 
         // ── 曲目页的几何：表头线、行线、滚动条滑块、抽屉把手 ──
         SelectPage("all");
-        DoLayout();
+        WaitForLayout();
         var trackItem = TrackList.ItemContainerGenerator.ContainerFromIndex(0) as FrameworkElement;
         // barTop is the thumb found inside the track list. Its left and right edges give the
         // overlap with the rows and the gap to the drawer pin.
@@ -278,7 +278,7 @@ public partial class MainWindow
         // distinct letter count only when each letter forms one contiguous run. For example,
         // A,A,B,A gives 3 segments but 2 distinct letters, so the check fails.
         int segments = firstLetters.Zip(firstLetters.Skip(1)).Count(p => p.First != p.Second) + 1;
-        DoLayout();
+        WaitForLayout();
         // Container 9 is the tenth album card. It may be null if that card is not realized, in
         // which case -1 is logged.
         var albumItem9 = AlbumList.ItemContainerGenerator.ContainerFromIndex(9) as UIElement;
@@ -332,7 +332,7 @@ public partial class MainWindow
         {
             SelectPage("all");
             ShowListPage(ListMode.Fixed, group.Name, group.Count, "", group.EnsureTracks(), "album");
-            DoLayout();
+            WaitForLayout();
             Capture(this, Path.Combine(dir, "list-back.png"));
             bool backShown = ListBack.Visibility == Visibility.Visible;
             OnListBack(ListBack, new RoutedEventArgs());
@@ -349,11 +349,11 @@ public partial class MainWindow
         }
 
         SelectPage("artists");
-        DoLayout();
+        WaitForLayout();
         // This waits up to 9000 for artist photos before the screenshot, so the image is not taken
         // mid-load.
         WaitArtistPhotos(9000);
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "artists.png"));
         {
             var lets = _artistAll.Where(g => !string.IsNullOrWhiteSpace(g.Name)).Select(g => LetterOf(g.Name)).ToList();
@@ -383,43 +383,43 @@ public partial class MainWindow
             foreach (var g in _data.Albums) g.IsPlaying = g.Name == (lit.Album ?? "");
         }
         SelectPage("albums");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "albums-playing.png"));
         SelectPage("all");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "main-playing.png"));
 
         // 全部选中
         TrackList.SelectAll(); _selectAll = true;
         _view = _paged.ToList();
         SetTracksSub(null);
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "list-selectall.png"));
         Program.Log($"[shot] selectall: {TrackList.SelectedItems.Count} / {_paged.Count} sub={TracksSub.Text}");
         TrackList.UnselectAll(); SetTracksSub(null);
 
         // 文件夹页
         SelectPage("folders");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "folders.png"));
 
         // 抽屉详情
         if (lit != null)
         {
-            OpenDetail(lit); DoLayout();
+            OpenDetail(lit); WaitForLayout();
             Capture(this, Path.Combine(dir, "detail-meta.png"));
             // 详情跟随：换到另一首
             var neighbour = _all.LastOrDefault(x => x.Fingerprint != lit.Fingerprint);
             if (neighbour != null)
             {
-                FollowDetail(neighbour); DoLayout();
+                FollowDetail(neighbour); WaitForLayout();
                 Capture(this, Path.Combine(dir, "detail-follow.png"));
                 Program.Log($"[shot] detail follow: {lit.Title} -> {DfTitle.Text}");
             }
 
             // 歌词页：编辑、存盘，再还原
             ShowDetailTab(true);
-            DoLayout();
+            WaitForLayout();
             Capture(this, Path.Combine(dir, "detail-lyric.png"));
             // The original lyric and the edited flag are captured before the edit so both can be
             // put back afterwards.
@@ -428,7 +428,7 @@ public partial class MainWindow
             bool wasEdited = Library.IsMetaEdited(litTrk.Fingerprint);
             OnDfEdit(null, new RoutedEventArgs());
             DfLyricEdit.Text = "[00:00.50]自检行 A\n[00:04.50]自检行 B";
-            DoLayout();
+            WaitForLayout();
             Capture(this, Path.Combine(dir, "detail-lyric-edit.png"));
             OnDetailSave(null, new RoutedEventArgs());                  // 存盘
             var shotLyric = Library.LoadLyric(lit.Fingerprint)?.Replace("\n", "\\n");
@@ -444,15 +444,15 @@ public partial class MainWindow
 
         // ── 投射 / 同步 / 歌单页 ──
         SelectPage("cast");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "cast.png"));
         SelectPage("sync");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "sync.png"));
         if (_playlists.Count > 0)
         {
             SelectPage($"pl:{_playlists[0].Id}");
-            DoLayout();
+            WaitForLayout();
             Capture(this, Path.Combine(dir, "playlist-rail.png"));
         }
         // ── 远程源：拿几首真音频写一份示例清单导入 ──
@@ -482,13 +482,13 @@ public partial class MainWindow
         }
         catch (Exception ex) { Program.Log("[shot] remote import failed: " + ex.Message); }
         // 清理放在 finally 里，即便读回自己炸了也摘干净
-        try { LoadLibrary(); SelectPage("sources"); DoLayout(); Capture(this, Path.Combine(dir, remoteId == null ? "sources.png" : "sources-remote.png")); }
+        try { LoadLibrary(); SelectPage("sources"); WaitForLayout(); Capture(this, Path.Combine(dir, remoteId == null ? "sources.png" : "sources-remote.png")); }
         finally
         {
             if (remoteId != null) { try { Scanner.RemoveSource(remoteId); Program.Log($"[shot] remote source removed: {remoteId}"); } catch (Exception ex) { Program.Log("[shot] remote cleanup failed: " + ex.Message); } }
             LoadLibrary();
             SelectPage("sources");
-            DoLayout();
+            WaitForLayout();
             Capture(this, Path.Combine(dir, "sources.png"));
         }
         // 投射页起着局域网服务时的样子
@@ -499,7 +499,7 @@ public partial class MainWindow
             // whether or not Start succeeded.
             _lan = new LanServer(7788, tok, openToLan: false); _lan.Start();
             _lanUrls.Clear(); _lanUrls.Add("http://127.0.0.1:" + _lan.Port + "/?t=" + tok);
-            ShowCastPage(); DoLayout();
+            ShowCastPage(); WaitForLayout();
             Capture(this, Path.Combine(dir, "cast-lan.png"));
             Program.Log("[shot] serve = " + _lanUrls[0]);
         }
@@ -508,33 +508,33 @@ public partial class MainWindow
         // Playlists are reread because earlier steps reloaded the library.
         _playlists = Library.Playlists();
         SelectPage("playlists");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "playlists.png"));
 
         // ── 最近 + 排队面板 ──
         SelectPage("recent");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "recent.png"));
         _queue.Clear();
         foreach (var t in _all.Take(3)) _queue.Add(t);
         SelectPage("queue");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "queue.png"));
         _queue.Clear();
         SelectPage("settings");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "settings.png"));
         // ── 更新检查 ──
         _updateBlock?.BringIntoView();
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "settings-update.png"));
         Console.WriteLine($"[shot] 更新区 {UpdateBlockState()}");
         // ── 一键整理（设置页滚到底 + 预览窗各画一张）──
         PagePlain.ScrollToEnd();
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "settings-organize.png"));
         PagePlain.ScrollToHome();
-        DoLayout();
+        WaitForLayout();
         var orgDemo = Path.Combine(Path.GetTempPath(), "elteren-organize-demo");
         // The plan targets a temp folder and is only previewed, never applied here.
         var orgPlan = Organizer.Plan(_all, orgDemo, _organizeLayout, _organizeNaming);
@@ -557,10 +557,10 @@ public partial class MainWindow
         // 皮肤
         ApplySkin("gold");
         SelectPage("all");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "skin-gold.png"));
         SelectPage("skins");
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "skins.png"));
         // The skin is switched back to "paper" after the two gold screenshots.
         ApplySkin("paper");
@@ -575,7 +575,7 @@ public partial class MainWindow
             UpdatePosition(TimeSpan.FromSeconds(20));
         }
         EnsureLyricStyled();
-        DoLayout();
+        WaitForLayout();
         Capture(this, Path.Combine(dir, "now.png"));
         if (_player.Current != null)
         {
@@ -584,14 +584,14 @@ public partial class MainWindow
             _player.Position = TimeSpan.FromSeconds(Math.Min(34, _player.Length.TotalSeconds * 0.4));
             UpdatePosition(_player.Position);
             EnsureLyricStyled();
-            DoLayout();
+            WaitForLayout();
             Capture(this, Path.Combine(dir, "now-lyric.png"));
             // 歌词时间轴微调：+0.2s 截一张，再归零
             int originOffset = _lyricOffsetMs;
-            ShiftLyric(200); DoLayout();
+            ShiftLyric(200); WaitForLayout();
             Capture(this, Path.Combine(dir, "now-offset.png"));
             ShiftLyric(originOffset - _lyricOffsetMs);
-            DoLayout();
+            WaitForLayout();
             Program.Log($"[shot] lyric offset restored to {_lyricOffsetMs}ms");
         }
 
@@ -757,7 +757,7 @@ public partial class MainWindow
         _detailCandidates = hits;
         var c = hits[0];
         await ApplyCandidateAsync(t, c);
-        DoLayout();
+        WaitForLayout();
         var snap = new TextSnapshot
         {
             Planted = string.Join(" ", t.Title, t.Artist, t.Album, t.Genre, t.Path, c.Title, c.Artist, c.Album, c.Genre),

@@ -12,7 +12,7 @@ public sealed partial class MainWindow : Window
     private enum ListMode { All, Search, Fixed }
 
     // 曲目清单：哪种清单、总共几首、已载几首、是否处在 Ctrl+A 全选
-    private ListMode _mode;
+    private ListMode _listMode;
     private int _listTotal, _shown;
     private bool _selectAll;
     // 专辑墙已载到第几张
@@ -356,7 +356,7 @@ public sealed partial class MainWindow : Window
     private void ShowListPage(ListMode mode, string title, int total,
         string needle = "", List<Track>? fixedList = null, string origin = "")
     {
-        _mode = mode;
+        _listMode = mode;
         _needle = needle;
         _listTotal = total;
         _fixed = fixedList ?? new List<Track>();
@@ -390,7 +390,7 @@ public sealed partial class MainWindow : Window
         // _shown, so a total that was too high stops further loads instead of querying again on
         // every scroll.
         if (_shown >= _listTotal) return;
-        List<Track> page = _mode switch
+        List<Track> page = _listMode switch
         {
             ListMode.All => Library.LoadTracks(_shown, 600),
             ListMode.Search => Library.SearchTracks(_needle, _shown, 600),
@@ -403,7 +403,7 @@ public sealed partial class MainWindow : Window
             _paged.Add(page[i]);
         }
         _shown += page.Count;
-        if (_mode == ListMode.Fixed) _listTotal = _fixed.Count;
+        if (_listMode == ListMode.Fixed) _listTotal = _fixed.Count;
         else if (page.Count == 0) _listTotal = _shown;   // 已经翻到底了，更正总数
         // SetTracksSub() 不在这里做：由调用方（滚动处理/初次筛选）统一算一次
     }
@@ -436,7 +436,7 @@ public sealed partial class MainWindow : Window
             // Ctrl+A selects the whole list, not just loaded rows: All loads the full library,
             // Search reruns the query with no limit, Fixed uses the fixed list. Only loaded rows
             // are visibly selected.
-            _view = _mode == ListMode.All ? FullList() : (_mode == ListMode.Search ? Library.SearchTracks(_needle, 0, int.MaxValue) : _fixed);
+            _view = _listMode == ListMode.All ? FullList() : (_listMode == ListMode.Search ? Library.SearchTracks(_needle, 0, int.MaxValue) : _fixed);
             TrackList.SelectAll();
             SetTracksSub();
             e.Handled = true;

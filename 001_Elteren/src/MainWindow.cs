@@ -133,7 +133,7 @@ public sealed partial class MainWindow
                 PageTracks.Visibility = Visibility.Visible;
                 // If the list is already in All mode, it is not rebuilt. The page is only made
                 // visible again.
-                if (_mode == ListMode.All) break;
+                if (_listMode == ListMode.All) break;
                 ShowListPage(ListMode.All, "全部", _total, "", null, "");
                 break;
             case "settings":

@@ -76,7 +76,7 @@ public partial class MiniWindow : Window
             ? Geometry.Parse("M4,3 L7.5,3 L7.5,17 L4,17 Z M12.5,3 L16,3 L16,17 L12.5,17 Z")
             : Geometry.Parse("M7,3 L17,10 L7,17 Z");
         PlayGlyph.Fill = (Brush)FindResource("PaperBrush");
-        PinItem.Foreground = (Brush)FindResource(Topmost ? "AccentBrush" : "Ink45Brush");
+        PinButton.Foreground = (Brush)FindResource(Topmost ? "AccentBrush" : "Ink45Brush");
     }
 
     /// <summary>按下进度条：捕获鼠标并开始拖动。</summary>

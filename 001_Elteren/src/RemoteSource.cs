@@ -80,7 +80,7 @@ public static class RemoteSource
             var root = doc.RootElement;
             // Without a "name" the label falls back to the host or file name and never the full
             // address.
-            label = Str(root, "name") ?? labelOf(address);
+            label = Str(root, "name") ?? LabelOf(address);
             tracks = ParseTracks(root, baseUri, sourceId);
         }
         catch (Exception ex) { return new(false, "清单格式不对（" + ex.Message + "）"); }
@@ -207,7 +207,7 @@ public static class RemoteSource
         };
     }
 
-    private static string labelOf(string address)
+    private static string LabelOf(string address)
     {
         // 不把整串写进来：只取主机名或文件名
         if (Uri.TryCreate(address, UriKind.Absolute, out var u) && !u.IsFile) return u.Host;

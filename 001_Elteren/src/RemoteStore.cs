@@ -87,7 +87,7 @@ public sealed class RemoteStore
 
     List<Entry> ListDirect(CancellationToken cancel)
     {
-        ConnectRedirectedDrive();
+        ConnectShareHost();
         string root = Url;
         if (!Directory.Exists(root))
             throw new DirectoryNotFoundException("看不见 " + root + "（没连上、没权限，或路径写错）");
@@ -108,7 +108,7 @@ public sealed class RemoteStore
     }
 
     /// <summary>填了账号时，先用这套账号密码连上那台机器（\\主机），再去读共享文件夹。</summary>
-    void ConnectRedirectedDrive()
+    void ConnectShareHost()
     {
         if (string.IsNullOrEmpty(User)) return;
         // A UNC path needs "file:" in front for Uri to parse it. Authority then yields the server

@@ -413,14 +413,14 @@ SELECT count(*) FROM (SELECT fingerprint FROM location WHERE missing = 0
     private static string DbFile => Library.DbPath;
 
     private static string Rw(string file) =>
-        Connection(file, SqliteOpenMode.ReadWriteCreate);
+        ConnectionString(file, SqliteOpenMode.ReadWriteCreate);
 
     private static string Rw() => Rw(DbFile);
 
     private static string Ro() =>
-        Connection(DbFile, SqliteOpenMode.ReadOnly);
+        ConnectionString(DbFile, SqliteOpenMode.ReadOnly);
 
-    private static string Connection(string file, SqliteOpenMode mode) =>
+    private static string ConnectionString(string file, SqliteOpenMode mode) =>
         new SqliteConnectionStringBuilder
         {
             DataSource = file, Mode = mode, Cache = SqliteCacheMode.Shared, Pooling = false,

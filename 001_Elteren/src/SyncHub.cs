@@ -217,11 +217,11 @@ public static class SyncHub
             At = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         };
         _last = state;
-        PushAsync(state);
+        Push(state);
     }
 
     /// <summary>把状态推给勾着、在线、回调在局域网的设备。对方离线或回得慢时静默放弃，绝不能拖住本机。</summary>
-    private static void PushAsync(SyncState state)
+    private static void Push(SyncState state)
     {
         EnsureLoaded();
         // Only ticked, live devices get a push, and only if their callback passes IsLocalCallback.
