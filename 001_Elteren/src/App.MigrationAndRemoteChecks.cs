@@ -169,7 +169,7 @@ public partial class App : Application
         var mtimes = entries.Where(e => e.MtimeMs > 0).Select(e => DateTime.UnixEpoch.AddMilliseconds(e.MtimeMs)).ToList();
         var nested = entries.Any(e => e.Rel.Contains('/') || e.Rel.Contains('\\'));
         Console.WriteLine($"[sftp-list] n={entries.Count} 用时={tList}ms 只收音频={all} 嵌套带目录={nested} " +
-                            $"上限没撞={entries.Count < 20000}");
+                            $"上限没撞={entries.Count < RemoteStore.MaxFiles}");
         Console.WriteLine($"[sftp-rel] [{string.Join(" ; ", head)}]");
         Console.WriteLine($"[sftp-mtime] 有值={mtimes.Count}/{entries.Count} 样例={(mtimes.Count > 0 ? mtimes[0].ToString("yyyy-MM-dd HH:mm:ss") : "无")} " +
                             $"不是今天={mtimes.Count == 0 || mtimes.All(d => d.Date != DateTime.UtcNow.Date)}");

@@ -410,10 +410,10 @@ public partial class App : Application
         // failure ends the probe before any pull.
         try { list = Task.Run(() => store.List()).GetAwaiter().GetResult(); }
         catch (Exception ex) { Console.WriteLine("[dav-list] 列目录失败：" + ex.GetType().Name + " " + Trim(ex.Message)); return; }
-        // 20000 entries is treated as the cap. A count below it means the listing was not
+        // MaxFiles entries is treated as the cap. A count below it means the listing was not
         // truncated.
         Console.WriteLine($"[dav-list] n={list.Count} 用时={sw.ElapsedMilliseconds}ms 只收音频={list.All(e => e.Rel.Contains('.'))} " +
-                          $"嵌套带目录={list.Any(e => e.Rel.Contains('/') || e.Rel.Contains('\\'))} 上限没撞={list.Count < 20000}");
+                          $"嵌套带目录={list.Any(e => e.Rel.Contains('/') || e.Rel.Contains('\\'))} 上限没撞={list.Count < RemoteStore.MaxFiles}");
         Console.WriteLine("[dav-rel] [" + string.Join(" ; ", list.Take(5).Select(e => e.Rel)) + "]");
 
         var withTime = list.Where(e => e.MtimeMs > 0).ToList();

@@ -227,7 +227,7 @@ public partial class App : System.Windows.Application
             var walked = new List<RemoteStore.Entry>();
             // Three audio files are reachable; a total of 3 proves the back-pointer to /music was
             // not walked twice.
-            RemoteStore.Collect("/music", List, walked, 20000, default);
+            RemoteStore.Collect("/music", List, walked, RemoteStore.MaxFiles, default);
             var capped = new List<RemoteStore.Entry>();
             // A limit of 2 must stop the walk at exactly 2 entries, even though more remain.
             RemoteStore.Collect("/music", List, capped, 2, default);

@@ -253,7 +253,7 @@ public sealed class LanServer : IDisposable
             {
                 ok = true,
                 heartbeatSec = 10,       // 叫多勤
-                offlineSec = 30,         // 多久不叫就算不在
+                offlineSec = SyncHub.LiveSeconds, // 多久不叫就算不在
                 followable = cb is { Length: > 0 },
             });
         }

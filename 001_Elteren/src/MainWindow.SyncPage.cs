@@ -308,9 +308,9 @@ public sealed partial class MainWindow
             stack.Children.Add(Note("一共三条：设备报名字、取同步状态、报心跳。展开能看全文，也可以复制或存成文件发给别人。"));
             return stack;
         }
-        // The token shown is LanServer's, or a placeholder when none exists yet; the port falls
-        // back to 7788 as CastPort does.
-        var doc = SyncHub.ApiDoc(_lan?.Port ?? 7788, LanServer.TokenOrNull() ?? "（还没生成，开启投送后自动有了）");
+        // The token shown is LanServer's, or a placeholder when none exists yet; the port is
+        // CastPort's.
+        var doc = SyncHub.ApiDoc(CastPort, LanServer.TokenOrNull() ?? "（还没生成，开启投送后自动有了）");
         var box = new TextBox
         {
             Text = doc, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true,
