@@ -256,7 +256,7 @@ public partial class App
         private readonly string _flavor;
         private readonly TcpListener _listener;
         private readonly bool _tls;
-        private global::System.Security.Cryptography.X509Certificates.X509Certificate2? _cert;
+        private System.Security.Cryptography.X509Certificates.X509Certificate2? _cert;
         /// <summary>
         /// The LIST or RETR each session has queued for its next data connection, keyed by that
         /// session's control stream.
@@ -276,25 +276,25 @@ public partial class App
             _ = Task.Run(RunAsync);
         }
 
-        private static global::System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSigned()
+        private static System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSigned()
         {
-            using var rsa = global::System.Security.Cryptography.RSA.Create(2048);
-            var req = new global::System.Security.Cryptography.X509Certificates.CertificateRequest(
-                "CN=localhost", rsa, global::System.Security.Cryptography.HashAlgorithmName.SHA256,
-                global::System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            using var rsa = System.Security.Cryptography.RSA.Create(2048);
+            var req = new System.Security.Cryptography.X509Certificates.CertificateRequest(
+                "CN=localhost", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256,
+                System.Security.Cryptography.RSASignaturePadding.Pkcs1);
             // End-entity certificate, not a CA.
-            req.CertificateExtensions.Add(new global::System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension(false, false, 0, false));
-            req.CertificateExtensions.Add(new global::System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(global::System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature | global::System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment, false));
-            var san = new global::System.Security.Cryptography.X509Certificates.SubjectAlternativeNameBuilder();
+            req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension(false, false, 0, false));
+            req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature | System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment, false));
+            var san = new System.Security.Cryptography.X509Certificates.SubjectAlternativeNameBuilder();
             san.AddDnsName("localhost"); san.AddIpAddress(IPAddress.Loopback);
             req.CertificateExtensions.Add(san.Build());
             // Validity runs from one day back to two days ahead, so small clock differences do not
             // reject the certificate.
             using var cer = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(2));
             // SslStream 在 Windows 上要能携带私钥
-            return new global::System.Security.Cryptography.X509Certificates.X509Certificate2(
-                cer.Export(global::System.Security.Cryptography.X509Certificates.X509ContentType.Pfx), (string?)null,
-                global::System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                cer.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx), (string?)null,
+                System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
         }
 
         private async Task RunAsync()
@@ -317,7 +317,7 @@ public partial class App
         private async void Session(TcpClient client)
         {
             Stream control = client.GetStream();
-            var sr = new StreamReader(control, global::System.Text.Encoding.UTF8);
+            var sr = new StreamReader(control, System.Text.Encoding.UTF8);
             bool authed = false; string cwd = "/";
             try
             {
@@ -338,12 +338,12 @@ public partial class App
                             {
                                 if (_cert == null) { await Write(control, "534 no tls here"); break; }
                                 await Write(control, "234 Proceed with negotiation.");
-                                var ssl = new global::System.Net.Security.SslStream(control, leaveInnerStreamOpen: false);
-                                await ssl.AuthenticateAsServerAsync(new global::System.Net.Security.SslServerAuthenticationOptions
+                                var ssl = new System.Net.Security.SslStream(control, leaveInnerStreamOpen: false);
+                                await ssl.AuthenticateAsServerAsync(new System.Net.Security.SslServerAuthenticationOptions
                                 {
                                     ServerCertificate = _cert, ClientCertificateRequired = false,
                                     // 协议版本交给系统默认
-                                    EnabledSslProtocols = global::System.Security.Authentication.SslProtocols.None,
+                                    EnabledSslProtocols = System.Security.Authentication.SslProtocols.None,
                                 });
                                 // Every later reply goes through ssl, and with
                                 // leaveInnerStreamOpen false, disposing ssl also closes the
@@ -351,7 +351,7 @@ public partial class App
                                 control = ssl;  // 此后一切走加密通路
                                 // The old reader sits on the plain stream, so a new one is needed
                                 // or later commands would be read as raw TLS bytes.
-                                sr = new StreamReader(ssl, global::System.Text.Encoding.UTF8);
+                                sr = new StreamReader(ssl, System.Text.Encoding.UTF8);
                                 break;
                             }
                             await Write(control, "502 not implemented"); break;
@@ -440,7 +440,7 @@ public partial class App
                 var fi = new FileInfo(f);
                 sb.Append(Line(fi, false, fi.Length, fi.LastWriteTimeUtc)).Append("\r\n");
             }
-            await ns.WriteAsync(global::System.Text.Encoding.UTF8.GetBytes(sb.ToString()));
+            await ns.WriteAsync(System.Text.Encoding.UTF8.GetBytes(sb.ToString()));
             await ns.FlushAsync();
         }
 
@@ -451,9 +451,9 @@ public partial class App
             var name = Path.GetFileName(info.FullName.TrimEnd(Path.DirectorySeparatorChar));
             return _flavor switch
             {
-                "ls2" => $"{(isDir ? 'd' : '-')}rw-r--r-- 1 u u {size,10} {(name.EndsWith("02.mp3", StringComparison.Ordinal) ? utc.ToString("yyyy-MM-dd", global::System.Globalization.CultureInfo.InvariantCulture) + " " + utc.ToString("HH:mm", global::System.Globalization.CultureInfo.InvariantCulture) : utc.ToString("MMM dd", global::System.Globalization.CultureInfo.InvariantCulture) + " " + utc.ToString("HH:mm", global::System.Globalization.CultureInfo.InvariantCulture))} {name}",
-                "iis" => $"{utc.ToString("MM-dd-yy", global::System.Globalization.CultureInfo.InvariantCulture)}  {utc.ToString("hh:mmtt", global::System.Globalization.CultureInfo.InvariantCulture)}   {(isDir ? "<DIR>        " : size.ToString(global::System.Globalization.CultureInfo.InvariantCulture).PadLeft(14))} {name}",
-                _ => $"{(isDir ? 'd' : '-')}rw-r--r-- 1 u u {size,10} {utc.ToString("MMM dd yyyy", global::System.Globalization.CultureInfo.InvariantCulture)} {name}",
+                "ls2" => $"{(isDir ? 'd' : '-')}rw-r--r-- 1 u u {size,10} {(name.EndsWith("02.mp3", StringComparison.Ordinal) ? utc.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " " + utc.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) : utc.ToString("MMM dd", System.Globalization.CultureInfo.InvariantCulture) + " " + utc.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture))} {name}",
+                "iis" => $"{utc.ToString("MM-dd-yy", System.Globalization.CultureInfo.InvariantCulture)}  {utc.ToString("hh:mmtt", System.Globalization.CultureInfo.InvariantCulture)}   {(isDir ? "<DIR>        " : size.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(14))} {name}",
+                _ => $"{(isDir ? 'd' : '-')}rw-r--r-- 1 u u {size,10} {utc.ToString("MMM dd yyyy", System.Globalization.CultureInfo.InvariantCulture)} {name}",
             };
         }
 
@@ -475,7 +475,7 @@ public partial class App
         }
         private static async Task Write(Stream control, string text)
         {
-            var bytes = global::System.Text.Encoding.UTF8.GetBytes(text + "\r\n");
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text + "\r\n");
             await control.WriteAsync(bytes); await control.FlushAsync();
         }
 
