@@ -50,15 +50,15 @@ public partial class App : Application
                     Encoding.UTF8, "application/xml");
                 HttpResponseMessage r = hc.SendAsync(rq).GetAwaiter().GetResult();
                 string raw = r.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                System.Xml.XmlDocument ad = new();
-                try { ad.LoadXml(raw); }
+                System.Xml.XmlDocument doc = new();
+                try { doc.LoadXml(raw); }
                 catch (Exception ex) { Console.WriteLine("[dav-raw] 解析不了：" + ex.Message); }
                 // The element is counted twice: once by local name and once through the "d" prefix
                 // bound to DAV:. If the two counts differ, the namespace in the reply is wrong
                 // rather than the element missing.
                 Console.WriteLine($"[dav-raw] {(int)r.StatusCode} bytes={raw.Length} "
-                    + $"responses={ad.SelectNodes("//*[local-name()='response']")?.Count ?? -1} "
-                    + $"prefixed={ad.SelectNodes("//d:response", Ns())?.Count ?? -1} "
+                    + $"responses={doc.SelectNodes("//*[local-name()='response']")?.Count ?? -1} "
+                    + $"prefixed={doc.SelectNodes("//d:response", Ns())?.Count ?? -1} "
                     + $"head={Trunc(raw.Replace("\n", " "), 90)}");
             }
             // Two entries are expected, 01.mp3 and 02.mp3, because cover.jpg is not audio. No Rel
@@ -106,12 +106,12 @@ public partial class App : Application
                 // The store is re-parsed with the same arguments to get the same Id. This works
                 // even if the earlier store was never created, so the saved list and the mirror
                 // folder are cleaned up on every path.
-                List<RemoteStore> gs = RemoteStore.Load();
+                List<RemoteStore> stores = RemoteStore.Load();
                 RemoteStore mine = RemoteStore.Parse($"webdav://localhost:{port}/dav/音乐", "u", "p", out _);
                 if (mine != null)
                 {
-                    gs.RemoveAll(x => x.Id == mine.Id);
-                    RemoteStore.Save(gs);
+                    stores.RemoveAll(x => x.Id == mine.Id);
+                    RemoteStore.Save(stores);
                     if (Directory.Exists(mine.MirrorDir))
                         Directory.Delete(mine.MirrorDir, true);
                 }
@@ -351,11 +351,11 @@ public partial class App : Application
         {
             try
             {
-                List<RemoteStore> gs = RemoteStore.Load();
+                List<RemoteStore> stores = RemoteStore.Load();
                 // Parse carries the null-forgiving operator, but the null check above returns
                 // before this try. So store is non-null here.
-                gs.RemoveAll(x => x.Id == store.Id);
-                RemoteStore.Save(gs);
+                stores.RemoveAll(x => x.Id == store.Id);
+                RemoteStore.Save(stores);
                 if (Directory.Exists(store.MirrorDir)) Directory.Delete(store.MirrorDir, true);
             }
             catch { }

@@ -77,10 +77,10 @@ public partial class App : Application
             var pulled = Task.Run(() => store.Mirror(entries, true)).GetAwaiter().GetResult();
             var mirrored = Path.Combine(store.MirrorDir, "专辑A", "01.mp3");
             var exists = File.Exists(mirrored);
-            var first = exists ? new FileInfo(mirrored).LastWriteTimeUtc : default(DateTime);
+            var mirroredMtime = exists ? new FileInfo(mirrored).LastWriteTimeUtc : default(DateTime);
             var same = exists && File.ReadAllText(mirrored) == "ftp-audio-1";
             Console.WriteLine($"[index-mirror] pulled={pulled} exists={exists} same={same} "
-                + $"mtime保留={exists && Math.Abs((first - sampleTime).TotalSeconds) < 2}");
+                + $"mtime保留={exists && Math.Abs((mirroredMtime - sampleTime).TotalSeconds) < 2}");
             var second = Task.Run(() => store.Mirror(entries, false)).GetAwaiter().GetResult();
             Console.WriteLine($"[index-inc] second={second}");
         }
@@ -204,13 +204,13 @@ public partial class App : Application
                 // own.
                 var alone = bare.WaitForExit(25_000);
                 // 等本进程真的收到唤回——只看子进程退没退，分不清唤回有没有送到。
-                var woke = 0;
+                var waitedMs = 0;
                 // Polls for up to 10,000 ms in 100 ms steps for the wake callback. The counter is
                 // set from the dispatcher callback through Interlocked, so it is read here with
                 // Volatile.
-                while (Volatile.Read(ref woken) == 0 && woke < 10_000) { Thread.Sleep(100); woke += 100; }
+                while (Volatile.Read(ref woken) == 0 && waitedMs < 10_000) { Thread.Sleep(100); waitedMs += 100; }
                 Console.WriteLine($"[instance-bare] 不带参数再起一个：自己退了={alone} 退出码={ExitCode(bare)} "
-                    + $"送醒先起来的那个={Volatile.Read(ref woken) > 0}（等了 {woke}ms）");
+                    + $"送醒先起来的那个={Volatile.Read(ref woken) > 0}（等了 {waitedMs}ms）");
 
                 var arg = StartSelf(exe, "--instancesee");
                 // ReadToEnd runs before WaitForExit so that a full redirected stdout pipe cannot
@@ -316,10 +316,10 @@ public partial class App : Application
 
         // 「专辑A」新扫描后应有 same.mp3 + 短版 + 长版，共 3 条。
         var album = Library.Load().Albums.FirstOrDefault(x => x.Name == "专辑A");
-        var tt = Library.TotalTracks();
-        var ll = Library.Load().Tracks.Count;
+        var totalTracks = Library.TotalTracks();
+        var loadedCount = Library.Load().Tracks.Count;
         Console.WriteLine($"[album-count] 专辑A 曲目数={album?.Tracks.Count} 该是 3={album?.Tracks.Count == 3}");
-        Console.WriteLine($"[totals] TotalTracks={tt} Load={ll} 口径一致={tt == ll}");
+        Console.WriteLine($"[totals] TotalTracks={totalTracks} Load={loadedCount} 口径一致={totalTracks == loadedCount}");
 
         // ---- 只删掉一个源：两边共享的那条歌必须保留；只有 B 独有的那条 ----
         // （diff.mp3 的长版）是这边的独占、应该被清掉的那个。
@@ -335,15 +335,15 @@ public partial class App : Application
         var sources = Library.Load().Sources;
         var mirrorSource = sources.FirstOrDefault(s => Library.IsMirrorRoot(s.Root));
         var cloudJson = Cloud.BuildSnapshot();
-        // Despite its name, this list holds the non-remote, non-mirror roots, which is the set
+        // This list holds the non-remote, non-mirror roots, which is the set
         // eligible for rescanning. No mirror root should appear in it.
-        var mirrorRoots = sources.Where(s => s.Kind != "remote" && s.Kind != "mirror").Select(s => s.Root).ToList();
+        var rescanRoots = sources.Where(s => s.Kind != "remote" && s.Kind != "mirror").Select(s => s.Root).ToList();
         Console.WriteLine($"[mirror-kind] 身份={mirrorSource?.Kind} 是 mirror={mirrorSource?.Kind == "mirror"} 标签={mirrorSource?.Label}");
         Console.WriteLine($"[mirror-kind] 来源名单里按 local 混着={sources.Count(s => s.Kind == "local" && Library.IsMirrorRoot(s.Root))} 应为 0");
         // Backslashes are doubled to match the paths as they appear escaped inside the JSON
         // snapshot.
         Console.WriteLine($"[mirror-cloud] 云快照含镜像路径={cloudJson.Contains(mirrorTree.Replace("\\", "\\\\"))} 含缓存目录={cloudJson.Contains(Library.CacheDir.Replace("\\", "\\\\"))}");
-        Console.WriteLine($"[mirror-rescan] 重扫名单含镜像={mirrorRoots.Any(r => Library.IsMirrorRoot(r))} 名单={mirrorRoots.Count} 个");
+        Console.WriteLine($"[mirror-rescan] 重扫名单含镜像={rescanRoots.Any(r => Library.IsMirrorRoot(r))} 名单={rescanRoots.Count} 个");
 
         // 即便自动重扫收不到镜像，已入库的 NAS 那首歌仍应能播（路径确实认镜像目录）。
         var nasOnly = Library.Load().Tracks.FirstOrDefault(t => t.Title.Contains("only-nas"));

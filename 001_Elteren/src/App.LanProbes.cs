@@ -68,12 +68,12 @@ public partial class App : System.Windows.Application
                 var revived = await http.PostAsync(root + "/sync?t=" + Uri.EscapeDataString(token),
                     new StringContent(json.Replace("\"revision\":424242", "\"revision\":3").Replace("\"positionMs\":15000", "\"positionMs\":40000"), Encoding.UTF8, "application/json"));
                 await Task.Delay(1200);
-                var revinSeen = win.Dispatcher.Invoke(() => win.PeerProbe());
+                var revivedSeen = win.Dispatcher.Invoke(() => win.PeerProbe());
                 // This push carries revision 3, far below the earlier 424242, and moves to 40 s.
                 // The check expects it to be followed anyway, as after a peer restart, landing
                 // between 39 and 46 s.
-                Console.WriteLine($"[peer] 重启续跟={(int)revived.StatusCode} 挪到新位置={revinSeen.pos >= 39 && !(revinSeen.pos > 46)} " +
-                                  $"细节=[{revinSeen.label}]");
+                Console.WriteLine($"[peer] 重启续跟={(int)revived.StatusCode} 挪到新位置={revivedSeen.pos >= 39 && !(revivedSeen.pos > 46)} " +
+                                  $"细节=[{revivedSeen.label}]");
 
                 // Revision 2 is below the 3 just accepted, and it points back to 9 s. The check
                 // expects the position to stay at 39 s or later.
@@ -103,7 +103,6 @@ public partial class App : System.Windows.Application
     /// 独立探针：只起 LanServer，把页面/API/媒体流/封面/同步接口的状态码和取样打到控制台，不启动 UI 流程。
     private void RunServeProbe(string[] args)
     {
-        Arg(args, "--serve");
         var token = LanServer.EnsureToken();
         var server = new LanServer(port: 0, token);
         server.Start();
@@ -245,10 +244,10 @@ public partial class App : System.Windows.Application
                     // Each device prints as id:kind/registered-or-discovered/online-or-offline,
                     // which the prefix checks below rely on.
                     using var dev = JsonDocument.Parse(await http.GetStringAsync(root + "/devices?t=" + token));
-                    var ids = dev.RootElement.EnumerateArray().Select(e => $"{e.GetProperty("id").GetString()}:{e.GetProperty("kind").GetString()}/{(e.GetProperty("registered").GetBoolean() ? "注册" : "发现")}/{(e.GetProperty("online").GetBoolean() ? "在线" : "离线")}").ToList();
-                    Console.WriteLine($"[devices] n={ids.Count} {string.Join(" ", ids)}");
-                    Console.WriteLine($"[devices] speaker={ids.Any(x => x.StartsWith("kitchen-speaker:speaker"))} " +
-                                      $"phone={ids.Any(x => x.Contains(":phone"))} ping={ids.Any(x => x.StartsWith("watch-01"))}");
+                    var deviceLines = dev.RootElement.EnumerateArray().Select(e => $"{e.GetProperty("id").GetString()}:{e.GetProperty("kind").GetString()}/{(e.GetProperty("registered").GetBoolean() ? "注册" : "发现")}/{(e.GetProperty("online").GetBoolean() ? "在线" : "离线")}").ToList();
+                    Console.WriteLine($"[devices] n={deviceLines.Count} {string.Join(" ", deviceLines)}");
+                    Console.WriteLine($"[devices] speaker={deviceLines.Any(x => x.StartsWith("kitchen-speaker:speaker"))} " +
+                                      $"phone={deviceLines.Any(x => x.Contains(":phone"))} ping={deviceLines.Any(x => x.StartsWith("watch-01"))}");
 
                     var syncApi = await http.GetStringAsync(root + "/sync/api?t=" + token);
                     Console.WriteLine($"[api-doc] bytes={syncApi.Length} hello={syncApi.Contains("/sync/hello")} " +

@@ -79,7 +79,7 @@ public partial class App : Application
         // same relative path under sources A and B must both survive.
         var bothToTheSame = Ask("SELECT count(*) FROM location WHERE replace(path, '\\', '/') = '专辑A/same.mp3'");   // 两个来源：两条都该在
         var leftover = Ask("SELECT count(*) FROM location WHERE source_id = 'local:A' AND replace(path, '\\', '/') LIKE 'x/%'"); // 同来源 `x\1` `x/1`：只剩一条
-        var mirrorAgain = Ask("SELECT count(*) FROM source WHERE kind = 'mirror'");
+        var mirrorSources = Ask("SELECT count(*) FROM source WHERE kind = 'mirror'");
         var localMirror = Ask($"SELECT count(*) FROM source WHERE kind = 'local' AND root LIKE '%mirrors%'");
         // This counts every *.bak.db file in the database's folder. Only the database and its
         // journals were deleted at the start, so backups from earlier runs also count, hence the
@@ -89,7 +89,7 @@ public partial class App : Application
         Console.WriteLine($"[mig] 两个来源各留一条同路径={bothToTheSame == 2}（实得 {bothToTheSame}）");
         // 实得那条该是没失联的
         Console.WriteLine($"[mig] 同一来源两种斜杠合成一条={leftover == 1}（实得 {leftover}，留下的是没失联那条）");
-        Console.WriteLine($"[mig] 镜像目录认身份={mirrorAgain == 1} 还冒充 local={localMirror} 应为 0");
+        Console.WriteLine($"[mig] 镜像目录认身份={mirrorSources == 1} 还冒充 local={localMirror} 应为 0");
         Console.WriteLine($"[mig] 动手前留了备份={backups >= 1} 备份数={backups}");
         // The second Ensure runs on an already migrated file, so its log should report nothing to
         // change.

@@ -332,8 +332,8 @@ public partial class App : Application
             var plan = Organizer.Plan(tracks, root, layout, naming);
             int moves = plan.Count(p => p.Kind == Organizer.Kind.Move);
             int keeps = plan.Count(p => p.Kind == Organizer.Kind.Keep);
-            int confl = plan.Count(p => p.Kind == Organizer.Kind.Conflict);
-            Console.WriteLine($"[plan]  move={moves} keep={keeps} conflict={confl} (layout={layout}, naming={naming})");
+            int conflicts = plan.Count(p => p.Kind == Organizer.Kind.Conflict);
+            Console.WriteLine($"[plan]  move={moves} keep={keeps} conflict={conflicts} (layout={layout}, naming={naming})");
             // Without --apply the method returns here, before Organizer.Apply runs, so no file is
             // moved. The finally still shuts the app down.
             if (!apply) { Console.WriteLine("[plan] dry run only, pass --apply to move files"); return; }

@@ -70,12 +70,12 @@ public partial class App : System.Windows.Application
 
             // ③ 路径穿越：列出来的一条路有 "../" 时，拉取必须拦住、不写出镜床
             var evil = new List<RemoteStore.Entry> { new("..\\evil.mp3", 3, 0) };
-            string why3;
-            try { why3 = rp.Mirror(evil, all: true) >= 0 ? "没拦住" : "没拦住"; }
-            catch (Exception ex) { why3 = "拦住：" + ex.Message; }
+            string guardResult;
+            try { rp.Mirror(evil, all: true); guardResult = "没拦住"; }
+            catch (Exception ex) { guardResult = "拦住：" + ex.Message; }
             // The escape target is the parent of MirrorDir, because "..\\evil.mp3" resolved
             // against the mirror root would land there.
-            Console.WriteLine($"[guard] {why3} escaped={File.Exists(Path.Combine(Path.GetDirectoryName(rp.MirrorDir)!, "evil.mp3"))}");
+            Console.WriteLine($"[guard] {guardResult} escaped={File.Exists(Path.Combine(Path.GetDirectoryName(rp.MirrorDir)!, "evil.mp3"))}");
 
             // ④ 持久化：存进 settings，读回来是一样的；且库里绝不落明文账号
             RemoteStore.Save(new[] { probe });
@@ -182,19 +182,19 @@ public partial class App : System.Windows.Application
             // SSH.NET part is skipped rather than failed.
             try { System.Diagnostics.Process.Start(kg)?.WaitForExit(15000); }
             catch (System.ComponentModel.Win32Exception) { }
-            var legacyVerdict = File.Exists(keyPath) ? "生成了 OpenSSH 私钥" : "ssh-keygen 不可用，跳过";
+            var keyVerdict = File.Exists(keyPath) ? "生成了 OpenSSH 私钥" : "ssh-keygen 不可用，跳过";
             if (File.Exists(keyPath))
             {
-                try { using var s = File.OpenRead(keyPath); using var pk = new Renci.SshNet.PrivateKeyFile(s); legacyVerdict = $"SSH.NET 认了（{pk.Key?.GetType().Name ?? "?"}）"; }
-                catch (Exception ex) { legacyVerdict = "SSH.NET 不认：" + ex.Message; }
+                try { using var s = File.OpenRead(keyPath); using var pk = new Renci.SshNet.PrivateKeyFile(s); keyVerdict = $"SSH.NET 认了（{pk.Key?.GetType().Name ?? "?"}）"; }
+                catch (Exception ex) { keyVerdict = "SSH.NET 不认：" + ex.Message; }
                 // The "key:" secret deliberately points at the .pub file, which is not a private
                 // key, so List must fail; the check wants the readable message, not a raw
                 // exception.
                 var keyRemote = RemoteStore.Parse("sftp://10.0.0.9/music", "u", "key:" + keyPath + ".pub", out _)!;
-                try { keyRemote.List(); legacyVerdict += " | 坏路径没报错"; }
-                catch (Exception ex) { legacyVerdict += ex.Message.Contains("读不了这把私钥") ? " | 坏路径提示清楚" : " | 坏路径提示是裸异常"; }
+                try { keyRemote.List(); keyVerdict += " | 坏路径没报错"; }
+                catch (Exception ex) { keyVerdict += ex.Message.Contains("读不了这把私钥") ? " | 坏路径提示清楚" : " | 坏路径提示是裸异常"; }
             }
-            Console.WriteLine($"[sftp-key] {legacyVerdict}");
+            Console.WriteLine($"[sftp-key] {keyVerdict}");
             try { Directory.Delete(keyDir, true); } catch { }
 
             // ⑧ 扫描：看耗时

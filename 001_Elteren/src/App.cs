@@ -99,9 +99,9 @@ public partial class App : System.Windows.Application
             var probeImg = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ys-cover.bmp");
             var pix = System.Windows.Media.Imaging.BitmapSource.Create(8, 8, 96, 96,
                 System.Windows.Media.PixelFormats.Bgr32, null, new byte[8 * 8 * 4], 8 * 4);
-            var pngEnc = new System.Windows.Media.Imaging.BmpBitmapEncoder();
-            pngEnc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(pix));
-            using (var fs = System.IO.File.Create(probeImg)) pngEnc.Save(fs);
+            var bmpEnc = new System.Windows.Media.Imaging.BmpBitmapEncoder();
+            bmpEnc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(pix));
+            using (var fs = System.IO.File.Create(probeImg)) bmpEnc.Save(fs);
             var coverTrack = Library.Load().Tracks.First();
             var savedPath = Library.SetCoverImage(coverTrack.Fingerprint, probeImg);
             var withCover = Library.TrackByFingerprint(coverTrack.Fingerprint);
@@ -149,9 +149,9 @@ public partial class App : System.Windows.Application
             // forceCover lets an automatic save replace a local cover that it otherwise keeps.
             Library.SaveMetadata(coverTrack.Fingerprint, null, null, null, null,
                 coverUrl: "https://example.com/b.jpg", human: false, forceCover: true);
-            var unlocked = Library.TrackByFingerprint(coverTrack.Fingerprint);
+            var forced = Library.TrackByFingerprint(coverTrack.Fingerprint);
             Console.WriteLine($"[detailcheck] cover force autoKept={autoKept!.CoverUrl.StartsWith("local://")} " +
-                              $"forced={unlocked!.CoverUrl == "https://example.com/b.jpg"}");
+                              $"forced={forced!.CoverUrl == "https://example.com/b.jpg"}");
             Library.RestoreDetail(coverTrack.Fingerprint, "手工曲名", "手工歌手", "手工专辑", 2001, 3,
                 "手工流派", "https://example.com/c.jpg", human: true);          // 还原入库不该打坏曲库
             var restored = Library.TrackByFingerprint(coverTrack.Fingerprint);
@@ -171,9 +171,9 @@ public partial class App : System.Windows.Application
             System.IO.Directory.CreateDirectory(moveDest);
             // Uses the fifth and sixth tracks, so the library needs at least six or First throws
             // and the rest of the check is skipped.
-            var mt = Library.Load().Tracks.Skip(4).First();                 // 挑两首来搬，第一首先人工锁上
-            var st = Library.Load().Tracks.Skip(5).First();
-            Library.SaveDetail(mt.Fingerprint, "锁定甲", "甲歌手", "甲专辑", 1999, 1,
+            var lockedTrack = Library.Load().Tracks.Skip(4).First();        // 挑两首来搬，第一首先人工锁上
+            var otherTrack = Library.Load().Tracks.Skip(5).First();
+            Library.SaveDetail(lockedTrack.Fingerprint, "锁定甲", "甲歌手", "甲专辑", 1999, 1,
                                "甲风格", null, human: true);
             var src  = System.IO.Path.Combine(moveDest, "甲.flac");
             var src2 = System.IO.Path.Combine(moveDest, "乙.flac");
@@ -181,10 +181,10 @@ public partial class App : System.Windows.Application
             System.IO.File.WriteAllText(src2, "bbb");
             // Moving gives the track a new fingerprint; the old one must no longer resolve, while
             // year and lock carry over.
-            var newFp = Library.MoveTrackLocation(mt.Fingerprint, moveDest, src);
-            var newFp2 = Library.MoveTrackLocation(st.Fingerprint, moveDest, src2);
+            var newFp = Library.MoveTrackLocation(lockedTrack.Fingerprint, moveDest, src);
+            var newFp2 = Library.MoveTrackLocation(otherTrack.Fingerprint, moveDest, src2);
             var moved = Library.TrackByFingerprint(newFp);
-            Console.WriteLine($"[detailcheck] move a={moved!.Title}/{moved.Year} old-gone={Library.TrackByFingerprint(mt.Fingerprint) == null} " +
+            Console.WriteLine($"[detailcheck] move a={moved!.Title}/{moved.Year} old-gone={Library.TrackByFingerprint(lockedTrack.Fingerprint) == null} " +
                               $"b-ok={newFp2 != newFp && Library.TrackByFingerprint(newFp2) != null} " +
                               $"locked-kept={Library.IsMetaEdited(newFp)}");
             // 删除：只动曲库记录不删文件

@@ -335,18 +335,18 @@ namespace Elteren
                                && (back.Contains(first.Name, StringComparison.OrdinalIgnoreCase) || first.Name.Contains(back, StringComparison.OrdinalIgnoreCase));
                         Console.WriteLine($"[detailfill] 详情归属={back}  命中={hit}");
 
-                        var got2 = Metadata.DetailFrom("gci", d);
+                        var filled = Metadata.DetailFrom("gci", d);
                         // Values longer than 30 characters are cut to their first 30 plus "…", so
                         // one long field cannot flood the console line.
-                        var fields = string.Join("  ", Metadata.FieldsOf(got2).Select(kv => $"{kv.Key}={(kv.Value?.Length > 30 ? kv.Value.Substring(0, 30) + "…" : kv.Value)}"));
-                        Console.WriteLine($"[detailfill] 填了 {got2._Source.Count} 项: {fields}");
+                        var fields = string.Join("  ", Metadata.FieldsOf(filled).Select(kv => $"{kv.Key}={(kv.Value?.Length > 30 ? kv.Value.Substring(0, 30) + "…" : kv.Value)}"));
+                        Console.WriteLine($"[detailfill] 填了 {filled._Source.Count} 项: {fields}");
 
                         // The write and the read-back use the same key, built from the same Infer
                         // call, so the read returns the row just written. A null Path falls back
                         // to "" on both sides.
-                        Library.PutDetail(Metadata.Infer(d.Path ?? ""), got2);
-                        var back2 = Library.GetDetail(Metadata.Infer(d.Path ?? ""));
-                        Console.WriteLine($"[detailfill] 回读 歌手={back2.Artist} 专辑={back2.Album} 厂牌={back2.Label} 来源={back2.Source} 收录={back2.AddedAt?.ToString("yyyy-MM-dd")}");
+                        Library.PutDetail(Metadata.Infer(d.Path ?? ""), filled);
+                        var stored = Library.GetDetail(Metadata.Infer(d.Path ?? ""));
+                        Console.WriteLine($"[detailfill] 回读 歌手={stored.Artist} 专辑={stored.Album} 厂牌={stored.Label} 来源={stored.Source} 收录={stored.AddedAt?.ToString("yyyy-MM-dd")}");
                     }
                 }
                 catch (Exception ex) { Console.Error.WriteLine("[detailfill] " + ex.GetType().Name + ": " + ex.Message); }
