@@ -237,8 +237,7 @@ namespace Elteren {
                 // Disabled for the whole confirm-and-restore sequence and re-enabled in finally,
                 // so repeated clicks cannot start overlapping restores, even when the dialog is
                 // cancelled.
-                var button = (Button)pull;
-                button.IsEnabled = false;
+                pull.IsEnabled = false;
 
                 try {
                     if (MessageBox.Show(
@@ -276,7 +275,7 @@ namespace Elteren {
                         });
                         // The applied count says whether anything changed. A value of 0 means the
                         // cloud matched local data.
-                        BarMeta.Text = (string)(applied > 0 ? $"云端数据恢复完成（{applied} 次应用）" : "云端数据已是最新");
+                        BarMeta.Text = applied > 0 ? $"云端数据恢复完成（{applied} 次应用）" : "云端数据已是最新";
                         // Local state is reloaded only on success. A failed restore leaves the
                         // app's in-memory state as it was.
                         RestoreStateIntoApp();
@@ -288,7 +287,7 @@ namespace Elteren {
                     BarMeta.Text = "恢复失败";
                     MessageBox.Show($"从云端恢复出错：{ex.Message}", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 } finally {
-                    button.IsEnabled = true;
+                    pull.IsEnabled = true;
                 }
             };
             var logout = new Button { Content = "退出登录", Style = (Style)FindResource("GhostButton"), Margin = new Thickness(10, 0, 0, 0) };

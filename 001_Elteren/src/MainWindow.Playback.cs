@@ -563,9 +563,7 @@ public sealed partial class MainWindow : Window
         {
             string label = opt == 0 ? "关闭" : $"{opt} 分钟";
             var item = new MenuItem { Header = label, IsCheckable = true, IsChecked = _sleepMinutes == opt };
-            // Each menu item gets its own copy of the option for the click handler.
-            int value = opt;
-            item.Click += (_, _) => SetSleepTimer(value);
+            item.Click += (_, _) => SetSleepTimer(opt);
             menu.Items.Add(item);
         }
         menu.PlacementTarget = (UIElement)sender;

@@ -260,16 +260,16 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(stack, 1);
             row.Children.Add(stack);
 
-            var next = new Button
+            var playNow = new Button
             {
                 Content = "现在播",
                 Style = (Style)FindResource("GhostButton"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(10, 0, 8, 0),
             };
-            next.Click += (_, _) => { _queue.RemoveAt(index); PlayTrack(track); SelectPage("queue"); };
-            Grid.SetColumn(next, 2);
-            row.Children.Add(next);
+            playNow.Click += (_, _) => { _queue.RemoveAt(index); PlayTrack(track); SelectPage("queue"); };
+            Grid.SetColumn(playNow, 2);
+            row.Children.Add(playNow);
 
             var remove = new Button
             {
@@ -429,13 +429,11 @@ public sealed partial class MainWindow : Window
         foreach (var p in _playlists)
         {
             var mi = new MenuItem { Header = $"{p.Name}（{p.Count} 首）" };
-            // A per-item copy, so each click handler adds to its own playlist.
-            var target = p;
             mi.Click += (_, _) =>
             {
-                Library.AddToPlaylist(target.Id, track.Fingerprint);
+                Library.AddToPlaylist(p.Id, track.Fingerprint);
                 _playlists = Library.Playlists();
-                Toast($"已放进「{target.Name}」");
+                Toast($"已放进「{p.Name}」");
             };
             menu.Items.Add(mi);
         }

@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var root = (w.Content as FrameworkElement) ?? (FrameworkElement)w;
+            var root = (w.Content as FrameworkElement) ?? w;
             root.UpdateLayout();
             // RenderTargetBitmap needs a size of at least 1. Clamping means a not-yet-laid-out
             // root gives a 1x1 image instead of throwing, e.g. ActualWidth 0 gives width 1.
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
 
     private static void CaptureWindow(Window w, string path)
     {
-        var content = (w.Content as FrameworkElement) ?? (FrameworkElement)w;
+        var content = (w.Content as FrameworkElement) ?? w;
         // The window's outer size is tried first. It falls back to the content size only when
         // either side came out as 1 or less.
         int width = Math.Max(1, (int)Math.Round(w.ActualWidth));

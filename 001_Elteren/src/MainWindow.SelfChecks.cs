@@ -37,15 +37,15 @@ public partial class MainWindow
         Capture(this, Path.Combine(dir, "main.png"));
 
         // ── 进度条：位置换算 ──
-        var probeThumb = new Slider { Minimum = 0, Maximum = 200, Value = 42 };
+        var probeSlider = new Slider { Minimum = 0, Maximum = 200, Value = 42 };
         // The probe slider spans 0..200 at value 42. The log samples x = 0, 400, 900 and 205 on a
         // 400-wide track, checks that 105 maps lower than 205, and checks that an 8-wide track
         // leaves the value at 42.
         Program.Log(
-            $"[seek] left={ValueAt(0, 400, probeThumb):0} right={ValueAt(400, 400, probeThumb):0}"
-            + $" over={ValueAt(900, 400, probeThumb):0} "
-            + $"half={ValueAt(205, 400, probeThumb):0} mono={ValueAt(105, 400, probeThumb) < ValueAt(205, 400, probeThumb)} "
-            + $"noWidthHolds={Math.Abs(ValueAt(120, 8, probeThumb) - 42) < 0.001} "
+            $"[seek] left={ValueAt(0, 400, probeSlider):0} right={ValueAt(400, 400, probeSlider):0}"
+            + $" over={ValueAt(900, 400, probeSlider):0} "
+            + $"half={ValueAt(205, 400, probeSlider):0} mono={ValueAt(105, 400, probeSlider) < ValueAt(205, 400, probeSlider)} "
+            + $"noWidthHolds={Math.Abs(ValueAt(120, 8, probeSlider) - 42) < 0.001} "
             + $"realWidth={SeekSlider.ActualWidth:0} realMax={SeekSlider.Maximum:0}");
 
         // The real width is read once here and reused for every drag below, so all drag targets
@@ -76,9 +76,9 @@ public partial class MainWindow
         // thumb.
         StartSeek();
         SeekDragToX(seekWidth * 0.25);
-        double down = SeekSlider.Value;
+        double atQuarter = SeekSlider.Value;
         SeekDragToX(seekWidth * 0.75);
-        double three = SeekSlider.Value;
+        double atThreeQuarters = SeekSlider.Value;
         // These four readings are taken between the last drag and the commit, which shows the
         // player state while the thumb is still held.
         bool heldPlaying = _player.IsPlaying;
@@ -99,8 +99,8 @@ public partial class MainWindow
         // threshold of 75 + 60 = 135.
         Program.Log(
             $"[seek-drag] file={Path.GetExtension(_player.Current?.Path ?? "?")} remote={(_player.Current?.Path ?? "").StartsWith("http")} "
-            + $"len={lenSec:0} down={down:0} move={three:0} "
-            + $"moved={three > down + lenSec * 0.2} released={!_seeking} "
+            + $"len={lenSec:0} down={atQuarter:0} move={atThreeQuarters:0} "
+            + $"moved={atThreeQuarters > atQuarter + lenSec * 0.2} released={!_seeking} "
             + $"playing={heldPlaying} loading={heldLoading} hasTrack={heldHasTrack} before={heldAt:0} "
             + $"audio={audioAfter:0} direct={direct:0} settle={settled:0} want≈{lenSec * 0.75:0}");
 
@@ -138,15 +138,15 @@ public partial class MainWindow
                 hitChain.Add(cur.GetType().Name + (cur is FrameworkElement tf && tf.Name.Length > 0 ? "#" + tf.Name : ""));
             // This point is 2 px above the window's bottom edge, straight below the slider
             // midpoint.
-            var celBottom = base.ActualHeight - 2;
-            var chainCel = new List<string>();
-            for (DependencyObject? cur = VisualTreeHelper.HitTest(this, new Point(mid.X, celBottom))?.VisualHit;
+            var bottomY = base.ActualHeight - 2;
+            var bottomChain = new List<string>();
+            for (DependencyObject? cur = VisualTreeHelper.HitTest(this, new Point(mid.X, bottomY))?.VisualHit;
                  cur != null; cur = VisualTreeHelper.GetParent(cur))
-                chainCel.Add(cur.GetType().Name + (cur is FrameworkElement tf && tf.Name.Length > 0 ? "#" + tf.Name : ""));
+                bottomChain.Add(cur.GetType().Name + (cur is FrameworkElement tf && tf.Name.Length > 0 ? "#" + tf.Name : ""));
             Program.Log($"[seek-hit] 线上点={mid.X:0},{mid.Y:0} 窗口={ActualWidth:0}x{ActualHeight:0} "
                 + $"命中链={string.Join(" < ", hitChain.Take(7))} 链含SeekSlider={hitChain.Contains("Slider#SeekSlider")} "
                 + $"可见={SeekSlider.IsVisible} 可命中={SeekSlider.IsHitTestVisible} 启用={SeekSlider.IsEnabled} "
-                + $"高={SeekSlider.ActualHeight:0} 宽={SeekSlider.ActualWidth:0} 最下沿命中={(chainCel.Count == 0 ? "空" : string.Join(" < ", chainCel.Take(3)))}");
+                + $"高={SeekSlider.ActualHeight:0} 宽={SeekSlider.ActualWidth:0} 最下沿命中={(bottomChain.Count == 0 ? "空" : string.Join(" < ", bottomChain.Take(3)))}");
         }
         catch (Exception hitEx) { Program.Log("[seek-hit] 探针自己炸了：" + hitEx.Message); }
 
@@ -180,7 +180,7 @@ public partial class MainWindow
         var seekGeom = SeekSlider.TranslatePoint(new Point(SeekSlider.ActualWidth * 0.5, SeekSlider.ActualHeight * 0.5), this);
         double bottomS = PointToScreen(new Point(0, ActualHeight)).Y;
         double mid0 = SeekSlider.PointToScreen(new Point(SeekSlider.ActualWidth * 0.5, SeekSlider.ActualHeight * 0.5)).Y;
-        double zoneTop = SeekSlider.PointToScreen(new Point(0, SeekSlider.ActualHeight)).Y;
+        double sliderBottomScreenY = SeekSlider.PointToScreen(new Point(0, SeekSlider.ActualHeight)).Y;
         var chain = new List<string>();
         // The callback returns Continue, so every visual under the point is collected, not just
         // the topmost one. The chain is capped at 12 entries in total.
@@ -192,14 +192,14 @@ public partial class MainWindow
         }, new PointHitTestParameters(seekGeom));
         // The check is by type name only, so any Slider under the point counts, not only
         // SeekSlider.
-        bool hitInParent = chain.Contains("Slider");
+        bool hitSlider = chain.Contains("Slider");
         // logicalGap is in window units. The two screen values come from PointToScreen and show
         // how far the slider centre and band bottom sit from the window's bottom edge on screen.
         Program.Log($"[seek-geo] band={SeekSlider.ActualHeight:0}x{SeekSlider.ActualWidth:0} "
             + $"logicalGap={ActualHeight - seekGeom.Y:0} screenPxToBottom={bottomS - mid0:0} "
-            + $"bandBottomInset={bottomS - zoneTop:0} hitVisible={SeekSlider.IsHitTestVisible} "
+            + $"bandBottomInset={bottomS - sliderBottomScreenY:0} hitVisible={SeekSlider.IsHitTestVisible} "
             + $"enabled={SeekSlider.IsEnabled} center=({seekGeom.X:0},{seekGeom.Y:0}) "
-            + $"hitSlider={hitInParent} top=[{string.Join(">", chain.Take(8))}]");
+            + $"hitSlider={hitSlider} top=[{string.Join(">", chain.Take(8))}]");
 
         // ── 搜索：停在专辑页时输入 ──
         SelectPage("albums");
@@ -216,9 +216,9 @@ public partial class MainWindow
         SelectPage("all");
 
         // 右键菜单（菜单得自己建——ContextMenu 只有打开了才在可视树里）
-        if (_all.FirstOrDefault() is Track twh)
+        if (_all.FirstOrDefault() is Track firstTrack)
         {
-            var tmenu = BuildTrackMenu(twh);
+            var tmenu = BuildTrackMenu(firstTrack);
             Program.Log("[menu] track: " + string.Join(" / ", tmenu.Items.OfType<MenuItem>().Select(i => i.Header?.ToString())));
         }
         if (_data.Albums.FirstOrDefault() is AlbumGroup firstAlbum)
@@ -252,25 +252,25 @@ public partial class MainWindow
         SelectPage("all");
         WaitForLayout();
         var trackItem = TrackList.ItemContainerGenerator.ContainerFromIndex(0) as FrameworkElement;
-        // barTop is the thumb found inside the track list. Its left and right edges give the
+        // listThumb is the thumb found inside the track list. Its left and right edges give the
         // overlap with the rows and the gap to the drawer pin.
-        var barTop = FindThumbIn(TrackList);
-        double thumbGapW = barTop != null
-            ? barTop.TranslatePoint(new Point(barTop.ActualWidth, 0), this).X : -1;
+        var listThumb = FindThumbIn(TrackList);
+        double thumbRight = listThumb != null
+            ? listThumb.TranslatePoint(new Point(listThumb.ActualWidth, 0), this).X : -1;
         double listRight = TrackList.TranslatePoint(new Point(TrackList.ActualWidth, 0), this).X;
-        double leftFill = DrawerPin.TranslatePoint(new Point(0, 0), this).X;
+        double pinLeft = DrawerPin.TranslatePoint(new Point(0, 0), this).X;
         double headRight = TrackHead.TranslatePoint(new Point(TrackHead.ActualWidth, 0), this).X;
         Program.Log($"[rowline] 表头线右端={headRight:0}px 行线右端={listRight:0}px "
             + $"两条一样长={Math.Abs(headRight - listRight) < 1}");
-        double rowLeft = barTop != null
-            ? barTop.TranslatePoint(new Point(0, 0), this).X : -1;
+        double thumbLeft = listThumb != null
+            ? listThumb.TranslatePoint(new Point(0, 0), this).X : -1;
         // A positive value means the scrollbar thumb starts left of the list's right edge, i.e. it
         // overlaps the rows by that many pixels.
-        double rowCover = listRight - rowLeft;
+        double rowCover = listRight - thumbLeft;
         Program.Log($"[rowline] 列表宽={TrackList.ActualWidth:0}px 行宽={trackItem?.ActualWidth ?? -1:0}px "
             + $"铺满齐平={trackItem != null && Math.Abs(trackItem.ActualWidth - TrackList.ActualWidth) < 1} "
             + $"条骑进行里={rowCover:0}px 完全不骑={rowCover <= 0} "
-            + $"把手左边={leftFill:0}px 条到把手={leftFill - thumbGapW:0}px");
+            + $"把手左边={pinLeft:0}px 条到把手={pinLeft - thumbRight:0}px");
 
         // 字母跳转：专辑
         var firstLetters = _albumsAll.Where(a => !string.IsNullOrWhiteSpace(a.Name)).Select(a => LetterOf(a.Name)).ToList();
@@ -282,7 +282,7 @@ public partial class MainWindow
         // Container 9 is the tenth album card. It may be null if that card is not realized, in
         // which case -1 is logged.
         var albumItem9 = AlbumList.ItemContainerGenerator.ContainerFromIndex(9) as UIElement;
-        double grabberY = albumItem9 == null ? -1
+        double card10Y = albumItem9 == null ? -1
             : albumItem9.TranslatePoint(new Point(0, 0), AlbumScroll).Y;
         JumpToAlbum(9);
         AlbumScroll.UpdateLayout();
@@ -290,7 +290,7 @@ public partial class MainWindow
         // The scroll offset is reset after the jump so later screenshots start from the top.
         AlbumScroll.ScrollToVerticalOffset(0);
         Program.Log($"[letters] 专辑={_albumsAll.Count} 字母段数={segments} 桶连续={segments == firstLetters.Distinct().Count()} "
-            + $"首字母串={string.Concat(firstLetters)} 卡10在={grabberY:0}px 跳后offset={jumped:0}px 跳对了={jumped > 0}");
+            + $"首字母串={string.Concat(firstLetters)} 卡10在={card10Y:0}px 跳后offset={jumped:0}px 跳对了={jumped > 0}");
 
         // ── 播放队列（拖动换位）──
         _queue.Clear();
@@ -358,15 +358,15 @@ public partial class MainWindow
         {
             var lets = _artistAll.Where(g => !string.IsNullOrWhiteSpace(g.Name)).Select(g => LetterOf(g.Name)).ToList();
             int segs = lets.Zip(lets.Skip(1)).Count(p => p.First != p.Second) + 1;
-            string railLetters = string.Concat(((System.Windows.Controls.Panel)LetterRail).Children.OfType<System.Windows.Controls.TextBlock>().Select(x => x.Text));
+            string railLetters = string.Concat(LetterRail.Children.OfType<System.Windows.Controls.TextBlock>().Select(x => x.Text));
             double pg0 = PagePlain.VerticalOffset;
             // The index is clamped so that with fewer than seven artists the jump still targets a
             // valid entry.
             JumpToArtist(Math.Min(6, _artistAll.Count - 1));
             PagePlain.UpdateLayout();
             Program.Log($"[letters] 歌手={_artistAll.Count} 段数={segs} 桶连续={segs == lets.Distinct().Count()} "
-                + $"条上字母={railLetters} 条高={((FrameworkElement)LetterRail).ActualHeight:0}px 行数={LetterRail.Rows} "
-                + $"每格={((FrameworkElement)LetterRail).ActualHeight / Math.Max(1, LetterRail.Rows):0.0}px 靠右={((FrameworkElement)LetterRail).HorizontalAlignment} "
+                + $"条上字母={railLetters} 条高={LetterRail.ActualHeight:0}px 行数={LetterRail.Rows} "
+                + $"每格={LetterRail.ActualHeight / Math.Max(1, LetterRail.Rows):0.0}px 靠右={LetterRail.HorizontalAlignment} "
                 + $"跳前={pg0:0}px 跳后={PagePlain.VerticalOffset:0}px "
                 + $"条可见={LetterRail.Visibility == Visibility.Visible}");
             PagePlain.ScrollToVerticalOffset(0);
@@ -424,8 +424,7 @@ public partial class MainWindow
             // The original lyric and the edited flag are captured before the edit so both can be
             // put back afterwards.
             var origText = Library.LoadLyric(lit.Fingerprint);
-            var litTrk = lit;
-            bool wasEdited = Library.IsMetaEdited(litTrk.Fingerprint);
+            bool wasEdited = Library.IsMetaEdited(lit.Fingerprint);
             OnDfEdit(null, new RoutedEventArgs());
             DfLyricEdit.Text = "[00:00.50]自检行 A\n[00:04.50]自检行 B";
             WaitForLayout();
@@ -437,7 +436,7 @@ public partial class MainWindow
             Library.SaveLyricText(lit.Fingerprint, origText ?? "", origText == null ? "manual" : "restored", Lrc.Parse(origText).Count > 0);
             // The passed-in edited flag is 1 only if the track was already marked edited before
             // the self-test.
-            Library.RestoreDetail(litTrk.Fingerprint, litTrk.Title, litTrk.Artist, litTrk.Album, litTrk.Year, litTrk.TrackNo, litTrk.Genre, litTrk.CoverUrl, wasEdited ? 1 : 0);
+            Library.RestoreDetail(lit.Fingerprint, lit.Title, lit.Artist, lit.Album, lit.Year, lit.TrackNo, lit.Genre, lit.CoverUrl, wasEdited ? 1 : 0);
             Program.Log($"[shot] lyric restored ok={(Library.LoadLyric(lit.Fingerprint) ?? "") == (origText ?? "")}");
             CloseDetail();
         }
@@ -654,8 +653,8 @@ public partial class MainWindow
         // 右键菜单
         var lrcMenu = lrc.ContextMenu;
         string lrcMenuTxt = string.Join("/", lrcMenu?.Items.OfType<MenuItem>().Select(i => i.Header?.ToString()).Where(x => !string.IsNullOrEmpty(x)) ?? Array.Empty<string>());
-        bool lineMenuClosed = lrcMenuTxt.Contains("关闭游山", StringComparison.Ordinal);
-        Program.Log($"[desklyric] 歌词菜单={lrcMenuTxt} 有关闭项={lineMenuClosed}");
+        bool hasCloseItem = lrcMenuTxt.Contains("关闭游山", StringComparison.Ordinal);
+        Program.Log($"[desklyric] 歌词菜单={lrcMenuTxt} 有关闭项={hasCloseItem}");
 
         // 快捷键：有输入焦点或按钮上时空格让路
         string spaceKey = KeyAction(Key.Space, false, false, false, true);

@@ -52,8 +52,6 @@ public sealed partial class MainWindow
             // "#A0B0C0" both mark the same swatch. If no entry matches, no swatch gets the thick
             // accent border.
             var current = string.Equals(hex, DesktopLyric.HexSetting(), StringComparison.OrdinalIgnoreCase);
-            // The loop variable is copied into a local so each click handler keeps its own colour.
-            var captured = hex;
             var sw = new Border
             {
                 Width = 30, Height = 22, Margin = new Thickness(0, 0, 6, 0), CornerRadius = new CornerRadius(4),
@@ -64,7 +62,7 @@ public sealed partial class MainWindow
             };
             // The colour is saved and an open desktop lyric is restyled in place. The settings page
             // is then rebuilt so the highlighted swatch follows the new choice.
-            sw.MouseLeftButtonUp += (_, _) => PickDesktopLyricColor(captured);
+            sw.MouseLeftButtonUp += (_, _) => PickDesktopLyricColor(hex);
             swatches.Add(sw);
         }
         panel.Children.Add(SettingsLine("字色", swatches.ToArray()));
@@ -75,7 +73,6 @@ public sealed partial class MainWindow
             // Sizes are doubles, so "current" uses a 0.01 tolerance rather than ==. For example, a
             // saved 28.0 and a step of 28 count as the same size.
             var current = Math.Abs(size - DesktopLyric.SizeSetting()) < 0.01;
-            var captured = size;
             var b = new Button
             {
                 Content = label, Style = (Style)FindResource("GhostButton"),
@@ -84,7 +81,7 @@ public sealed partial class MainWindow
                 ToolTip = $"{size:0} 号",
             };
             // A size change keeps the saved colour; only the size is written.
-            b.Click += (_, _) => PickDesktopLyricSize(captured);
+            b.Click += (_, _) => PickDesktopLyricSize(size);
             steps.Add(b);
         }
         panel.Children.Add(SettingsLine("字号", steps.ToArray()));
@@ -99,19 +96,19 @@ public sealed partial class MainWindow
         panel.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("LineBrush"), Margin = new Thickness(0, 22, 0, 18) });
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
-        var refresh = new Button
+        var changeCacheDir = new Button
         {
             Content = "换缓存目录…", Style = (Style)FindResource("GhostButton"),
             Padding = new Thickness(10, 4, 10, 4), FontSize = 12,
         };
-        refresh.Click += (_, _) => ChooseCacheDir();
+        changeCacheDir.Click += (_, _) => ChooseCacheDir();
         var clear = new Button
         {
             Content = "清空缓存", Style = (Style)FindResource("GhostButton"),
             Padding = new Thickness(10, 4, 10, 4), FontSize = 12, Margin = new Thickness(10, 0, 0, 0),
         };
         clear.Click += (_, _) => ClearCache();
-        actions.Children.Add(refresh);
+        actions.Children.Add(changeCacheDir);
         actions.Children.Add(clear);
         panel.Children.Add(actions);
 
@@ -187,18 +184,18 @@ public sealed partial class MainWindow
         patternRow.Children.Add(nameBox);
         org.Children.Add(patternRow);
 
-        var orgActions = new Button
+        var orgPreview = new Button
         {
             Content = "预演整理", Style = (Style)FindResource("GhostButton"), HorizontalAlignment = HorizontalAlignment.Left,
         };
-        orgActions.Click += (_, _) => PreviewOrganize();
+        orgPreview.Click += (_, _) => PreviewOrganize();
         var orgGo = new Button
         {
             Content = "开始整理（会移动文件）", Style = (Style)FindResource("GhostButton"), Margin = new Thickness(10, 0, 0, 0),
         };
         orgGo.Click += (_, _) => ApplyOrganize();
         var orgRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
-        orgRow.Children.Add(orgActions);
+        orgRow.Children.Add(orgPreview);
         orgRow.Children.Add(orgGo);
         org.Children.Add(orgRow);
         panel.Children.Add(org);

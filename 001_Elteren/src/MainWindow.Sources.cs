@@ -50,44 +50,44 @@ public sealed partial class MainWindow
     UIElement BuildSources()
     {
         StackPanel panel = new StackPanel();
-        StackPanel stackPanel = new StackPanel
+        StackPanel bar = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 0, 0, 20)
         };
-        Button item = new Button
+        Button add = new Button
         {
             Content = "添加音乐目录",
             Style = (Style)FindResource("GhostButton")
         };
-        Button item2 = new Button
+        Button rescan = new Button
         {
             Content = "重新扫描",
             Style = (Style)FindResource("GhostButton"),
             Margin = new Thickness(10, 0, 0, 0)
         };
-        item2.Click += delegate
+        rescan.Click += delegate
         {
             RescanAll();
         };
-        Button item3 = new Button
+        Button addRemote = new Button
         {
             Content = "添加远程源…",
             Style = (Style)FindResource("GhostButton"),
             Margin = new Thickness(10, 0, 0, 0)
         };
-        item3.Click += async delegate
+        addRemote.Click += async delegate
         {
             await AddRemoteSource();
         };
-        item.Click += delegate
+        add.Click += delegate
         {
             AddSource();
         };
-        stackPanel.Children.Add(item);
-        stackPanel.Children.Add(item2);
-        stackPanel.Children.Add(item3);
-        panel.Children.Add(stackPanel);
+        bar.Children.Add(add);
+        bar.Children.Add(rescan);
+        bar.Children.Add(addRemote);
+        panel.Children.Add(bar);
         panel.Children.Add(new TextBlock
         {
             Text = "远程源支持什么",
@@ -116,13 +116,13 @@ public sealed partial class MainWindow
                 Foreground = (Brush)FindResource("AccentBrush")
             });
         }
-        List<SourceInfo> list = RealSources();
-        foreach (SourceInfo item4 in list)
+        List<SourceInfo> sources = RealSources();
+        foreach (SourceInfo source in sources)
         {
-            panel.Children.Add(SourceRow(item4));
+            panel.Children.Add(SourceRow(source));
         }
         // When there are no sources, a hint replaces the empty list.
-        if (list.Count == 0)
+        if (sources.Count == 0)
         {
             panel.Children.Add(new TextBlock
             {
@@ -153,41 +153,41 @@ public sealed partial class MainWindow
     /// <summary>局域网投送区块。</summary>
     UIElement BuildLanBlock()
     {
-        StackPanel stackPanel = new StackPanel
+        StackPanel panel = new StackPanel
         {
             Margin = new Thickness(0, 28, 0, 0)
         };
-        stackPanel.Children.Add(Row("局域网投送", "同一个 Wi-Fi 下，手机浏览器打开地址就能听这个库。"));
-        TextBlock item = new TextBlock
+        panel.Children.Add(Row("局域网投送", "同一个 Wi-Fi 下，手机浏览器打开地址就能听这个库。"));
+        TextBlock status = new TextBlock
         {
             Text = ((_lan == null) ? "未开启" : $"正在投送 · 端口 {_lan.Port}"),
             FontSize = 12.0,
             Margin = new Thickness(0, 2, 0, 10),
             Foreground = (Brush)((_lan == null) ? FindResource("Ink45Brush") : FindResource("AccentBrush"))
         };
-        stackPanel.Children.Add(item);
-        StackPanel stackPanel2 = new StackPanel
+        panel.Children.Add(status);
+        StackPanel buttons = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        Button item2 = new Button
+        Button toggle = new Button
         {
             Content = ((_lan == null) ? "开启投送" : "停止投送"),
             Style = (Style)FindResource("GhostButton")
         };
-        item2.Click += delegate
+        toggle.Click += delegate
         {
             ToggleLan();
         };
-        stackPanel2.Children.Add(item2);
-        Button item3 = new Button
+        buttons.Children.Add(toggle);
+        Button copyFirst = new Button
         {
             Content = "复制地址",
             Style = (Style)FindResource("GhostButton"),
             Margin = new Thickness(10, 0, 0, 0),
             IsEnabled = (_lanUrls.Count > 0)
         };
-        item3.Click += delegate
+        copyFirst.Click += delegate
         {
             // This guard repeats the enabled check because the list can be cleared after the
             // button was built.
@@ -197,11 +197,11 @@ public sealed partial class MainWindow
                 Toast("地址已复制");
             }
         };
-        stackPanel2.Children.Add(item3);
-        stackPanel.Children.Add(stackPanel2);
+        buttons.Children.Add(copyFirst);
+        panel.Children.Add(buttons);
         if (_lanUrls.Count == 0)
         {
-            stackPanel.Children.Add(new TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "开启时可选择只在本机测试，或让同一 Wi-Fi 的手机连进来（Windows 可能弹一次防火墙授权）。",
                 FontSize = 11.5,
@@ -213,25 +213,25 @@ public sealed partial class MainWindow
         // address.
         foreach (string url in _lanUrls)
         {
-            DockPanel dockPanel = new DockPanel
+            DockPanel line = new DockPanel
             {
                 LastChildFill = true,
                 Margin = new Thickness(0, 8, 0, 0)
             };
-            Button item4 = new Button
+            Button copy = new Button
             {
                 Content = "复制",
                 Style = (Style)FindResource("GhostButton"),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            item4.Click += delegate
+            copy.Click += delegate
             {
                 Clipboard.SetText(url);
                 Toast("地址已复制");
             };
-            DockPanel.SetDock(item4, Dock.Right);
-            dockPanel.Children.Add(item4);
-            dockPanel.Children.Add(new TextBlock
+            DockPanel.SetDock(copy, Dock.Right);
+            line.Children.Add(copy);
+            line.Children.Add(new TextBlock
             {
                 Text = url,
                 FontFamily = new FontFamily("Consolas"),
@@ -239,9 +239,9 @@ public sealed partial class MainWindow
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             });
-            stackPanel.Children.Add(dockPanel);
+            panel.Children.Add(line);
         }
-        return stackPanel;
+        return panel;
     }
 
     void ToggleLan()
@@ -328,26 +328,26 @@ public sealed partial class MainWindow
         {
             Width = GridLength.Auto
         });
-        StackPanel stackPanel = new StackPanel
+        StackPanel texts = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        stackPanel.Children.Add(new TextBlock
+        texts.Children.Add(new TextBlock
         {
             Text = s.Label,
             FontSize = 14.0,
             FontFamily = (FontFamily)FindResource("SerifFont")
         });
-        stackPanel.Children.Add(new TextBlock
+        texts.Children.Add(new TextBlock
         {
             Text = s.Root,
             FontSize = 11.5,
             Margin = new Thickness(0, 3, 0, 0),
             Foreground = (Brush)FindResource("Ink45Brush")
         });
-        Grid.SetColumn(stackPanel, 0);
-        grid.Children.Add(stackPanel);
-        Border item = new Border
+        Grid.SetColumn(texts, 0);
+        grid.Children.Add(texts);
+        Border kindBadge = new Border
         {
             Background = (Brush)FindResource("PaperDeepBrush"),
             CornerRadius = new CornerRadius(9.0),
@@ -361,21 +361,21 @@ public sealed partial class MainWindow
                 Foreground = (Brush)FindResource("Ink45Brush")
             }
         };
-        Grid.SetColumn(item, 1);
-        grid.Children.Add(item);
-        Button item2 = new Button
+        Grid.SetColumn(kindBadge, 1);
+        grid.Children.Add(kindBadge);
+        Button remove = new Button
         {
             Content = "移除",
             Style = (Style)FindResource("GhostButton"),
             VerticalAlignment = VerticalAlignment.Center,
             Tag = s.Id
         };
-        item2.Click += delegate
+        remove.Click += delegate
         {
             RemoveSource(s);
         };
-        Grid.SetColumn(item2, 2);
-        grid.Children.Add(item2);
+        Grid.SetColumn(remove, 2);
+        grid.Children.Add(remove);
         return new Border
         {
             Child = grid,
@@ -442,10 +442,10 @@ public sealed partial class MainWindow
         }
         // The check runs before anything is saved. A cache folder that lies inside a library
         // source is refused outright, and the conflicting source is named in the message.
-        string text = Library.CacheDirConflict(cacheDir);
-        if (text != null)
+        string conflict = Library.CacheDirConflict(cacheDir);
+        if (conflict != null)
         {
-            MessageBox.Show("这个目录在曲库来源里（" + text + "），不能拿来做缓存目录。\n换个不在曲库里的目录。", "换个目录", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show("这个目录在曲库来源里（" + conflict + "），不能拿来做缓存目录。\n换个不在曲库里的目录。", "换个目录", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         // The setting is read back and compared ordinally instead of trusting the return value of
@@ -473,11 +473,11 @@ public sealed partial class MainWindow
             return;
         }
         // The returned count of deleted files is shown both on the page and in the toast.
-        int num = Library.ClearCache();
-        _flash = $"已清掉 {num} 个缓存文件。";
+        int deleted = Library.ClearCache();
+        _flash = $"已清掉 {deleted} 个缓存文件。";
         LoadLibrary();
         SelectPage("settings");
-        Toast($"已清掉 {num} 个缓存文件");
+        Toast($"已清掉 {deleted} 个缓存文件");
         RecacheCovers();
     }
 
@@ -497,17 +497,17 @@ public sealed partial class MainWindow
     void AddSource()
     {
         // The chosen folder is scanned as a local source.
-        string text = Ui.PickFolder(this, "选一个放音乐的目录（包括文件夹多层级所有歌曲）", null);
-        if (text == null)
+        string folder = Ui.PickFolder(this, "选一个放音乐的目录（包括文件夹多层级所有歌曲）", null);
+        if (folder == null)
         {
             return;
         }
-        _flash = "正在扫描 " + text + " …（大目录要等一会儿，窗口不会卡）";
+        _flash = "正在扫描 " + folder + " …（大目录要等一会儿，窗口不会卡）";
         SelectPage("sources");
         // The continuation is scheduled on the captured UI synchronization context, so the flash
         // text and the page rebuild happen on the dispatcher. A fault shows the innermost
         // exception message.
-        Task.Run(() => Scanner.Scan(text, null, "local", null)).ContinueWith(delegate (Task<ScanResult> t)
+        Task.Run(() => Scanner.Scan(folder, null, "local", null)).ContinueWith(delegate (Task<ScanResult> t)
         {
             if (t.IsFaulted)
             {
@@ -528,7 +528,7 @@ public sealed partial class MainWindow
         // The list of roots is taken on the UI thread before the background task starts, so the
         // task never reads _data.Sources. Remote and mirror kinds are excluded, and so is any root
         // that starts with http, whatever its kind.
-        List<(string, string)> roots = (from s in _data.Sources
+        List<(string Label, string Root)> roots = (from s in _data.Sources
                                         where s.Kind is not ("remote" or "mirror") && !s.Root.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                                         select (s.Label, s.Root)).ToList();
         if (roots.Count == 0)
@@ -541,28 +541,28 @@ public sealed partial class MainWindow
         SelectPage("sources");
         Task.Run(delegate
         {
-            int num = 0;
-            int num2 = 0;
-            List<string> list = new List<string>();
+            int added = 0;
+            int missing = 0;
+            List<string> skipped = new List<string>();
             // Each source has its own try, so one failing root adds its label to the skipped list
             // and the loop moves on. Added and Missing counts come only from roots that finished.
-            foreach (var (item, text) in roots)
+            foreach (var (label, root) in roots)
             {
                 try
                 {
-                    ScanResult scanResult = Scanner.Scan(text, null, "local", null);
-                    num += scanResult.Added;
-                    num2 += scanResult.Missing;
+                    ScanResult scanResult = Scanner.Scan(root, null, "local", null);
+                    added += scanResult.Added;
+                    missing += scanResult.Missing;
                 }
                 catch (Exception ex)
                 {
                     // 某个来源的目录拿不到（拔掉的盘 / 改名了）：记下来接着扫别的，别让一个坏来源拖死整批
-                    Program.Log("[rescan] " + text + " " + ex.Message);
-                    list.Add(item);
+                    Program.Log("[rescan] " + root + " " + ex.Message);
+                    skipped.Add(label);
                 }
             }
 
-            return (num, num2, list);
+            return (added, missing, skipped);
         }).ContinueWith(delegate (Task<(int Added, int Missing, List<string> Skipped)> t)
         {
             // With per-source exceptions caught inside the loop, this faulted branch is reached
@@ -574,12 +574,12 @@ public sealed partial class MainWindow
             }
             else
             {
-                var (num, num2, list) = t.Result;
-                string sep = list.Count == 0 ? "" : $"跳过 {list.Count} 个（{string.Join("、", list)}）";
+                var (added, missing, skipped) = t.Result;
+                string skippedNote = skipped.Count == 0 ? "" : $"跳过 {skipped.Count} 个（{string.Join("、", skipped)}）";
                 // The number of sources reported is the roots minus the skipped ones. For example,
                 // 5 roots with 2 skipped gives "3 个来源", followed by the two skipped labels joined
                 // with "、".
-                _flash = $"重扫完成：{roots.Count - list.Count} 个来源，{num} 首，失联 {num2} 条。{sep}";
+                _flash = $"重扫完成：{roots.Count - skipped.Count} 个来源，{added} 首，失联 {missing} 条。{skippedNote}";
                 LoadLibrary();
                 SelectPage("sources");
             }
@@ -611,32 +611,32 @@ public sealed partial class MainWindow
 
     UIElement BuildPlaylists()
     {
-        StackPanel stackPanel = new StackPanel();
-        Button item = new Button
+        StackPanel panel = new StackPanel();
+        Button create = new Button
         {
             Content = "新建歌单",
             Style = (Style)FindResource("GhostButton"),
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 0, 0, 18)
         };
-        item.Click += delegate
+        create.Click += delegate
         {
             CreatePlaylist();
         };
-        stackPanel.Children.Add(item);
+        panel.Children.Add(create);
         // When there are no playlists, the method returns early with only the create button and a
         // hint.
         if (_playlists.Count == 0)
         {
-            stackPanel.Children.Add(new TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "还没有歌单。新建一张，再从曲目右键里「加入歌单」。",
                 FontSize = 13.0,
                 Foreground = (Brush)FindResource("Ink45Brush")
             });
-            return stackPanel;
+            return panel;
         }
-        foreach (Library.PlaylistInfo list in _playlists)
+        foreach (Library.PlaylistInfo playlist in _playlists)
         {
             Grid grid = new Grid();
             // The transparent background makes the empty parts of the row hit-testable, so clicks
@@ -655,52 +655,52 @@ public sealed partial class MainWindow
             {
                 Width = GridLength.Auto
             });
-            StackPanel stackPanel2 = new StackPanel
+            StackPanel texts = new StackPanel
             {
                 VerticalAlignment = VerticalAlignment.Center
             };
-            stackPanel2.Children.Add(new TextBlock
+            texts.Children.Add(new TextBlock
             {
-                Text = list.Name,
+                Text = playlist.Name,
                 FontSize = 14.0,
                 FontFamily = (FontFamily)FindResource("SerifFont")
             });
-            stackPanel2.Children.Add(new TextBlock
+            texts.Children.Add(new TextBlock
             {
-                Text = $"{list.Count} 首",
+                Text = $"{playlist.Count} 首",
                 FontSize = 11.5,
                 Margin = new Thickness(0, 3, 0, 0),
                 Foreground = (Brush)FindResource("Ink45Brush")
             });
-            Grid.SetColumn(stackPanel2, 0);
-            grid.Children.Add(stackPanel2);
-            Button item2 = new Button
+            Grid.SetColumn(texts, 0);
+            grid.Children.Add(texts);
+            Button play = new Button
             {
                 Content = "播放",
                 Style = (Style)FindResource("GhostButton"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(12, 0, 8, 0)
             };
-            item2.Click += delegate
+            play.Click += delegate
             {
-                PlayPlaylist(list);
+                PlayPlaylist(playlist);
             };
-            Grid.SetColumn(item2, 1);
-            grid.Children.Add(item2);
-            Button item3 = new Button
+            Grid.SetColumn(play, 1);
+            grid.Children.Add(play);
+            Button delete = new Button
             {
                 Content = "删除",
                 Style = (Style)FindResource("GhostButton"),
                 VerticalAlignment = VerticalAlignment.Center
             };
             // The delete handler marks its event as handled before deleting the playlist.
-            item3.Click += delegate (object _, RoutedEventArgs e)
+            delete.Click += delegate (object _, RoutedEventArgs e)
             {
                 e.Handled = true;
-                DeletePlaylist(list);
+                DeletePlaylist(playlist);
             };
-            Grid.SetColumn(item3, 2);
-            grid.Children.Add(item3);
+            Grid.SetColumn(delete, 2);
+            grid.Children.Add(delete);
             Border border = new Border
             {
                 Child = grid,
@@ -710,10 +710,10 @@ public sealed partial class MainWindow
             };
             border.MouseLeftButtonDown += delegate
             {
-                ShowPlaylist(list);
+                ShowPlaylist(playlist);
             };
-            stackPanel.Children.Add(border);
+            panel.Children.Add(border);
         }
-        return stackPanel;
+        return panel;
     }
 }

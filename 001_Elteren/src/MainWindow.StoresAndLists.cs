@@ -34,13 +34,13 @@ public sealed partial class MainWindow : Window
 
         var before = Library.FolderSummaries().Select(g => g.RootPath).Distinct().Count();
         var result = await AddRemoteStoreCoreAsync(addr, user, secret);
-        void aub(string t) { lines.AppendLine(t); try { File.WriteAllText(Library.DbPath + ".selfcheck.txt", lines.ToString()); } catch { } }
-        aub("[remote-add] " + result);
+        void AddLine(string t) { lines.AppendLine(t); try { File.WriteAllText(Library.DbPath + ".selfcheck.txt", lines.ToString()); } catch { } }
+        AddLine("[remote-add] " + result);
         var stores = RemoteStore.Load();
         var id = RemoteStore.Parse(addr, user, secret, out _)?.Id;
         RemoteStore? mine = stores.FirstOrDefault(s => s.Id == id);
-        aub($"[remote-save] 存进本机列表={mine != null} 一共 {stores.Count} 条 kind={(mine?.Kind)} id={(mine?.Id)}");
-        if (mine == null) { aub("[remote-结论] 没存下来，后面验不了"); return lines.ToString(); }
+        AddLine($"[remote-save] 存进本机列表={mine != null} 一共 {stores.Count} 条 kind={(mine?.Kind)} id={(mine?.Id)}");
+        if (mine == null) { AddLine("[remote-结论] 没存下来，后面验不了"); return lines.ToString(); }
 
         await PullStoreAsync(mine, all: true);
         var mirrored = Directory.Exists(mine.MirrorDir)
@@ -49,14 +49,14 @@ public sealed partial class MainWindow : Window
         var mineFolders = Library.FolderSummaries().Where(g => g.RootLabel == mine.Label
             || g.RootPath.Contains(mine.Label, StringComparison.OrdinalIgnoreCase)).ToList();
         var after = Library.FolderSummaries().Select(g => g.RootPath).Distinct().Count();
-        aub($"[remote-pull] 镜像目录里 {mirrored} 个文件 库里认出 {mineFolders.Sum(g => g.TrackCount)} 首");
-        aub($"[remote-folders] 「文件夹」页里这个来源的目录组数={mineFolders.Count} "
+        AddLine($"[remote-pull] 镜像目录里 {mirrored} 个文件 库里认出 {mineFolders.Sum(g => g.TrackCount)} 首");
+        AddLine($"[remote-folders] 「文件夹」页里这个来源的目录组数={mineFolders.Count} "
             + $"目录名=[{string.Join(" ; ", mineFolders.Take(4).Select(g => g.RootLabel))}] "
             + $"来源总数 {before}→{after}");
-        aub($"[remote-结论] 能加上={mine != null} 能拉下来={mirrored > 0} 能入库={mineFolders.Sum(g => g.TrackCount) > 0} "
+        AddLine($"[remote-结论] 能加上={mine != null} 能拉下来={mirrored > 0} 能入库={mineFolders.Sum(g => g.TrackCount) > 0} "
             + $"文件夹页能看到={mineFolders.Count > 0}");
         if (mineFolders.Sum(g => g.TrackCount) > 0 && mineFolders.Count == 0)
-            aub("[remote-提示] 歌进了库但文件夹页没分组：多半是相对路径没算对，查 Scanner.Scan 的 kind/label 那条口径");
+            AddLine("[remote-提示] 歌进了库但文件夹页没分组：多半是相对路径没算对，查 Scanner.Scan 的 kind/label 那条口径");
         return lines.ToString();
     }
 
@@ -190,12 +190,12 @@ public sealed partial class MainWindow : Window
         // 试连一下就回来，别让用户以为卡死了
         // A pull already running keeps the busy flag and its cancel source, so Stop still reaches
         // it and no second pull starts while this probe runs.
-        bool mine = !_pulling;
+        bool ownsPull = !_pulling;
         _pulling = true;
         // The 25-second timeout cancels the token passed to List, so a silent host surfaces as
         // OperationCanceledException and the "no reply" message instead of hanging the add flow.
         var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
-        if (mine) _storePull = cts;
+        if (ownsPull) _storePull = cts;
         _flash = "正在试连一下…";
         SelectPage("sources");
         string? fail = null;
@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
             catch (OperationCanceledException) { fail = "二十多秒没回话，先停了。地址或网络确认后再试。"; return -1; }
             catch (Exception ex) { fail = ex.Message; return -1; }
         });
-        if (mine) { _pulling = false; _storePull = null; }
+        if (ownsPull) { _pulling = false; _storePull = null; }
         if (fail != null) { _flash = "连不上：" + fail; SelectPage("sources"); return _flash; }
 
         _flash = n == 0

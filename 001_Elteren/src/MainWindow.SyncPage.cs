@@ -155,10 +155,9 @@ public sealed partial class MainWindow
         }
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
-        var wrap = new Border
+        return new Border
         { Child = grid, BorderBrush = (Brush)FindResource("HairlineBrush"), BorderThickness = new Thickness(0, 0, 0, 1),
           Padding = new Thickness(0, 4, 0, 6) };
-        return wrap;
     }
 
     private UIElement PlainGap() => new Border
@@ -225,7 +224,7 @@ public sealed partial class MainWindow
                 Foreground = (Brush)FindResource(live ? "InkBrush" : "Ink45Brush"),
                 TextTrimming = TextTrimming.CharacterEllipsis
             });
-            var line = $"{SyncHub.KindLabel(d.Kind)}";
+            var line = SyncHub.KindLabel(d.Kind);
             // Platform text is cut to 40 characters so one long value does not push the address
             // and status off the trimmed line.
             if (!string.IsNullOrWhiteSpace(d.Platform)) line += $" · {Trunc(d.Platform, 40)}";
@@ -261,9 +260,7 @@ public sealed partial class MainWindow
                 Content = "移除", Style = (Style)FindResource("GhostButton"),
                 Padding = new Thickness(9, 2, 9, 2), FontSize = 12, VerticalAlignment = VerticalAlignment.Center
             };
-            // The id is copied into a local for the remove handler's closure.
-            var id = d.Id;
-            remove.Click += (_, _) => { SyncHub.Forget(id); SelectPage(_page); };
+            remove.Click += (_, _) => { SyncHub.Forget(d.Id); SelectPage(_page); };
             rightHost.Children.Add(remove);
             Grid.SetColumn(rightHost, 1);
             grid.Children.Add(rightHost);

@@ -190,7 +190,7 @@ public sealed partial class MainWindow
         finally { _updating = false; var shown = _updateResult.Text; SelectPage("settings"); _updateResult.Text = shown; }
     }
 
-    private async void DownloadAndStage(Button self)
+    private async void DownloadAndStage(Button button)
     {
         // The _updating flag is shared by check, download and hotfix, so only one of them runs at
         // a time; a second click returns quietly.
@@ -205,7 +205,7 @@ public sealed partial class MainWindow
             return;
         }
         _updating = true;
-        self.IsEnabled = false;
+        button.IsEnabled = false;
         try
         {
             // An existing package.zip in the staging folder means an earlier download finished, so
@@ -228,7 +228,7 @@ public sealed partial class MainWindow
             else _updateResult.Text = "已暂存，下次退出程序时换上。";
         }
         catch (Exception ex) { _updateResult.Text = "没换成：" + ex.Message; }
-        finally { _updating = false; self.IsEnabled = _updateInfo != null && Update.IsNewer(_updateInfo.Version); }
+        finally { _updating = false; button.IsEnabled = _updateInfo != null && Update.IsNewer(_updateInfo.Version); }
     }
 
     private async void HotfixOnly()
