@@ -45,10 +45,10 @@ static class AutoFill
                         Library.SaveMetadata(t.Fingerprint, best.Title, best.Artist, best.Album, best.Year, url, human: false, forceCover: false);
                         if (url != null && url.Length > 0) await Online.CacheCoverAsync(url);
 
-                        var now = Library.TrackByFingerprint(t.Fingerprint);
+                        var after = Library.TrackByFingerprint(t.Fingerprint);
                         // Count a track as applied only if a stored field actually changed, so
                         // reapplying identical details does not inflate the total.
-                        if (now != null && (now.Title != t.Title || now.Artist != t.Artist || now.Album != t.Album || now.Year != t.Year || now.CoverUrl != t.CoverUrl)) applied++;
+                        if (after != null && (after.Title != t.Title || after.Artist != t.Artist || after.Album != t.Album || after.Year != t.Year || after.CoverUrl != t.CoverUrl)) applied++;
                     }
                 }
                 // Lyrics are tried even when metadata was skipped or edited by hand, because the

@@ -83,10 +83,10 @@ public sealed class LanServer : IDisposable
 
         // 读请求头。到 \r\n\r\n 为止——后面可能紧跟着 POST 的 body，head 和 extra
         // 分开返回，防止把 body 开头当头部解析坏。
-        var head = await ReadHeadAsync(stream);
-        if (head.Head is null) return;
-        var req = head.Head;
-        var lines = req.Split("\r\n");
+        var read = await ReadHeadAsync(stream);
+        if (read.Head is null) return;
+        var head = read.Head;
+        var lines = head.Split("\r\n");
         var parts = lines[0].Split(' ');
         if (parts.Length < 2) { await WriteStatus(stream, 400, "bad request"); return; }
         var method = parts[0];
@@ -122,9 +122,9 @@ public sealed class LanServer : IDisposable
         // POST /sync/hello — 它主动报到
         if (method == "POST" && path == "/sync/hello")
         {
-            var body = await ReadBodyAsync(stream, req, head.Extra);
-            var out_ = HandleHello(body, remote, agent);
-            await WriteText(stream, "application/json; charset=utf-8", out_);
+            var body = await ReadBodyAsync(stream, head, read.Extra);
+            var reply = HandleHello(body, remote, agent);
+            await WriteText(stream, "application/json; charset=utf-8", reply);
             return;
         }
 
@@ -147,7 +147,7 @@ public sealed class LanServer : IDisposable
         // POST /sync — 电脑要求它对齐。
         if (method == "POST" && path == "/sync")
         {
-            var body = await ReadBodyAsync(stream, req, head.Extra);
+            var body = await ReadBodyAsync(stream, head, read.Extra);
             SyncHub.ReceiveFollow(body);
             await WriteText(stream, "application/json; charset=utf-8",
                 "{\"ok\":true,\"following\":true}");
@@ -597,64 +597,64 @@ public sealed class LanServer : IDisposable
     string BuildPage(string clientId)
     {
         var data = Library.Load();
-        var q = new StringBuilder();
-        q.Append("<!doctype html><meta charset=utf-8><meta name=viewport content=\"width=device-width,initial-scale=1\">");
-        q.Append("<title>游山·音乐</title>");
-        q.Append("<style>");
-        q.Append("body{margin:0;background:#F6F3EC;color:#22302E;font:15px/1.6 -apple-system,'Noto Serif SC',serif}");
-        q.Append("header{padding:28px 20px 10px}h1{margin:0;font-size:20px;font-weight:400;letter-spacing:.04em}");
-        q.Append("p.sub{margin:6px 0 0;font-size:12px;color:#6A7370}");
-        q.Append("ol{list-style:none;margin:0;padding:0 20px 40px}li{display:flex;gap:12px;align-items:center;padding:10px 0;border-bottom:1px solid rgba(34,48,46,.08)}");
-        q.Append("li img{width:44px;height:44px;object-fit:cover;border-radius:4px;background:#E7E5DF}");
-        q.Append("li .t{flex:1;min-width:0}li .n{white-space:nowrap;overflow:hidden;text-overflow:ellipsis}");
-        q.Append("li .a{font-size:12px;color:#6A7370;white-space:nowrap;overflow:hidden;text-overflow:ellipsis}");
-        q.Append("label.follow{display:flex;gap:8px;align-items:center;margin:10px 0 0;font-size:13px;color:#4A5551}");
-        q.Append("audio{width:100%;margin:14px 0 4px}");
-        q.Append("</style>");
-        q.Append("<header><h1>游山·音乐</h1><p class=sub>");
-        q.Append(data.Tracks.Count).Append(" 首 · 同一个 Wi-Fi 下即可播放</p>");
-        q.Append("<label class=follow><input type=checkbox id=follow>跟随本机播放（多台同播）</label>");
-        q.Append("<audio controls preload=none></audio></header><ol>");
+        var html = new StringBuilder();
+        html.Append("<!doctype html><meta charset=utf-8><meta name=viewport content=\"width=device-width,initial-scale=1\">");
+        html.Append("<title>游山·音乐</title>");
+        html.Append("<style>");
+        html.Append("body{margin:0;background:#F6F3EC;color:#22302E;font:15px/1.6 -apple-system,'Noto Serif SC',serif}");
+        html.Append("header{padding:28px 20px 10px}h1{margin:0;font-size:20px;font-weight:400;letter-spacing:.04em}");
+        html.Append("p.sub{margin:6px 0 0;font-size:12px;color:#6A7370}");
+        html.Append("ol{list-style:none;margin:0;padding:0 20px 40px}li{display:flex;gap:12px;align-items:center;padding:10px 0;border-bottom:1px solid rgba(34,48,46,.08)}");
+        html.Append("li img{width:44px;height:44px;object-fit:cover;border-radius:4px;background:#E7E5DF}");
+        html.Append("li .t{flex:1;min-width:0}li .n{white-space:nowrap;overflow:hidden;text-overflow:ellipsis}");
+        html.Append("li .a{font-size:12px;color:#6A7370;white-space:nowrap;overflow:hidden;text-overflow:ellipsis}");
+        html.Append("label.follow{display:flex;gap:8px;align-items:center;margin:10px 0 0;font-size:13px;color:#4A5551}");
+        html.Append("audio{width:100%;margin:14px 0 4px}");
+        html.Append("</style>");
+        html.Append("<header><h1>游山·音乐</h1><p class=sub>");
+        html.Append(data.Tracks.Count).Append(" 首 · 同一个 Wi-Fi 下即可播放</p>");
+        html.Append("<label class=follow><input type=checkbox id=follow>跟随本机播放（多台同播）</label>");
+        html.Append("<audio controls preload=none></audio></header><ol>");
         foreach (var t in data.Tracks)
         {
             var fp = t.Fingerprint;
-            q.Append("<li data-url=\"/media/").Append(fp).Append("?t=").Append(Token).Append("\">");
-            q.Append("<img loading=lazy src=\"/cover/").Append(fp).Append("?t=").Append(Token).Append("\" alt=\"\">");
-            q.Append("<div class=t><div class=n>").Append(Escape(t.Title)).Append("</div>");
-            q.Append("<div class=a>").Append(Escape(t.Artist ?? "—")).Append("</div></div></li>");
+            html.Append("<li data-url=\"/media/").Append(fp).Append("?t=").Append(Token).Append("\">");
+            html.Append("<img loading=lazy src=\"/cover/").Append(fp).Append("?t=").Append(Token).Append("\" alt=\"\">");
+            html.Append("<div class=t><div class=n>").Append(Escape(t.Title)).Append("</div>");
+            html.Append("<div class=a>").Append(Escape(t.Artist ?? "—")).Append("</div></div></li>");
         }
-        q.Append("</ol><script>");
-        q.Append("const a=document.querySelector('audio');");
-        q.Append("document.querySelectorAll('li').forEach(li=>li.onclick=()=>{a.src=li.dataset.url;a.play();});");
+        html.Append("</ol><script>");
+        html.Append("const a=document.querySelector('audio');");
+        html.Append("document.querySelectorAll('li').forEach(li=>li.onclick=()=>{a.src=li.dataset.url;a.play();});");
         // 身份 + 心跳
-        q.Append("const T='").Append(Token).Append("',ID='").Append(clientId).Append("';");
+        html.Append("const T='").Append(Token).Append("',ID='").Append(clientId).Append("';");
         // 客户端报自己是哪个种类的设备：手机用 UA 区分，平板/桌面用触屏点数区分。
-        q.Append("function kd(){const u=navigator.userAgent.toLowerCase(),t=(navigator.maxTouchPoints||0)>1;");
-        q.Append("if(/ipad/.test(u))return'tablet';if(/iphone|ipod/.test(u))return'phone';");
-        q.Append("if(/android/.test(u))return /mobile/.test(u)?'phone':'tablet';");
-        q.Append("if(/macintosh/.test(u))return t?'tablet':'desktop';");
-        q.Append("if(/windows|linux|cros|mac/.test(u))return t?'tablet':'desktop';return'unknown';}");
+        html.Append("function kd(){const u=navigator.userAgent.toLowerCase(),t=(navigator.maxTouchPoints||0)>1;");
+        html.Append("if(/ipad/.test(u))return'tablet';if(/iphone|ipod/.test(u))return'phone';");
+        html.Append("if(/android/.test(u))return /mobile/.test(u)?'phone':'tablet';");
+        html.Append("if(/macintosh/.test(u))return t?'tablet':'desktop';");
+        html.Append("if(/windows|linux|cros|mac/.test(u))return t?'tablet':'desktop';return'unknown';}");
         // 心跳走专门的 /sync/ping，不请求主页
-        q.Append("const P='/sync/ping?t='+T+'&id='+ID+'&kind='+kd();");
-        q.Append("setInterval(()=>{try{fetch(P,{cache:'no-store'})}catch(e){}},10000);");
-        q.Append("try{fetch(P,{cache:'no-store'})}catch(e){}");
+        html.Append("const P='/sync/ping?t='+T+'&id='+ID+'&kind='+kd();");
+        html.Append("setInterval(()=>{try{fetch(P,{cache:'no-store'})}catch(e){}},10000);");
+        html.Append("try{fetch(P,{cache:'no-store'})}catch(e){}");
         // 勾选后跟随电脑播放
-        q.Append("const f=document.getElementById('follow');let fp='';");
-        q.Append("async function sync(){if(!f.checked)return;");
-        q.Append("try{const s=await(await fetch('/sync/state?t='+T+'&id='+ID,{cache:'no-store'})).json();");
-        q.Append("if(s.synced===false){a.pause();fp='';return;}");
-        q.Append("if(!s.fingerprint){a.pause();fp='';return;}");
-        q.Append("if(s.fingerprint!==fp){fp=s.fingerprint;a.dataset.fp=s.fingerprint;");
-        q.Append("a.src='/media/'+s.fingerprint+'?t='+T;a.currentTime=Math.max(0,s.positionMs/1000);");
-        q.Append("if(s.playing)await a.play().catch(()=>{});else a.pause();return;}");
-        q.Append("if(!s.playing){a.pause();return;}");
-        q.Append("if(a.paused)await a.play().catch(()=>{});");
-        q.Append("const want=s.positionMs+(Date.now()-s.at);");
-        q.Append("if(Math.abs(a.currentTime*1000-want)>4000)a.currentTime=Math.max(0,want/1000);}catch(e){}}");
-        q.Append("f.onchange=()=>{if(f.checked)sync();};");
-        q.Append("setInterval(sync,3000);");
-        q.Append("</script>");
-        return q.ToString();
+        html.Append("const f=document.getElementById('follow');let fp='';");
+        html.Append("async function sync(){if(!f.checked)return;");
+        html.Append("try{const s=await(await fetch('/sync/state?t='+T+'&id='+ID,{cache:'no-store'})).json();");
+        html.Append("if(s.synced===false){a.pause();fp='';return;}");
+        html.Append("if(!s.fingerprint){a.pause();fp='';return;}");
+        html.Append("if(s.fingerprint!==fp){fp=s.fingerprint;a.dataset.fp=s.fingerprint;");
+        html.Append("a.src='/media/'+s.fingerprint+'?t='+T;a.currentTime=Math.max(0,s.positionMs/1000);");
+        html.Append("if(s.playing)await a.play().catch(()=>{});else a.pause();return;}");
+        html.Append("if(!s.playing){a.pause();return;}");
+        html.Append("if(a.paused)await a.play().catch(()=>{});");
+        html.Append("const want=s.positionMs+(Date.now()-s.at);");
+        html.Append("if(Math.abs(a.currentTime*1000-want)>4000)a.currentTime=Math.max(0,want/1000);}catch(e){}}");
+        html.Append("f.onchange=()=>{if(f.checked)sync();};");
+        html.Append("setInterval(sync,3000);");
+        html.Append("</script>");
+        return html.ToString();
     }
 
     static string Escape(string text) => text

@@ -199,9 +199,9 @@ SELECT a.fingerprint, a.title, a.artist, a.album, a.genre, a.duration_ms, a.year
     public static Track? NeighborTrack(string fp, bool forward)
     {
         var norm = Scalar("SELECT norm_title FROM asset WHERE fingerprint = $fp", ("$fp", fp)) as string ?? "";
-        var (cmp, dir) = forward ? (">", "") : ("<", " DESC");
-        return Query(Cols + From + $" WHERE (a.norm_title, a.fingerprint) {cmp} ($t, $fp) ORDER BY a.norm_title{dir}, a.fingerprint{dir} LIMIT 1", ("$t", norm), ("$fp", fp)).FirstOrDefault()
-            ?? Query(Cols + From + $" WHERE a.fingerprint <> $fp ORDER BY a.norm_title{dir}, a.fingerprint{dir} LIMIT 1", ("$fp", fp)).FirstOrDefault();
+        var (cmp, order) = forward ? (">", "") : ("<", " DESC");
+        return Query(Cols + From + $" WHERE (a.norm_title, a.fingerprint) {cmp} ($t, $fp) ORDER BY a.norm_title{order}, a.fingerprint{order} LIMIT 1", ("$t", norm), ("$fp", fp)).FirstOrDefault()
+            ?? Query(Cols + From + $" WHERE a.fingerprint <> $fp ORDER BY a.norm_title{order}, a.fingerprint{order} LIMIT 1", ("$fp", fp)).FirstOrDefault();
     }
 
     /// <summary>最近一次记进度的那首（带着 PositionMs，好接着放）。</summary>
@@ -753,9 +753,9 @@ INSERT OR IGNORE INTO location(path, fingerprint, source_id, missing) VALUES($pa
         if (before is null) return false;
         SaveDetail(t.Fingerprint, c.Title, c.Artist, c.Album, c.Year ?? before.Year, before.TrackNo, c.Genre ?? before.Genre,
                    string.IsNullOrEmpty(c.CoverUrl) ? null : c.CoverUrl, human: false);
-        var now = TrackByFingerprint(t.Fingerprint);
-        return now != null && (now.Title != before.Title || now.Artist != before.Artist || now.Album != before.Album
-                               || now.Year != before.Year || now.Genre != before.Genre || now.CoverUrl != before.CoverUrl);
+        var after = TrackByFingerprint(t.Fingerprint);
+        return after != null && (after.Title != before.Title || after.Artist != before.Artist || after.Album != before.Album
+                               || after.Year != before.Year || after.Genre != before.Genre || after.CoverUrl != before.CoverUrl);
     }
 
     /// <summary>详情补全拿到的一袋字段存进 enrich_cache（同一个键同一家只留最新一份）。</summary>

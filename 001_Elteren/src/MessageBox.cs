@@ -38,7 +38,7 @@ public static class Text
         string s = raw.Trim();
         if (s.Length == 0) return s;
         // 没有任何"文本当字节显示"的标志就别动，省得每次刷新都做一遍解码。
-        if (!s.Any(c => c >= 128 && (c <= 255 || c is '‘' or '’' or '“' or '”' or (char)65533))) return s;   // 0x80–0xFF / 智能引号 / U+FFFD
+        if (!s.Any(c => c >= 128 && (c <= 255 || c is '‘' or '’' or '“' or '”' or '\uFFFD'))) return s;   // 0x80–0xFF / 智能引号 / U+FFFD
 
         // 已经有汉字、且没有 U+FFFD → 只按 run 修其中残留的高位字节段（见 FixRuns）。
         if (HasCjk(s) && !s.Contains('�'))

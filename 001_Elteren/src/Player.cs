@@ -68,7 +68,7 @@ namespace Elteren
             if (deviceNumber == DeviceNumber) return;
             // Intent, position and track are captured before teardown, because Open resets
             // _wantPlay and the stream position.
-            var was = _wantPlay;
+            var wasPlaying = _wantPlay;
             var pos = Position;
             var t = Current;
             _timer.Stop();
@@ -87,7 +87,7 @@ namespace Elteren
             // null.
             Open(t);
             Position = pos;
-            if (was) Play();
+            if (wasPlaying) Play();
         }
 
         public TimeSpan Position

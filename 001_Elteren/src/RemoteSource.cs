@@ -99,8 +99,7 @@ public static class RemoteSource
         // through to the counted read.
         if (resp.Content.Headers.ContentLength is > MaxManifestBytes)
             throw new InvalidOperationException("清单太大（超过 8 MB）");
-        var stream = await resp.Content.ReadAsStreamAsync();
-        await using var _ = stream;
+        await using var stream = await resp.Content.ReadAsStreamAsync();
         using var buffer = new MemoryStream();
         var chunk = new byte[64 * 1024];
         while (true)
@@ -136,7 +135,7 @@ public static class RemoteSource
         return parts.Length > 0 ? url[..q] + "?" + string.Join("&", parts) : url[..q];
     }
 
-    private static List<Library.RemoteTrack> ParseTracks(JsonElement root, string baseUri, string id)
+    private static List<Library.RemoteTrack> ParseTracks(JsonElement root, string baseUri, string sourceId)
     {
         var list = new List<Library.RemoteTrack>();
         if (!root.TryGetProperty("tracks", out var arr) || arr.ValueKind != JsonValueKind.Array) return list;
@@ -161,7 +160,7 @@ public static class RemoteSource
 
             // 条目 id 带来源 id：不然两个服务器去掉 token 后相同的 URL 哈希一样，
             // 后入库的会把前一个合并掉
-            var itemId = Sha1(id + "|" + StripToken(url));
+            var itemId = Sha1(sourceId + "|" + StripToken(url));
             var title = Str(item, "title");
             if (string.IsNullOrWhiteSpace(title)) title = Path.GetFileNameWithoutExtension(BaseName(url));
             list.Add(new(itemId, title, Str(item, "artist"), Str(item, "album"), dur, url, CodecOf(url)));

@@ -481,7 +481,7 @@ public sealed class RemoteStore
         var uri = new Uri(url);
         string path = uri.AbsolutePath.TrimEnd('/');
         // Port 21 is left out. The URL always ends in "/" so names can be appended directly.
-        return $"ftp://{uri.Host}{(uri.Port > 0 && uri.Port != 21 ? ":" + uri.Port.ToString() : "")}{(path.Length > 0 ? path : "")}/";
+        return $"ftp://{uri.Host}{(uri.Port > 0 && uri.Port != 21 ? ":" + uri.Port.ToString() : "")}{path}/";
     }
 
     void WalkFtp(string dir, string rel, CancellationToken cancel, List<Entry> list)

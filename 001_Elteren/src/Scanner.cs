@@ -126,7 +126,7 @@ ON CONFLICT(fingerprint) DO UPDATE SET
                 cmd.Parameters.AddWithValue("$rate", (object?)meta.SampleRate ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("$bits", (object?)meta.BitDepth ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("$ch", (object?)meta.Channels ?? DBNull.Value);
-                cmd.Parameters.AddWithValue("$cover", meta.HasCover == true ? 1 : 0);
+                cmd.Parameters.AddWithValue("$cover", meta.HasCover ? 1 : 0);
                 cmd.Parameters.AddWithValue("$at", now);
                 cmd.Parameters.AddWithValue("$genre", (object?)meta.Genre ?? DBNull.Value);
                 cmd.ExecuteNonQuery();

@@ -53,7 +53,7 @@ public static class SyncHub
     /// <summary>设备主动报到。registered=true 表示它自己在声明这个 id，不是嗅探算出来的。</summary>
     public static void Report(string id, string name, string kind, string platform,
                               string role, string address, string? callback, bool registered,
-                              string? guessUa = null)
+                              string? userAgent = null)
     {
         // Blank ids are ignored. The id is trimmed before use as the key.
         if (string.IsNullOrWhiteSpace(id)) return;
@@ -62,7 +62,7 @@ public static class SyncHub
         var d = new SyncDevice(
             Id: id.Trim(),
             Name: string.IsNullOrWhiteSpace(name) ? id.Trim() : name.Trim(),
-            Kind: string.IsNullOrWhiteSpace(kind) ? GuessKind(platform, guessUa ?? platform) : kind,
+            Kind: string.IsNullOrWhiteSpace(kind) ? GuessKind(platform, userAgent ?? platform) : kind,
             Platform: platform ?? "",
             Role: string.IsNullOrWhiteSpace(role) ? "player" : role,
             Address: address ?? "",
@@ -359,16 +359,16 @@ public static class SyncHub
     {
         try
         {
-            using var gate = await Http.GetAsync($"http://{ip}:{port}/sync/state",
-                                                 HttpCompletionOption.ResponseHeadersRead)
-                                       .ConfigureAwait(false);
-            var gateCode = (int)gate.StatusCode;
-            var gateBody = await gate.Content.ReadAsStringAsync().ConfigureAwait(false);
+            using var probe = await Http.GetAsync($"http://{ip}:{port}/sync/state",
+                                                  HttpCompletionOption.ResponseHeadersRead)
+                                        .ConfigureAwait(false);
+            var probeCode = (int)probe.StatusCode;
+            var probeBody = await probe.Content.ReadAsStringAsync().ConfigureAwait(false);
             // Without a token, a real sync endpoint must answer 403 with a body that contains
             // "forbidden". Any other status or body means the open port belongs to something else,
             // so the second request, which carries the token, is never sent to it.
-            if (gateCode != 403 || !gateBody.Contains("forbidden", StringComparison.OrdinalIgnoreCase))
-                return new Found(ip, port, "接口不对", false, $"端口开着，但 /sync/state 回了 {gateCode}，不是同播端");
+            if (probeCode != 403 || !probeBody.Contains("forbidden", StringComparison.OrdinalIgnoreCase))
+                return new Found(ip, port, "接口不对", false, $"端口开着，但 /sync/state 回了 {probeCode}，不是同播端");
 
             using var resp = await Http.GetAsync($"http://{ip}:{port}/sync/state?t={Uri.EscapeDataString(token)}")
                                        .ConfigureAwait(false);
@@ -398,14 +398,14 @@ public static class SyncHub
             if (nic.OperationalStatus != OperationalStatus.Up) continue;
             var kind = nic.NetworkInterfaceType;
             if (kind == NetworkInterfaceType.Loopback || kind == NetworkInterfaceType.Tunnel) continue;
-            foreach (var ua in nic.GetIPProperties().UnicastAddresses)
+            foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
             {
-                if (ua.Address.AddressFamily != AddressFamily.InterNetwork) continue;
-                var b = ua.Address.GetAddressBytes();
+                if (unicast.Address.AddressFamily != AddressFamily.InterNetwork) continue;
+                var b = unicast.Address.GetAddressBytes();
                 // Only 10/8, 172.16/12 and 192.168/16 are swept. Link-local 169.254 addresses are
                 // accepted as callbacks but are never scanned.
                 if (!IsLocalNet(b) || b[0] == 127) continue;
-                seen.Add(ua.Address.ToString());
+                seen.Add(unicast.Address.ToString());
                 // Only the first two qualifying IPv4 addresses start a /24 sweep of 254 hosts.
                 // Each address is put in "seen" before its sweep, so this machine's own addresses
                 // are left out of the list.

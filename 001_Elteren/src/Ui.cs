@@ -529,7 +529,7 @@ public static class Ui
                 VerticalAlignment = VerticalAlignment.Center,
             };
             // _current is "" while the drive list is shown.
-            up.Click += (_, _) => Navigate(ParentOf(_current ?? ""));
+            up.Click += (_, _) => Navigate(ParentOf(_current));
             System.Windows.Controls.DockPanel.SetDock(up, System.Windows.Controls.Dock.Left);
             pathBar.Children.Add(up);
             _path = new System.Windows.Controls.TextBox
