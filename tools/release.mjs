@@ -1,5 +1,5 @@
 // Builds the one-file installer:
-//   1. dotnet publish 001_Elteren for win-x64 (framework-dependent) into out/publish
+//   1. dotnet publish Elteren for win-x64 (framework-dependent) into out/publish
 //   2. zips that folder into 002_ElterenSetup/payload.zip (Installer.cs reads it as an embedded resource)
 //   3. builds 002_ElterenSetup (Release); the installer lands in 002_ElterenSetup/bin/Release/net48/
 import { execFileSync } from "node:child_process";
@@ -18,7 +18,7 @@ function dotnet(...args) {
 }
 
 rmSync(publishDir, { recursive: true, force: true });
-dotnet("publish", "001_Elteren/Elteren.csproj", "-c", "Release", "-r", "win-x64", "--self-contained", "false", "-o", publishDir);
+dotnet("publish", "Elteren/Elteren.csproj", "-c", "Release", "-r", "win-x64", "--self-contained", "false", "-o", publishDir);
 
 const zip = new AdmZip();
 zip.addLocalFolder(publishDir);
