@@ -1,7 +1,7 @@
 // Builds the one-file installer:
 //   1. dotnet publish Elteren for win-x64 (framework-dependent) into out/publish
-//   2. zips that folder into 002_ElterenSetup/payload.zip (Installer.cs reads it as an embedded resource)
-//   3. builds 002_ElterenSetup (Release); the installer lands in 002_ElterenSetup/bin/Release/net48/
+//   2. zips that folder into ElterenSetup/payload.zip (Installer.cs reads it as an embedded resource)
+//   3. builds ElterenSetup (Release); the installer lands in ElterenSetup/bin/Release/net48/
 import { execFileSync } from "node:child_process";
 import { rmSync, existsSync } from "node:fs";
 import { dirname, join } from "node:path";
@@ -10,7 +10,7 @@ import AdmZip from "adm-zip";
 
 const root = join(dirname(fileURLToPath(import.meta.url)), "..");
 const publishDir = join(root, "out", "publish");
-const payload = join(root, "002_ElterenSetup", "payload.zip");
+const payload = join(root, "ElterenSetup", "payload.zip");
 
 function dotnet(...args) {
   console.log("> dotnet " + args.join(" "));
@@ -26,4 +26,4 @@ if (existsSync(payload)) rmSync(payload);
 zip.writeZip(payload);
 console.log(`payload.zip: ${zip.getEntries().length} entries`);
 
-dotnet("build", "002_ElterenSetup/ElterenSetup.csproj", "-c", "Release");
+dotnet("build", "ElterenSetup/ElterenSetup.csproj", "-c", "Release");

@@ -6,7 +6,7 @@ namespace Elteren.Tests;
 /// </summary>
 public class InstallerTests
 {
-    private static readonly string Exe = Path.Combine(Repo.Root, "002_ElterenSetup", "bin", "Release", "net48", "ElterenSetup.exe");
+    private static readonly string Exe = Path.Combine(Repo.Root, "ElterenSetup", "bin", "Release", "net48", "ElterenSetup.exe");
 
     private readonly string _home = Repo.TempDir();
 
